@@ -1,0 +1,2 @@
+namespace MelteRio.Setup;
+internal sealed record InstallationState(bool Installed,string Version,bool HasReceipt);
