@@ -3,6 +3,7 @@ using System.Drawing.Imaging;
 using System.Linq;
 using Tesseract;
 using Rect = System.Drawing.Rectangle;
+using ImageFormat = System.Drawing.Imaging.ImageFormat;
 
 /// <summary>
 /// Reads tables whose dark ruling lines define cells. Every grid cell remains in its exact row and

@@ -11,8 +11,8 @@ static class LegacySpreadsheetReader
 		if (new FileInfo(path).Length > 100L * 1024 * 1024) throw new InvalidDataException("El libro supera 100 MB. Divide sus hojas para leerlo.");
 		Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 		using var stream = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-		using var reader = ExcelReaderFactory.CreateBinaryReader(stream);
-		// the binary reader retains the workbook's real sheet order; never re-sort it alphabetically.
+		using var reader = ExcelReaderFactory.CreateReader(stream);
+		// the reader keeps the workbook's real sheet order (.xls and .xlsx); never re-sort it alphabetically.
 		var sheets = new List<object>(); int cells = 0, rows = 0;
 		do
 		{
@@ -30,8 +30,8 @@ static class LegacySpreadsheetReader
 				while (values.Count > 0 && values[^1].Length == 0) values.RemoveAt(values.Count - 1);
 				table.Add(values);
 			}
-			sheets.Add(new { name = reader.Name, rows = table });
+			sheets.Add(new { Name = reader.Name, Rows = table });
 		} while (reader.NextResult());
-		File.WriteAllText(output, JsonSerializer.Serialize(new { sheets, ok = true }));
+		File.WriteAllText(output, JsonSerializer.Serialize(new { Sheets = sheets, ok = true }));
 	}
 }
