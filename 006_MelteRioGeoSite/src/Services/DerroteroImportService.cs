@@ -1,7 +1,7 @@
 /*
  * Loads a boundary traverse file by its extension. Delimited text goes through
- * StructuredTextTable. Workbooks are opened as zip archives, and each worksheet's XML is turned
- * into rows of strings. Every set of rows is handed to DerroteroTableReader.ReadRows to become
+ * StructuredTextTable. .xlsx workbooks are opened as zip archives, and each worksheet's XML is turned
+ * into rows of strings; .xls goes to the Excel reader and .pdf to the local OCR. Every set of rows is handed to DerroteroTableReader.ReadRows to become
  * datasets. ImportAsync runs the read off the calling thread and turns format or access failures
  * into a result that carries only a message. Otherwise it keeps the points of valid datasets and
  * the warnings of every dataset, and shared strings are loaded once per workbook and reused for
@@ -58,14 +58,16 @@ public static class DerroteroImportService
             datasets = Path.GetExtension(path).ToLowerInvariant() switch
             {
                 ".csv" or ".txt" or ".tsv" => await Task.Run(() => ReadDelimited(path), cancellationToken).ConfigureAwait(false),
-                ".xlsx" or ".xls" => await Task.Run(() => ReadXlsx(path), cancellationToken).ConfigureAwait(false),
+                ".xlsx" => await Task.Run(() => ReadXlsx(path), cancellationToken).ConfigureAwait(false),
+                ".xls" => await LegacySpreadsheetService.ReadAsync(path, cancellationToken).ConfigureAwait(false),
+                ".pdf" => DerroteroTableReader.ReadOcr(path, await VisualOcrService.RecognizeAsync(path, cancellationToken).ConfigureAwait(false)),
                 _ => throw new InvalidOperationException("Formato no soportado. Use CSV, TXT, TSV, PDF, XLSX o XLS.")
             };
         }
         catch (InvalidDataException ex)
         {
             // InvalidDataException covers unclosed CSV quotes, cell references beyond the column
-            // limit, and a workbook that is not a zip archive, such as a legacy binary .xls. The
+            // limit, a workbook that is not a zip archive, and an .xls the Excel reader fails on. The
             // file is reported as failed instead of partly loaded.
             return Failure(path, ex.Message + " Exporte la hoja como CSV con delimitador y comillas simples, o copie manualmente en la tabla editable.");
         }

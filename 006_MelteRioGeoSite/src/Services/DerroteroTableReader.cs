@@ -58,7 +58,7 @@ public static class DerroteroTableReader
                 {
                     var a = dataset.Points[i]; var b = dataset.Points[(i + 1) % dataset.Points.Count];
                     var heading = ArrivalSurveyTable.SplitBearing(Cell(data[i], headerColumns.Bearing));
-                    arrival.Rows.Add(a.DisplayId, b.DisplayId, heading.Quadrant, heading.Degrees, heading.Minutes, Cell(data[i], headerColumns.Distance), b.DisplayId, b.NorthingMeters.ToString("R", System.Globalization.CultureInfo.InvariantCulture), b.EastingMeters.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
+                    arrival.Rows.Add(a.DisplayId, b.DisplayId, heading.Direction, heading.Angle, heading.Direction2, Cell(data[i], headerColumns.Distance), b.DisplayId, b.NorthingMeters.ToString("R", System.Globalization.CultureInfo.InvariantCulture), b.EastingMeters.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
                 }
                 dataset.EditableArrivalRows = arrival.Rows.Cast<DataRow>().Select(r => r.ItemArray.Select(v => v?.ToString() ?? "").ToList()).ToList();
                 dataset.SourceCells = rows.Skip(headers[h].Index).Take(end - headers[h].Index).Select(r => r.ToList()).ToList();

@@ -8,8 +8,6 @@ public static partial class DocumentationService
     {
     }
 
-    public sealed partial record ViewReport(long ViewId, string ViewName, Report Result);
-
     public sealed class Report
     {
         public int Traverses { get; set; }

@@ -261,14 +261,14 @@ public class MelteRioWindow : Window
 
     protected Brush Palette(string name) => (Brush)FindResource(name);
 
-    public Button AddAction(string text, Action action, bool primary = false, bool cancel = false)
+    public Button AddAction(string text, Action action, bool primary = false, bool cancel = false, bool fill = false)
     {
         var button = new Button
         {
             Content = Localize(text),
             Margin = new Thickness(8, 0, 0, 4),
             MinWidth = 100,
-            Style = primary ? (Style)FindResource("PrimaryButton") : (Style)FindResource(typeof(Button)),
+            Style = primary || fill ? (Style)FindResource("PrimaryButton") : (Style)FindResource(typeof(Button)),
             IsCancel = cancel,
             IsDefault = primary
         };

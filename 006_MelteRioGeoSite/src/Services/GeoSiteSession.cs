@@ -1,0 +1,5 @@
+namespace MelteRio.GeoSite.Services;
+
+public static class GeoSiteSession
+{
+}

@@ -1,0 +1,100 @@
+using MelteRio.GeoSite.Services;
+using NPOI.HSSF.UserModel;
+using NPOI.SS.UserModel;
+using NPOI.XSSF.UserModel;
+using Xunit;
+
+namespace MelteRio.Tests;
+
+// Each source kind goes through DerroteroImportService, the window's entry, on a small file made for it.
+public class ImportTests
+{
+    static readonly string Dir = Directory.CreateTempSubdirectory().FullName;
+
+    static string Write(string name, string text)
+    {
+        var path = Path.Combine(Dir, name);
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    static string Points(DerroteroImportResult result) =>
+        string.Join(" ", result.Points.Select(p => $"{p.DisplayId}:{p.EastingMeters:0.###},{p.NorthingMeters:0.###}"));
+
+    [Fact]
+    public void CoordinateTableGivesItsPointsAreaAndPerimeter()
+    {
+        var result = DerroteroImportService.Import(Write("lote.csv", "Vertice,Este,Norte\n1,500000,2000000\n2,500100,2000000\n3,500100,2000050\n4,500000,2000050\n"));
+
+        Assert.Equal("Importados 4 vértices en 1 bloque(s) de datos.", result.Message);
+        Assert.Equal("1:500000,2000000 2:500100,2000000 3:500100,2000050 4:500000,2000050", Points(result));
+        Assert.Equal(5000, result.Datasets[0].CalculatedAreaSquareMeters, 6);
+        Assert.Equal(300, result.Datasets[0].CalculatedPerimeterMeters, 6);
+    }
+
+    [Fact]
+    public void BearingDistanceTableIsWalkedFromTheOriginAndCloses()
+    {
+        var result = DerroteroImportService.Import(Write("rumbos.txt",
+            "EST\tPV\tRUMBO\tDISTANCIA\n1\t2\tN 90°00'00\" E\t100.00\n2\t3\tN 00°00'00\" E\t50.00\n3\t4\tS 90°00'00\" W\t100.00\n4\t1\tS 00°00'00\" E\t50.00\n"));
+
+        var dataset = Assert.Single(result.Datasets);
+        Assert.True(dataset.RelativeFromBearings);
+        Assert.Equal("1:0,0 2:100,0 3:100,50 4:0,50", Points(result));
+        Assert.Equal(0, dataset.ClosureErrorMeters!.Value, 6);
+        Assert.Equal(5000, dataset.CalculatedAreaSquareMeters, 6);
+    }
+
+    [Fact]
+    public void CurveRowAddsItsArcToAreaAndPerimeter()
+    {
+        var result = DerroteroImportService.Import(Write("curva.csv",
+            "PUNTO,ESTE,NORTE,CENTRO X,CENTRO Y,RADIO,SENTIDO\n1,0,0,,,,\n2,100,0,100,50,50,CCW\n3,100,100,,,,\n4,0,100,,,,\n"));
+
+        var dataset = Assert.Single(result.Datasets);
+        Assert.NotNull(result.Points[1].OutgoingArc);
+        Assert.Equal(10000 + Math.PI * 1250, dataset.CalculatedAreaSquareMeters, 3);
+        Assert.Equal(300 + Math.PI * 50, dataset.CalculatedPerimeterMeters, 3);
+    }
+
+    [Theory]
+    [InlineData(".xlsx")]
+    [InlineData(".xls")]
+    public void WorkbookSheetIsReadAsACoordinateTable(string extension)
+    {
+        var path = Path.Combine(Dir, "hoja" + extension);
+        IWorkbook book = extension == ".xls" ? new HSSFWorkbook() : new XSSFWorkbook();
+        var sheet = book.CreateSheet("Lote");
+        string[][] rows = [["V", "X", "Y"], ["1", "10", "10"], ["2", "30", "10"], ["3", "30", "40"]];
+        for (var r = 0; r < rows.Length; r++)
+        {
+            var row = sheet.CreateRow(r);
+            for (var c = 0; c < 3; c++)
+                if (r == 0) row.CreateCell(c).SetCellValue(rows[r][c]); else row.CreateCell(c).SetCellValue(double.Parse(rows[r][c]));
+        }
+        using (var stream = File.Create(path)) book.Write(stream);
+
+        var result = DerroteroImportService.Import(path);
+
+        Assert.True(result.ParsedCoordinates, result.Message);
+        Assert.Equal("1:10,10 2:30,10 3:30,40", Points(result));
+        Assert.Equal(300, result.Datasets[0].CalculatedAreaSquareMeters, 6);
+    }
+
+    [Fact]
+    public void PastedTableIsSavedAndImportedLikeAFile()
+    {
+        var path = ClipboardImportSource.SaveTable("Punto\tEste\tNorte\n1\t0\t0\n2\t40\t0\n3\t40\t30\n", Dir);
+
+        Assert.Equal("1:0,0 2:40,0 3:40,30", Points(DerroteroImportService.Import(path)));
+        Assert.Throws<ArgumentException>(() => ClipboardImportSource.SaveTable("una sola fila", Dir));
+    }
+
+    [Fact]
+    public void EmptyMissingOrUnsupportedFilesEachGiveTheirOwnMessage()
+    {
+        Assert.StartsWith("Archivo leído, pero 1 bloque(s) no tienen coordenadas en metros válidas.", DerroteroImportService.Import(Write("vacio.csv", "")).Message);
+        Assert.Equal("El archivo no existe o no se puede acceder.", DerroteroImportService.Import(Path.Combine(Dir, "no.csv")).Message);
+        Assert.StartsWith("Formato no soportado.", DerroteroImportService.Import(Write("lote.dwg", "x")).Message);
+    }
+}
