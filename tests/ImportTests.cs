@@ -97,4 +97,30 @@ public class ImportTests
         Assert.Equal("El archivo no existe o no se puede acceder.", DerroteroImportService.Import(Path.Combine(Dir, "no.csv")).Message);
         Assert.StartsWith("Formato no soportado.", DerroteroImportService.Import(Write("lote.dwg", "x")).Message);
     }
+    [Fact]
+    public void CompletionFillsBlankCoordinatesFromTheLegs()
+    {
+        var result = DerroteroImportService.Import(Write("completar.csv", "Vertice,Este,Norte\n1,500000,2000000\n2,500100,2000000\n3,500100,2000050\n4,500000,2000050\n"));
+        var table = ArrivalSurveyTable.FromPoints(result.Points);
+        table.Rows[2][7] = ""; table.Rows[2][8] = ""; table.Rows[2][3] = "";
+
+        var report = SurveyTableCompletion.Complete(table);
+
+        Assert.Equal("2000050", table.Rows[2][7].ToString());
+        Assert.Equal("500100", table.Rows[2][8].ToString());
+        Assert.Contains(report.Calculated, c => c.Row == 2 && c.Column == 7);
+    }
+
+    [Fact]
+    public void RecentImportComesBackWithItsPoints()
+    {
+        Environment.SetEnvironmentVariable("MELTERIO_GEOSITE_RECENT_DIR", Directory.CreateTempSubdirectory().FullName);
+        var result = DerroteroImportService.Import(Write("reciente.csv", "Vertice,Este,Norte\n1,0,0\n2,100,0\n3,100,50\n4,0,50\n"));
+
+        RecentImportStore.Save("lote", new RecentImportSnapshot(1, "reciente.csv", result.Datasets, result.Datasets[0].Id, true, DateTimeOffset.Now));
+        var back = RecentImportStore.Load("lote")!;
+
+        Assert.Equal(Points(result), string.Join(" ", back.Datasets[0].Points.Select(p => $"{p.DisplayId}:{p.EastingMeters:0.###},{p.NorthingMeters:0.###}")));
+        Assert.Equal(5000, back.Datasets[0].CalculatedAreaSquareMeters, 6);
+    }
 }
