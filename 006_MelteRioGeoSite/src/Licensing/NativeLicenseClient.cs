@@ -65,6 +65,36 @@ public sealed class NativeLicenseClient
     private NativeGrant ReadGrant() => VerifyEnvelope(_cache!.Envelope, _config, DeviceKeyHash, DateTimeOffset.UtcNow);
     private readonly HttpClient _http; private readonly string _root; private readonly SemaphoreSlim _gate = new(1, 1);
     private NativeServiceConfig? _config; private CngKey? _key; private Cached? _cache; private NativeAccountSession? _account; private DateTimeOffset _lastAttempt; private string? _failure;
+    private NativeLicenseClient()
+    {
+        _root = Environment.GetEnvironmentVariable("MELTERIO_GEOSITE_LICENSE_STATE") ?? Path.GetDirectoryName(ConfigPath)!;
+        _http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+        if (!File.Exists(ConfigPath)) return;
+        try
+        {
+            var config = JsonSerializer.Deserialize<NativeServiceConfig>(File.ReadAllText(ConfigPath), Json)!;
+            ValidateConfig(config);
+            _config = config; _http.BaseAddress = new Uri(config.ApiBaseUrl);
+            LoadAccount();
+            if (File.Exists(CachePath)) _cache = JsonSerializer.Deserialize<Cached>(LocalProtection.Unprotect(File.ReadAllBytes(CachePath)), Json);
+        }
+        catch (Exception ex) when (ex is IOException or JsonException or ArgumentException or FormatException or CryptographicException or PlatformNotSupportedException or DllNotFoundException) { _failure = "SERVICE_CONFIG_INVALID"; Services.GeoSiteLog.Write("LICENSE_CONFIG_WARNING", ex.GetType().Name); }
+    }
+    /// <summary>The licence state the window and the access policy read: ACTIVE only for a verified, unexpired grant.</summary>
+    public LicenseClientSnapshot Snapshot
+    {
+        get
+        {
+            if (!Configured) return new("NOT_CONFIGURED", null, null, null, null, null, LastError: _failure);
+            if (_cache is null) return new(_failure ?? "NOT_ACTIVATED", null, null, null, null, null, _config!.DevelopmentOnly, _config.SecondsPerDay, _failure, _failure is null);
+            NativeGrant grant;
+            try { grant = ReadGrant(); }
+            catch (Exception ex) when (ex is CryptographicException or FormatException or JsonException) { return new("INVALID_SIGNATURE", null, null, null, null, null, _config!.DevelopmentOnly, _config.SecondsPerDay, "INVALID_SIGNATURE"); }
+            var now = DateTimeOffset.UtcNow;
+            var state = _cache.ServerState ?? (grant.EntitlementExpiresAtUtc <= now ? "EXPIRED" : grant.LeaseExpiresAtUtc <= now ? "RECONNECT_REQUIRED" : "ACTIVE");
+            return new(state, grant.LicenseId, grant.Plan, grant.EntitlementExpiresAtUtc, grant.LeaseExpiresAtUtc, _cache.GreatestSeenUtc, _config!.DevelopmentOnly, grant.SecondsPerDay, _failure, _failure is null, grant.ReconnectionPolicy?.Mode, grant.ReconnectionPolicy?.Days);
+        }
+    }
     private string AccountPath => Path.Combine(_root, "account-" + ServiceIdentity![..16] + ".protected");
     public NativeAccountProfile? Account => _account?.Profile;
     private void LoadAccount() { if (File.Exists(AccountPath)) _account = JsonSerializer.Deserialize<NativeAccountSession>(LocalProtection.Unprotect(File.ReadAllBytes(AccountPath)), Json); }
@@ -223,7 +253,7 @@ public sealed class NativeLicenseClient
             }
             catch (CryptographicException)
             {
-                grant = new NativeGrant(0,"","","","","","","","","",DateTimeOffset.MinValue,DateTimeOffset.MinValue,DateTimeOffset.MinValue,DateTimeOffset.MinValue);
+                grant = new NativeGrant(0,"","","","","","",DateTimeOffset.MinValue,DateTimeOffset.MinValue,DateTimeOffset.MinValue,null,null,"",0);
             }
             if (_cache.ServiceIdentity != ServiceIdentity || DateTimeOffset.UtcNow > grant.LeaseExpiresAtUtc)
                 throw new LicenseServiceException("SERVICE_CHANGED", "El servicio configurado cambió respecto de la licencia guardada.");
