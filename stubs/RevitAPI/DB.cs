@@ -25,7 +25,8 @@ namespace Autodesk.Revit.DB
     {
         readonly List<Element> elements = new();
         long nextId = 1;
-        public Document(string title, bool isFamilyDocument = false) { Title = title; IsFamilyDocument = isFamilyDocument; }
+        public Document(string title, bool isFamilyDocument = false) { Title = title; IsFamilyDocument = isFamilyDocument; ActiveProjectLocation = Add(new ProjectLocation()); }
+        public ProjectLocation ActiveProjectLocation { get; }
         public string Title { get; }
         public bool IsFamilyDocument { get; }
         public bool IsModifiable { get; internal set; }

@@ -11,10 +11,10 @@ namespace Autodesk.Revit.DB.Visual { public class Asset { } }
 namespace Autodesk.Revit.UI.Selection { public enum ObjectType { Element, PointOnElement } }
 namespace Autodesk.Revit.DB
 {
-    public class XYZ { } public class PropertyLine : Element { } public class View : Element { } public abstract class Curve { }
+    public class PropertyLine : Element { }
     public class FamilySymbol : Element { } public class SpotDimension : Element { } public class Reference { }
     public class FamilyInstance : Element { } public class CurveLoop { } public class IndependentTag : Element { }
-    public class TextNote : Element { } public class GeometryElement { } public class Arc : Curve { } public class Line : Curve { }
+    public class TextNote : Element { } public class GeometryElement { }
     public class ViewDrafting : View { } public class ViewPlan : View { } public class UpdaterId { } public class Transform { }
     public class TransactionGroup { } public class Transaction { } public class SubTransaction { } public class TextNoteType : Element { }
     public interface IDuplicateTypeNamesHandler { } public class DuplicateTypeNamesHandlerArgs { } public enum DuplicateTypeAction { UseDestinationTypes }

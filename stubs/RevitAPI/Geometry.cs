@@ -1,0 +1,122 @@
+// Stand-in for the Revit API (Autodesk.Revit.DB): geometry with its plain math, units and project location, not Revit.
+namespace Autodesk.Revit.DB
+{
+    public class XYZ
+    {
+        public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public double X { get; } public double Y { get; } public double Z { get; }
+        public static XYZ Zero { get; } = new(0, 0, 0);
+        public static XYZ BasisX { get; } = new(1, 0, 0);
+        public static XYZ BasisY { get; } = new(0, 1, 0);
+        public static XYZ BasisZ { get; } = new(0, 0, 1);
+        public static XYZ operator +(XYZ a, XYZ b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
+        public static XYZ operator -(XYZ a, XYZ b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
+        public static XYZ operator -(XYZ a) => new(-a.X, -a.Y, -a.Z);
+        public static XYZ operator *(XYZ a, double k) => new(a.X * k, a.Y * k, a.Z * k);
+        public static XYZ operator *(double k, XYZ a) => a * k;
+        public static XYZ operator /(XYZ a, double k) => new(a.X / k, a.Y / k, a.Z / k);
+        public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
+        public XYZ CrossProduct(XYZ o) => new(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
+        public double GetLength() => Math.Sqrt(DotProduct(this));
+        public double DistanceTo(XYZ o) => (this - o).GetLength();
+        public XYZ Normalize() => GetLength() is var l && l > 0 ? this / l : Zero;
+        public bool IsAlmostEqualTo(XYZ o) => DistanceTo(o) < 1e-9;
+        public override string ToString() => $"({X}, {Y}, {Z})";
+    }
+
+    public abstract class Curve
+    {
+        public bool IsBound { get; protected init; } = true;
+        public abstract XYZ GetEndPoint(int index);
+        public abstract double Length { get; }
+        /// <summary>Point at a parameter; normalized runs 0..1 from the start to the end.</summary>
+        public abstract XYZ Evaluate(double parameter, bool normalized);
+        public abstract Curve CreateReversed();
+    }
+
+    public class Line : Curve
+    {
+        readonly XYZ start, end;
+        Line(XYZ start, XYZ end) { this.start = start; this.end = end; }
+        public static Line CreateBound(XYZ start, XYZ end) =>
+            start.DistanceTo(end) < 1e-9 ? throw new ArgumentException("Curve length is too small.") : new(start, end);
+        public static Line CreateUnbound(XYZ origin, XYZ direction) => new(origin, origin + direction.Normalize()) { IsBound = false };
+        public XYZ Origin => start;
+        public XYZ Direction => (end - start).Normalize();
+        public override XYZ GetEndPoint(int index) => index == 0 ? start : end;
+        public override double Length => start.DistanceTo(end);
+        public override XYZ Evaluate(double parameter, bool normalized) => start + (end - start) * (normalized ? parameter : parameter / Length);
+        public override Curve CreateReversed() => new Line(end, start);
+    }
+
+    public class Arc : Curve
+    {
+        readonly double startAngle, endAngle;
+        Arc(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis)
+        { Center = center; Radius = radius; this.startAngle = startAngle; this.endAngle = endAngle; XDirection = xAxis.Normalize(); YDirection = yAxis.Normalize(); }
+        public XYZ Center { get; } public double Radius { get; } public XYZ XDirection { get; } public XYZ YDirection { get; }
+        public XYZ Normal => XDirection.CrossProduct(YDirection);
+        public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis) => new(center, radius, startAngle, endAngle, xAxis, yAxis);
+        /// <summary>The arc from start to end that passes through pointOnArc.</summary>
+        public static Arc Create(XYZ start, XYZ end, XYZ pointOnArc)
+        {
+            XYZ a = pointOnArc - start, b = end - start, n = a.CrossProduct(b);
+            if (n.GetLength() < 1e-12) throw new ArgumentException("The points are collinear.");
+            var center = start + (n.CrossProduct(a) * b.DotProduct(b) + b.CrossProduct(n) * a.DotProduct(a)) / (2 * n.DotProduct(n));
+            var x = (start - center).Normalize(); var y = n.Normalize().CrossProduct(x);
+            var e = end - center; var angle = Math.Atan2(e.DotProduct(y), e.DotProduct(x));
+            return new(center, start.DistanceTo(center), 0, angle <= 0 ? angle + 2 * Math.PI : angle, x, y);
+        }
+        public override XYZ GetEndPoint(int index) => Evaluate(index == 0 ? 0 : 1, true);
+        public override double Length => Radius * (endAngle - startAngle);
+        public override XYZ Evaluate(double parameter, bool normalized)
+        {
+            var angle = normalized ? startAngle + (endAngle - startAngle) * parameter : parameter;
+            return Center + XDirection * (Radius * Math.Cos(angle)) + YDirection * (Radius * Math.Sin(angle));
+        }
+        public override Curve CreateReversed() => new Arc(Center, Radius, -endAngle, -startAngle, XDirection, -YDirection);
+    }
+
+    public class View : Element
+    {
+        public XYZ RightDirection { get; set; } = XYZ.BasisX;
+        public XYZ UpDirection { get; set; } = XYZ.BasisY;
+        public XYZ ViewDirection { get; set; } = XYZ.BasisZ;
+    }
+
+    public class ForgeTypeId { internal ForgeTypeId(double metersPerUnit) => MetersPerUnit = metersPerUnit; internal double MetersPerUnit { get; } }
+    public static class UnitTypeId
+    {
+        public static ForgeTypeId Meters { get; } = new(1);
+        public static ForgeTypeId Millimeters { get; } = new(0.001);
+        public static ForgeTypeId SquareMeters { get; } = new(1);
+    }
+    /// <summary>Internal length is decimal feet (0.3048 m); square units convert by the square.</summary>
+    public static class UnitUtils
+    {
+        static double Factor(ForgeTypeId unit) => ReferenceEquals(unit, UnitTypeId.SquareMeters) ? 0.3048 * 0.3048 : 0.3048 / unit.MetersPerUnit;
+        public static double ConvertToInternalUnits(double value, ForgeTypeId unit) => value / Factor(unit);
+        public static double ConvertFromInternalUnits(double value, ForgeTypeId unit) => value * Factor(unit);
+    }
+
+    public class ProjectPosition
+    {
+        public ProjectPosition(double eastWest, double northSouth, double elevation, double angle) { EastWest = eastWest; NorthSouth = northSouth; Elevation = elevation; Angle = angle; }
+        public double EastWest { get; } public double NorthSouth { get; } public double Elevation { get; } public double Angle { get; }
+    }
+    /// <summary>Shared coordinates of a point: the point turned by Angle (counter-clockwise) and moved by the position at the origin.</summary>
+    public class ProjectLocation : Element
+    {
+        ProjectPosition origin = new(0, 0, 0, 0);
+        public ProjectPosition GetProjectPosition(XYZ point)
+        {
+            double c = Math.Cos(origin.Angle), s = Math.Sin(origin.Angle);
+            return new(origin.EastWest + point.X * c - point.Y * s, origin.NorthSouth + point.X * s + point.Y * c, origin.Elevation + point.Z, origin.Angle);
+        }
+        public void SetProjectPosition(XYZ point, ProjectPosition position)
+        {
+            double c = Math.Cos(position.Angle), s = Math.Sin(position.Angle);
+            origin = new(position.EastWest - (point.X * c - point.Y * s), position.NorthSouth - (point.X * s + point.Y * c), position.Elevation - point.Z, position.Angle);
+        }
+    }
+}
