@@ -84,17 +84,17 @@ namespace Autodesk.Revit.DB
         public XYZ ViewDirection { get; set; } = XYZ.BasisZ;
     }
 
-    public class ForgeTypeId { internal ForgeTypeId(double metersPerUnit) => MetersPerUnit = metersPerUnit; internal double MetersPerUnit { get; } }
+    public class ForgeTypeId { internal ForgeTypeId(double metersPerUnit, int power = 1) { MetersPerUnit = metersPerUnit; Power = power; } internal double MetersPerUnit { get; } internal int Power { get; } }
     public static class UnitTypeId
     {
         public static ForgeTypeId Meters { get; } = new(1);
         public static ForgeTypeId Millimeters { get; } = new(0.001);
-        public static ForgeTypeId SquareMeters { get; } = new(1);
+        public static ForgeTypeId SquareMeters { get; } = new(1, 2);
     }
     /// <summary>Internal length is decimal feet (0.3048 m); square units convert by the square.</summary>
     public static class UnitUtils
     {
-        static double Factor(ForgeTypeId unit) => ReferenceEquals(unit, UnitTypeId.SquareMeters) ? 0.3048 * 0.3048 : 0.3048 / unit.MetersPerUnit;
+        static double Factor(ForgeTypeId unit) => Math.Pow(0.3048 / unit.MetersPerUnit, unit.Power);
         public static double ConvertToInternalUnits(double value, ForgeTypeId unit) => value / Factor(unit);
         public static double ConvertFromInternalUnits(double value, ForgeTypeId unit) => value * Factor(unit);
     }
@@ -108,15 +108,17 @@ namespace Autodesk.Revit.DB
     public class ProjectLocation : Element
     {
         ProjectPosition origin = new(0, 0, 0, 0);
+        static (double East, double North) Turn(XYZ point, double angle) =>
+            (point.X * Math.Cos(angle) - point.Y * Math.Sin(angle), point.X * Math.Sin(angle) + point.Y * Math.Cos(angle));
         public ProjectPosition GetProjectPosition(XYZ point)
         {
-            double c = Math.Cos(origin.Angle), s = Math.Sin(origin.Angle);
-            return new(origin.EastWest + point.X * c - point.Y * s, origin.NorthSouth + point.X * s + point.Y * c, origin.Elevation + point.Z, origin.Angle);
+            var (east, north) = Turn(point, origin.Angle);
+            return new(origin.EastWest + east, origin.NorthSouth + north, origin.Elevation + point.Z, origin.Angle);
         }
         public void SetProjectPosition(XYZ point, ProjectPosition position)
         {
-            double c = Math.Cos(position.Angle), s = Math.Sin(position.Angle);
-            origin = new(position.EastWest - (point.X * c - point.Y * s), position.NorthSouth - (point.X * s + point.Y * c), position.Elevation - point.Z, position.Angle);
+            var (east, north) = Turn(point, position.Angle);
+            origin = new(position.EastWest - east, position.NorthSouth - north, position.Elevation - point.Z, position.Angle);
         }
     }
 }
