@@ -17,6 +17,34 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public Document Document { get; internal set; } = null!;
         public string Name { get; set; } = "";
+        public string UniqueId { get; } = Guid.NewGuid().ToString();
+        public bool Pinned { get; set; }
+        readonly Dictionary<Guid, ExtensibleStorage.Entity> entities = new();
+        public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => entities.GetValueOrDefault(schema.Guid) ?? new();
+        public void SetEntity(ExtensibleStorage.Entity entity) => entities[entity.Schema!.Guid] = entity;
+        public bool IsValidObject { get; internal set; } = true;
+        internal Element? Owner { get; init; }
+        public ICollection<ElementId> GetDependentElements(ElementFilter? filter) => Document.Elements.Where(e => e.Owner == this).Select(e => e.Id).ToList();
+        public GeometryElement get_Geometry(Options options) => new(GeometryObjects());
+        internal virtual IEnumerable<GeometryObject> GeometryObjects() => [];
+        public IEnumerable<Parameter> Parameters => OwnParameters();
+        internal virtual IEnumerable<Parameter> OwnParameters() => [];
+        internal virtual void Move(XYZ translation) => throw new NotSupportedException("The stand-in does not move a " + GetType().Name + ".");
+        internal virtual Element CopyTo(Document destination, Transform transform) => throw new NotSupportedException("The stand-in does not copy a " + GetType().Name + ".");
+    }
+
+    public class ProjectInfo : Element { }
+
+    /// <summary>The project base point and the survey point, which each document holds.</summary>
+    public class BasePoint : Element
+    {
+        internal BasePoint(bool isShared) => IsShared = isShared;
+        public bool IsShared { get; }
+        public XYZ Position { get; private set; } = XYZ.Zero;
+        internal override void Move(XYZ translation) => Position += translation;
+        public bool Clipped { get; set; }
+        public static BasePoint GetProjectBasePoint(Document document) => document.Elements.OfType<BasePoint>().First(p => !p.IsShared);
+        public static BasePoint GetSurveyPoint(Document document) => document.Elements.OfType<BasePoint>().First(p => p.IsShared);
     }
 
     public class ElementSet : List<Element> { }
@@ -25,7 +53,13 @@ namespace Autodesk.Revit.DB
     {
         readonly List<Element> elements = new();
         long nextId = 1;
-        public Document(string title, bool isFamilyDocument = false) { Title = title; IsFamilyDocument = isFamilyDocument; ActiveProjectLocation = Add(new ProjectLocation()); }
+        public Document(string title, bool isFamilyDocument = false, ApplicationServices.Application? application = null)
+        {
+            Title = title; IsFamilyDocument = isFamilyDocument; Application = application ?? new(); Application.Documents.Add(this);
+            ActiveProjectLocation = Add(new ProjectLocation()); ProjectInformation = Add(new ProjectInfo()); Add(new BasePoint(false)); Add(new BasePoint(true));
+        }
+        public ApplicationServices.Application Application { get; }
+        public ProjectInfo ProjectInformation { get; }
         public ProjectLocation ActiveProjectLocation { get; }
         public string Title { get; }
         public bool IsFamilyDocument { get; }
@@ -40,6 +74,22 @@ namespace Autodesk.Revit.DB
             return element;
         }
         public Element? GetElement(ElementId id) => elements.FirstOrDefault(e => e.Id.Equals(id));
+        /// <summary>Removes the element and what depends on it; they stop being valid.</summary>
+        public ICollection<ElementId> Delete(ElementId id)
+        {
+            var gone = elements.Where(e => e.Id.Equals(id) || e.Owner?.Id.Equals(id) == true).ToList();
+            foreach (var e in gone) { elements.Remove(e); e.IsValidObject = false; }
+            return gone.Select(e => e.Id).ToList();
+        }
+        internal void Restore(List<Element> kept)
+        {
+            foreach (var e in elements) e.IsValidObject = false;
+            elements.Clear(); elements.AddRange(kept);
+            foreach (var e in elements) e.IsValidObject = true;
+        }
+        /// <summary>Geometry here is worked out when it is read, so nothing waits for regeneration.</summary>
+        public void Regenerate() { }
+        public bool Close(bool saveModified) => Application.Documents.Remove(this);
     }
 
     public class SharedParameterElement : Element

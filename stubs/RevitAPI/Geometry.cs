@@ -24,8 +24,68 @@ namespace Autodesk.Revit.DB
         public override string ToString() => $"({X}, {Y}, {Z})";
     }
 
-    public abstract class Curve
+    public abstract class GeometryObject { }
+
+    /// <summary>What an element's geometry holds: here its curves.</summary>
+    public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
     {
+        readonly List<GeometryObject> objects;
+        internal GeometryElement(IEnumerable<GeometryObject> objects) => this.objects = objects.ToList();
+        public IEnumerator<GeometryObject> GetEnumerator() => objects.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class GeometryInstance : GeometryObject
+    {
+        readonly GeometryElement geometry;
+        internal GeometryInstance(GeometryElement geometry) => this.geometry = geometry;
+        public GeometryElement GetInstanceGeometry() => geometry;
+    }
+
+    public class Options { public bool IncludeNonVisibleObjects { get; set; } }
+
+    /// <summary>An affine map: a point goes to Origin + BasisX*x + BasisY*y + BasisZ*z.</summary>
+    public class Transform
+    {
+        public XYZ Origin { get; init; } = XYZ.Zero;
+        public XYZ BasisX { get; init; } = XYZ.BasisX;
+        public XYZ BasisY { get; init; } = XYZ.BasisY;
+        public XYZ BasisZ { get; init; } = XYZ.BasisZ;
+        public static Transform Identity => new();
+        public static Transform CreateTranslation(XYZ vector) => new() { Origin = vector };
+        public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
+        public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
+    }
+
+    /// <summary>Curves joined end to start.</summary>
+    public class CurveLoop : IEnumerable<Curve>
+    {
+        readonly List<Curve> curves = new();
+        public static CurveLoop Create(IList<Curve> curves) { var loop = new CurveLoop(); foreach (var c in curves) loop.Append(c); return loop; }
+        public void Append(Curve curve)
+        {
+            if (curves.Count > 0 && curves[^1].GetEndPoint(1).DistanceTo(curve.GetEndPoint(0)) > 1e-6) throw new ArgumentException("The curve does not start where the loop ends.");
+            curves.Add(curve);
+        }
+        public bool IsOpen() => curves.Count == 0 || curves[^1].GetEndPoint(1).DistanceTo(curves[0].GetEndPoint(0)) > 1e-6;
+        /// <summary>True when every end point and arc lies in one plane.</summary>
+        public bool HasPlane()
+        {
+            var points = curves.SelectMany(c => new[] { c.GetEndPoint(0), c.Evaluate(0.5, true) }).ToList();
+            if (points.Count < 3) return false;
+            var normal = points.Skip(1).SelectMany(a => points.Select(b => (a - points[0]).CrossProduct(b - points[0]))).MaxBy(n => n.GetLength())!;
+            if (normal.GetLength() < 1e-12) return false;
+            normal = normal.Normalize();
+            return points.All(p => Math.Abs((p - points[0]).DotProduct(normal)) < 1e-6) &&
+                curves.OfType<Arc>().All(a => a.Normal.CrossProduct(normal).GetLength() < 1e-6);
+        }
+        public IEnumerator<Curve> GetEnumerator() => curves.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public abstract class Curve : GeometryObject
+    {
+        public abstract Curve CreateTransformed(Transform transform);
         public bool IsBound { get; protected init; } = true;
         public abstract XYZ GetEndPoint(int index);
         public abstract double Length { get; }
@@ -47,6 +107,7 @@ namespace Autodesk.Revit.DB
         public override double Length => start.DistanceTo(end);
         public override XYZ Evaluate(double parameter, bool normalized) => start + (end - start) * (normalized ? parameter : parameter / Length);
         public override Curve CreateReversed() => new Line(end, start);
+        public override Curve CreateTransformed(Transform transform) => new Line(transform.OfPoint(start), transform.OfPoint(end));
     }
 
     public class Arc : Curve
@@ -75,6 +136,14 @@ namespace Autodesk.Revit.DB
             return Center + XDirection * (Radius * Math.Cos(angle)) + YDirection * (Radius * Math.Sin(angle));
         }
         public override Curve CreateReversed() => new Arc(Center, Radius, -endAngle, -startAngle, XDirection, -YDirection);
+        public override Curve CreateTransformed(Transform transform) =>
+            new Arc(transform.OfPoint(Center), Radius, startAngle, endAngle, transform.OfVector(XDirection), transform.OfVector(YDirection));
+        /// <summary>The arc's share of a loop's area: its chord term plus the swept sector, signed by its turn about Z.</summary>
+        internal double AreaTerm()
+        {
+            XYZ s = GetEndPoint(0), e = GetEndPoint(1);
+            return (Center.X * (e.Y - s.Y) - Center.Y * (e.X - s.X) + Radius * Radius * Math.Sign(Normal.Z) * (endAngle - startAngle)) / 2;
+        }
     }
 
     public class View : Element

@@ -1,5 +1,4 @@
 // Stand-in for the Revit API: namespace shells, filled as callers need their members.
-namespace Autodesk.Revit.DB.ExtensibleStorage { public class Schema { } }
 namespace Autodesk.Revit.DB.Structure { public enum StructuralType { NonStructural } }
 namespace Autodesk.Revit.DB.Events { public class DocumentChangedEventArgs : EventArgs { } }
 namespace Autodesk.Revit.DB.Architecture { public class Room : Autodesk.Revit.DB.Element { } }
@@ -11,15 +10,13 @@ namespace Autodesk.Revit.DB.Visual { public class Asset { } }
 namespace Autodesk.Revit.UI.Selection { public enum ObjectType { Element, PointOnElement } }
 namespace Autodesk.Revit.DB
 {
-    public class PropertyLine : Element { }
     public class FamilySymbol : Element { } public class SpotDimension : Element { } public class Reference { }
-    public class FamilyInstance : Element { } public class CurveLoop { } public class IndependentTag : Element { }
-    public class TextNote : Element { } public class GeometryElement { }
-    public class ViewDrafting : View { } public class ViewPlan : View { } public class UpdaterId { } public class Transform { }
-    public class TransactionGroup { } public class Transaction { } public class SubTransaction { } public class TextNoteType : Element { }
-    public interface IDuplicateTypeNamesHandler { } public class DuplicateTypeNamesHandlerArgs { } public enum DuplicateTypeAction { UseDestinationTypes }
+    public class FamilyInstance : Element { }
+    public class TextNote : Element { }
+    public class ViewDrafting : View { } public class ViewPlan : View { } public class UpdaterId { }
+    public class TextNoteType : Element { }
     public enum BuiltInParameter { INVALID } public class UpdaterData { } public interface IUpdater { } public class GraphicsStyle : Element { }
-    public class FamilyType { } public enum ChangePriority { Annotations } public class BoundingBoxXYZ { } public class BasePoint : Element { }
+    public class FamilyType { } public enum ChangePriority { Annotations } public class BoundingBoxXYZ { }
     public class Color { } public class Category { }
 }
 namespace Autodesk.Revit.UI { public class RevitCommandId { } }

@@ -1,0 +1,122 @@
+// Stand-in for the Revit API (Autodesk.Revit.DB and .ApplicationServices): transactions, collectors,
+// copying and moving elements, and property lines with their sketch curves, not Revit.
+namespace Autodesk.Revit.ApplicationServices
+{
+    using Autodesk.Revit.DB;
+
+    public class Application
+    {
+        public List<Document> Documents { get; } = new();
+        /// <summary>Host side: the documents that files on disk hold, by full path.</summary>
+        public Dictionary<string, Document> Files { get; } = new();
+        public Document OpenDocumentFile(string path)
+        {
+            var document = Files.TryGetValue(System.IO.Path.GetFullPath(path), out var found) ? found : throw new System.IO.FileNotFoundException("No document is stored at " + path);
+            Documents.Add(document);
+            return document;
+        }
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
+
+    /// <summary>Start, commit or roll back; a transaction opens its document to changes while it runs.
+    /// Rolling back takes out the elements added since the start and puts back those deleted; it does not undo edits.</summary>
+    public abstract class TransactionScope : IDisposable
+    {
+        readonly Document document;
+        readonly bool opensDocument;
+        List<Element> before = new();
+        TransactionStatus status = TransactionStatus.Uninitialized;
+        private protected TransactionScope(Document document, bool opensDocument) { this.document = document; this.opensDocument = opensDocument; }
+        public TransactionStatus Start()
+        {
+            if (status == TransactionStatus.Started) throw new InvalidOperationException("Already started.");
+            if (opensDocument) document.IsModifiable = true;
+            before = document.Elements.ToList();
+            return status = TransactionStatus.Started;
+        }
+        TransactionStatus End(TransactionStatus end)
+        {
+            if (status != TransactionStatus.Started) throw new InvalidOperationException("Not started.");
+            if (opensDocument) document.IsModifiable = false;
+            return status = end;
+        }
+        public TransactionStatus Commit() => End(TransactionStatus.Committed);
+        public TransactionStatus RollBack() { document.Restore(before); return End(TransactionStatus.RolledBack); }
+        public TransactionStatus GetStatus() => status;
+        public void Dispose() { if (status == TransactionStatus.Started) RollBack(); }
+    }
+    public class Transaction(Document document, string name) : TransactionScope(document, true) { }
+    public class SubTransaction(Document document) : TransactionScope(document, false) { }
+    public class TransactionGroup(Document document, string name) : TransactionScope(document, false)
+    {
+        public TransactionStatus Assimilate() => Commit();
+    }
+
+    public class FilteredElementCollector : IEnumerable<Element>
+    {
+        IEnumerable<Element> elements;
+        public FilteredElementCollector(Document document) => elements = document.Elements;
+        public FilteredElementCollector OfClass(Type type) { elements = elements.Where(type.IsInstanceOfType); return this; }
+        public IEnumerator<Element> GetEnumerator() => elements.ToList().GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public abstract class ElementFilter { }
+
+    public interface IDuplicateTypeNamesHandler { }
+    public class DuplicateTypeNamesHandlerArgs { }
+    public enum DuplicateTypeAction { UseDestinationTypes }
+    public class CopyPasteOptions { public void SetDuplicateTypeNamesHandler(IDuplicateTypeNamesHandler handler) { } }
+
+    public static class ElementTransformUtils
+    {
+        public static void MoveElement(Document document, ElementId id, XYZ translation) => document.GetElement(id)!.Move(translation);
+        public static ICollection<ElementId> CopyElements(Document source, ICollection<ElementId> ids, Document destination, Transform? transform, CopyPasteOptions options) =>
+            ids.Select(id => source.GetElement(id)!.CopyTo(destination, transform ?? Transform.Identity).Id).ToList();
+    }
+
+    public enum StorageType { Double }
+    public static class SpecTypeId { public static ForgeTypeId Area { get; } = new(1, 2); }
+    public class Definition { internal Definition(ForgeTypeId type) => type_ = type; readonly ForgeTypeId type_; public ForgeTypeId GetDataType() => type_; }
+    /// <summary>A parameter whose value the element works out when it is read.</summary>
+    public class Parameter
+    {
+        readonly Func<double> value;
+        internal Parameter(ForgeTypeId type, Func<double> value) { Definition = new(type); this.value = value; }
+        public Definition Definition { get; }
+        public StorageType StorageType => StorageType.Double;
+        public bool HasValue => true;
+        public double AsDouble() => value();
+    }
+
+    public class CurveElement : Element
+    {
+        public Curve GeometryCurve { get; private set; } = null!;
+        public void SetGeometryCurve(Curve curve, bool overrideJoins) => GeometryCurve = curve;
+        internal override IEnumerable<GeometryObject> GeometryObjects() => [GeometryCurve];
+    }
+    public class ModelCurve : CurveElement { }
+
+    /// <summary>A property line: its sketch is the model curves that depend on it; its area comes from them.</summary>
+    public class PropertyLine : Element
+    {
+        /// <summary>Host side: a property line drawn with these curves, as a seed file holds one.</summary>
+        public static PropertyLine Sketch(Document document, IEnumerable<Curve> curves)
+        {
+            var line = document.Add(new PropertyLine());
+            foreach (var curve in curves) document.Add(new ModelCurve { Owner = line }).SetGeometryCurve(curve, true);
+            return line;
+        }
+        IEnumerable<Curve> Curves() => GetDependentElements(null).Select(Document.GetElement).OfType<ModelCurve>().Select(c => c.GeometryCurve);
+        internal override IEnumerable<GeometryObject> GeometryObjects() => Curves();
+        internal override Element CopyTo(Document destination, Transform transform) => Sketch(destination, Curves().Select(c => c.CreateTransformed(transform)));
+        internal override IEnumerable<Parameter> OwnParameters() => [new(SpecTypeId.Area, () => Math.Abs(Curves().Sum(c =>
+            c is Arc arc ? arc.AreaTerm() : (c.GetEndPoint(0).X * c.GetEndPoint(1).Y - c.GetEndPoint(1).X * c.GetEndPoint(0).Y) / 2)))];
+    }
+
+    public class IndependentTag : Element { public XYZ TagHeadPosition { get; set; } = XYZ.Zero; }
+}

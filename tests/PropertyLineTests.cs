@@ -1,0 +1,109 @@
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
+using MelteRio.GeoSite.Models;
+using MelteRio.GeoSite.Services;
+using Xunit;
+
+namespace MelteRio.Tests;
+
+public class PropertyLineTests
+{
+    const double E0 = 500000, N0 = 2000000;
+
+    /// <summary>A 40 x 30 m lot whose east side bulges as a half circle of radius 15 m.</summary>
+    static List<SurveyPoint> Lot() =>
+    [
+        new() { Number = 1, EastingMeters = E0, NorthingMeters = N0 },
+        new() { Number = 2, EastingMeters = E0 + 40, NorthingMeters = N0,
+            OutgoingArc = new SurveyArc { EndPointNumber = 3, CenterEastingMeters = E0 + 40, CenterNorthingMeters = N0 + 15 } },
+        new() { Number = 3, EastingMeters = E0 + 40, NorthingMeters = N0 + 30 },
+        new() { Number = 4, EastingMeters = E0, NorthingMeters = N0 + 30 },
+    ];
+
+    /// <summary>A project whose location is turned by 30 degrees, with the boundary seed stored where the core looks for it.</summary>
+    static Document Project()
+    {
+        var app = new Application();
+        var seed = new Document("Seed", application: app);
+        PropertyLine.Sketch(seed, Enumerable.Range(0, 6).Select(i => (Curve)Line.CreateBound(new XYZ(i, 0, 0), new XYZ(i, 1, 0)))
+            .Concat(Enumerable.Range(0, 2).Select(i => Arc.Create(new XYZ(i, 2, 0), new XYZ(i + 1, 2, 0), new XYZ(i + 0.5, 2.5, 0)))));
+        seed.Close(false);
+        app.Files[Path.Combine(Path.GetDirectoryName(typeof(RevitCompatibility).Assembly.Location)!, "Assets", "3DS_BoundarySeed_Revit2026.rvt")] = seed;
+        var doc = new Document("Project", application: app);
+        doc.ActiveProjectLocation.SetProjectPosition(XYZ.Zero, new ProjectPosition(E0 / 0.3048, N0 / 0.3048, 0, Math.PI / 6));
+        return doc;
+    }
+
+    static IList<CurveLoop> Boundary(Document doc, IReadOnlyList<SurveyPoint> points)
+    {
+        var transform = SharedCoordinateTransform2D.FromDocument(doc);
+        XYZ At(SurveyPoint p) => transform.SharedDeltaMetersToInternalVector(p.EastingMeters - E0, p.NorthingMeters - N0);
+        var loop = new CurveLoop();
+        for (int i = 0; i < points.Count; i++)
+        {
+            var (a, b) = (points[i], points[(i + 1) % points.Count]);
+            loop.Append(a.OutgoingArc is null ? Line.CreateBound(At(a), At(b)) : Arc.Create(At(a), At(b), At(SurveyArcMath.Resolve(a, b).At(0.5))));
+        }
+        return [loop];
+    }
+
+    [Fact]
+    public void SeedLineIsCopiedAndResizedToTheLotThenValidatedAndItsVerticesReadBack()
+    {
+        var doc = Project();
+        var points = Lot();
+        using var tx = new Transaction(doc, "test");
+        tx.Start();
+        var line = RevitCompatibility.Create(doc, Boundary(doc, points));
+        NativeVertexIdentityService.Capture(line, points);
+        tx.Commit();
+
+        Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(PropertyLine)));
+        Assert.Equal(4, line.GetDependentElements(null).Count);
+        Assert.DoesNotContain(doc.Application.Documents, d => d.Title == "Seed");
+        var result = PropertyLineValidationService.Validate(doc, line, points, 0);
+        Assert.True(result.MaxHorizontalErrorMeters < 1e-6);
+        Assert.Equal(1200 + Math.PI * 15 * 15 / 2, result.AreaRevitSquareMeters, 4);
+        Assert.Single(result.Arcs);
+
+        var read = NativeVertexIdentityService.Read(line)!;
+        Assert.Equal([1, 2, 3, 4], read.Select(p => p.Number));
+        Assert.Equal(E0 + 40, read[2].EastingMeters, 6);
+        Assert.Equal(N0 + 15, read[1].OutgoingArc!.CenterNorthingMeters, 6);
+        Assert.False(read[1].OutgoingArc!.Clockwise);
+    }
+
+    [Fact]
+    public void CreationAndValidationRefuseWhatTheyCannotHold()
+    {
+        var doc = Project();
+        var points = Lot();
+        var error = Assert.Throws<InvalidOperationException>(() => RevitCompatibility.Create(doc, Boundary(doc, points)));
+        Assert.Contains("requiere una transacción", error.Message);
+
+        using var tx = new Transaction(doc, "test");
+        tx.Start();
+        var circles = Enumerable.Range(0, 3).Select(i => new SurveyPoint { Number = i + 1, EastingMeters = E0 + 10 * Math.Cos(i * 2 * Math.PI / 3), NorthingMeters = N0 + 10 * Math.Sin(i * 2 * Math.PI / 3) }).ToList();
+        foreach (var (p, i) in circles.Select((p, i) => (p, i)))
+            p.OutgoingArc = new SurveyArc { EndPointNumber = i == 2 ? 1 : i + 2, CenterEastingMeters = E0, CenterNorthingMeters = N0 };
+        error = Assert.Throws<InvalidOperationException>(() => RevitCompatibility.Create(doc, Boundary(doc, circles)));
+        Assert.Contains("capacidad de arcos", error.Message);
+        Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(PropertyLine)));
+
+        var line = RevitCompatibility.Create(doc, Boundary(doc, points));
+        points[2].EastingMeters += 0.01;
+        error = Assert.Throws<InvalidOperationException>(() => PropertyLineValidationService.Validate(doc, line, points, 0));
+        Assert.Contains("P3", error.Message);
+    }
+
+    [Fact]
+    public void SavedControlCoordinatesLeadBackToTheirInternalPoint()
+    {
+        var doc = Project();
+        GeographicControlService.Save(doc, E0 + 10, N0 + 20, 5);
+        var position = doc.ActiveProjectLocation.GetProjectPosition(GeographicControlService.InternalPoint(doc));
+        Assert.Equal(E0 + 10, position.EastWest * 0.3048, 6);
+        Assert.Equal(N0 + 20, position.NorthSouth * 0.3048, 6);
+        Assert.Equal(5, position.Elevation * 0.3048, 6);
+    }
+}
