@@ -12,5 +12,32 @@ public static class DocumentationLayout
         public static Point operator *(double k, Point a) => new(a.X * k, a.Y * k);
     }
 
-    public readonly record struct Box(double Left, double Bottom, double Right, double Top);
+    public readonly record struct Box(double Left, double Bottom, double Right, double Top)
+    {
+        public Box Expand(double margin) => new(Left - margin, Bottom - margin, Right + margin, Top + margin);
+        /// <summary>True when the insides meet; boxes that only touch do not overlap.</summary>
+        public bool Overlaps(Box other) => Left < other.Right && other.Left < Right && Bottom < other.Top && other.Bottom < Top;
+    }
+
+    /// <summary>True when some part of the segment runs inside the box (its edges alone do not count).</summary>
+    public static bool SegmentHitsBox(Point from, Point to, Box box)
+    {
+        double enter = 0, leave = 1;
+        bool Clip(double start, double delta, double low, double high)
+        {
+            if (Math.Abs(delta) < 1e-12) return low < start && start < high;
+            double a = (low - start) / delta, b = (high - start) / delta;
+            enter = Math.Max(enter, Math.Min(a, b));
+            leave = Math.Min(leave, Math.Max(a, b));
+            return enter < leave;
+        }
+        return Clip(from.X, to.X - from.X, box.Left, box.Right) && Clip(from.Y, to.Y - from.Y, box.Bottom, box.Top);
+    }
+
+    /// <summary>True when the two segments cross at a point inside both; a shared or touching end does not count.</summary>
+    public static bool SegmentsCross(Point a, Point b, Point c, Point d)
+    {
+        static double Side(Point from, Point to, Point p) => (to.X - from.X) * (p.Y - from.Y) - (to.Y - from.Y) * (p.X - from.X);
+        return Side(a, b, c) * Side(a, b, d) < 0 && Side(c, d, a) * Side(c, d, b) < 0;
+    }
 }

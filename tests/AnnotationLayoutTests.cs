@@ -1,0 +1,41 @@
+using MelteRio.GeoSite.Services;
+using Xunit;
+using Box = MelteRio.GeoSite.Services.DocumentationLayout.Box;
+using Point = MelteRio.GeoSite.Services.DocumentationLayout.Point;
+
+namespace MelteRio.Tests;
+
+public class AnnotationLayoutTests
+{
+    static AnnotationPlacementSolver.Candidate<string> Balloon(string name, Box body, double cost, params (Point, Point)[] leaders) =>
+        new(name, body, leaders.ToList(), cost);
+
+    static bool Clear(AnnotationPlacementSolver.Candidate<string> a, AnnotationPlacementSolver.Candidate<string> b) =>
+        AnnotationPlacementSolver.TrySolve([[a], [b]], 0.1, out _);
+
+    [Fact]
+    public void SolverMovesTheBalloonThatEveryOtherChoiceCollidesWith()
+    {
+        var a1 = Balloon("A1", new(0, 0, 2, 1), 0);
+        var a2 = Balloon("A2", new(10, 0, 12, 1), 5);
+        var b1 = Balloon("B1", new(1, 0.5, 3, 1.5), 0);
+        var b2 = Balloon("B2", new(0, 5, 2, 6), 1, (new Point(1, -3), new Point(1, 5)));
+        Assert.True(AnnotationPlacementSolver.TrySolve([[a1, a2], [b1, b2]], 0.1, out var result));
+        Assert.Equal("A2", result[0].Target);
+        // Without a clear search, a leader across a balloon costs less than two balloons on top of each other.
+        Assert.Equal(["A1", "B2"], AnnotationPlacementSolver.BestEffort([[a1, a2], [b1, b2]], 0.1).Select(c => c.Target));
+    }
+
+    [Fact]
+    public void BodiesLeadersAndArrowsConflictOnlyWhenTheyReallyMeet()
+    {
+        var far = new Box(50, 50, 52, 51);
+        Assert.False(Clear(Balloon("A", new(0, 0, 2, 1), 0), Balloon("B", new(2.05, 0, 4, 1), 0)));
+        Assert.True(Clear(Balloon("A", new(0, 0, 2, 1), 0), Balloon("B", new(2.5, 0, 4, 1), 0)));
+        Assert.False(Clear(Balloon("A", far, 0, (new Point(0, 0), new Point(4, 4))), Balloon("B", new(-20, -20, -18, -19), 0, (new Point(0, 4), new Point(4, 0)))));
+        Assert.True(Clear(Balloon("A", far, 0, (new Point(0, 0), new Point(4, 4))), Balloon("B", new(-20, -20, -18, -19), 0, (new Point(0, 0), new Point(4, 0)))));
+        Assert.False(Clear(new AnnotationPlacementSolver.Candidate<string>("A", new(0, 0, 2, 1), [], 0, new Box(5, 5, 6, 6)), Balloon("B", new(5.5, 5.5, 7, 7), 0)));
+        Assert.False(AnnotationPlacementSolver.TrySolve([[Balloon("A", new(0, 0, 2, 1), 0)], []], 0.1, out var none));
+        Assert.Empty(none);
+    }
+}
