@@ -1,6 +1,6 @@
 using System.IO.Compression;
+using System.Reflection;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Xml.Linq;
 using MelteRio.Setup;
@@ -10,68 +10,80 @@ namespace MelteRio.Tests;
 
 public class InstallEngineTests
 {
-    const string Core = "Cores/MelteRio.GeoSite.Core.B1.dll";
-
-    // A payload in the layout InstallEngine reads: year/... files plus hashes.json with uppercase SHA-256.
-    static byte[] Payload(int year, Func<string, string, string>? tamper = null)
+    // The payload the build embeds in the installer; InstallerWindow.Payload() hands back these bytes (the window needs WPF).
+    static byte[] Payload()
     {
-        var files = new Dictionary<string, byte[]>
-        {
-            ["FENDELOR.GeoSite.Loader.dll"] = Encoding.UTF8.GetBytes("loader"),
-            [Core] = Encoding.UTF8.GetBytes("core"),
-            ["Cores/MelteRio.GeoSite.Core.B1.deps.json"] = Encoding.UTF8.GetBytes("{}"),
-            ["Readers/MelteRio.GeoSite.Reader.exe"] = Encoding.UTF8.GetBytes("reader"),
-        };
-        files["active-core.json"] = JsonSerializer.SerializeToUtf8Bytes(new { contractVersion = 1, version = InstallEngine.Version, dll = Core, sha256 = Convert.ToHexString(SHA256.HashData(files[Core])), assemblyName = "MelteRio.GeoSite.Core.B1" });
-        using var ms = new MemoryStream();
-        using (var zip = new ZipArchive(ms, ZipArchiveMode.Create))
-        {
-            var hashes = new Dictionary<string, string>();
-            foreach (var (name, bytes) in files)
-            {
-                var key = $"{year}/{name}";
-                using (var s = zip.CreateEntry(key).Open()) s.Write(bytes);
-                var hash = Convert.ToHexString(SHA256.HashData(bytes));
-                hashes[key] = tamper?.Invoke(key, hash) ?? hash;
-            }
-            using var m = zip.CreateEntry("hashes.json").Open();
-            JsonSerializer.Serialize(m, hashes);
-        }
-        return ms.ToArray();
+        using var stream = typeof(InstallEngine).Assembly.GetManifestResourceStream("payload.zip")!;
+        using var bytes = new MemoryStream();
+        stream.CopyTo(bytes);
+        return bytes.ToArray();
     }
 
     [Fact]
-    public void InstallsYearPayloadAndUninstallRemovesOnlyOwnedFiles()
+    public void InstallsTheBuiltAddInPerYearUpdatesItAndUninstallRemovesOnlyOwnedFiles()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
-        var engine = new InstallEngine(Path.Combine(dir, "Addins"), Path.Combine(dir, "Maintenance"), Payload(2026));
+        var engine = new InstallEngine(Path.Combine(dir, "Addins"), Path.Combine(dir, "Maintenance"), Payload());
         var progress = new List<int>();
 
-        engine.Install(new[] { 2026 }, true, "es", progress.Add, production: false);
+        engine.Install(InstallEngine.Years, true, "es", progress.Add, production: false);
 
-        var root = Path.Combine(dir, "Addins", "2026", "FENDELOR.GeoSite");
-        Assert.Equal("core", File.ReadAllText(Path.Combine(root, "Cores", "MelteRio.GeoSite.Core.B1.dll")));
         Assert.Equal(100, progress[^1]);
-        var addin = XDocument.Load(Path.Combine(dir, "Addins", "2026", "FENDELOR.GeoSite.addin"));
-        Assert.Equal("MelteRio.GeoSite.Loader.App", addin.Descendants("FullClassName").Single().Value);
-        var state = engine.Inspect(2026);
-        Assert.True(state.Installed && state.HasReceipt);
-        Assert.Equal("1.1.0", state.Version);
+        foreach (var year in InstallEngine.Years)
+        {
+            var root = Path.Combine(dir, "Addins", year.ToString(), "FENDELOR.GeoSite");
+            var state = engine.Inspect(year);
+            Assert.True(state.Installed && state.HasReceipt);
+            Assert.Equal("1.1.0", state.Version);
+            using var pointer = JsonDocument.Parse(File.ReadAllText(Path.Combine(root, "active-core.json")));
+            var core = Path.Combine(root, pointer.RootElement.GetProperty("dll").GetString()!);
+            Assert.Contains($"R{year}V110", core);
+            Assert.Equal(pointer.RootElement.GetProperty("sha256").GetString(), Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(core))));
+            Assert.Equal(pointer.RootElement.GetProperty("assemblyName").GetString(), AssemblyName.GetAssemblyName(core).Name);
+            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(core)!, "Readers", "MelteRio.GeoSite.Reader.exe")));
+            var addin = XDocument.Load(Path.Combine(dir, "Addins", year.ToString(), "FENDELOR.GeoSite.addin"));
+            Assert.Equal("MelteRio.GeoSite.Loader.App", addin.Descendants("FullClassName").Single().Value);
+            Assert.Equal("FENDELOR.GeoSite.Loader", AssemblyName.GetAssemblyName(addin.Descendants("Assembly").Single().Value).Name);
+        }
 
-        File.WriteAllText(Path.Combine(root, "user-notes.txt"), "mine");
-        engine.Uninstall(new[] { 2026 }, production: false);
+        var root2026 = Path.Combine(dir, "Addins", "2026", "FENDELOR.GeoSite");
+        File.WriteAllText(Path.Combine(root2026, "user-notes.txt"), "mine");
+        engine.Install([2026], true, "en", _ => { }, production: false);
+        using (var receipt = JsonDocument.Parse(File.ReadAllText(Path.Combine(root2026, "installed-setup.json"))))
+        {
+            Assert.True(receipt.RootElement.GetProperty("updatedWithoutUninstall").GetBoolean());
+            Assert.Equal("en", receipt.RootElement.GetProperty("installerLanguage").GetString());
+        }
+
+        engine.Uninstall([2026], production: false);
 
         Assert.False(engine.Installed(2026));
-        Assert.Equal(new[] { "user-notes.txt" }, Directory.GetFiles(root, "*", SearchOption.AllDirectories).Select(Path.GetFileName));
+        Assert.True(engine.Installed(2025) && engine.Installed(2027));
+        Assert.False(File.Exists(Path.Combine(dir, "Addins", "2026", "FENDELOR.GeoSite.addin")));
+        // What stays is the user's file and the update's backups, which the receipt never owned.
+        Assert.Equal(["user-notes.txt"], Directory.GetFiles(root2026, "*", SearchOption.AllDirectories)
+            .Where(p => !Path.GetRelativePath(root2026, p).StartsWith("Maintenance")).Select(Path.GetFileName));
     }
 
     [Fact]
     public void TamperedPayloadFileIsRefusedBeforeAnythingIsWritten()
     {
+        using var tampered = new MemoryStream();
+        using (var source = new ZipArchive(new MemoryStream(Payload())))
+        using (var target = new ZipArchive(tampered, ZipArchiveMode.Create, true))
+            foreach (var entry in source.Entries)
+            {
+                using var input = entry.Open();
+                using var output = target.CreateEntry(entry.FullName).Open();
+                if (entry.FullName != "hashes.json") { input.CopyTo(output); continue; }
+                var hashes = JsonSerializer.Deserialize<Dictionary<string, string>>(input)!;
+                hashes["2026/FENDELOR.GeoSite.Loader.dll"] = new string('0', 64);
+                JsonSerializer.Serialize(output, hashes);
+            }
         var dir = Directory.CreateTempSubdirectory().FullName;
-        var engine = new InstallEngine(Path.Combine(dir, "Addins"), Path.Combine(dir, "Maintenance"), Payload(2026, (key, hash) => key.EndsWith(".dll") ? new string('0', 64) : hash));
+        var engine = new InstallEngine(Path.Combine(dir, "Addins"), Path.Combine(dir, "Maintenance"), tampered.ToArray());
 
-        var error = Assert.Throws<IOException>(() => engine.Install(new[] { 2026 }, true, "en", _ => { }, production: false));
+        var error = Assert.Throws<IOException>(() => engine.Install([2026], true, "en", _ => { }, production: false));
 
         Assert.Equal("Payload hash mismatch", error.Message);
         Assert.False(Directory.Exists(Path.Combine(dir, "Addins", "2026")));
