@@ -86,6 +86,7 @@ internal sealed class InstallerWindow : MelteRioWindow
         var content = new StackPanel { Children = { top, yearsLabel, years, terms, acceptFrame, termsError, progress, status, contact } };
         Body.Children.Add(new ScrollViewer { Content = content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         run = AddAction("", Run, primary: true);
+        ((Button)contact.FindName("StoreButton")).Tag = "https://studio-shop.example/#tienda";
 
         var shell = (FrameworkElement)((Border)Content).Child;
         shell.SizeChanged += (_, e) => shell.Clip = new RectangleGeometry(new Rect(e.NewSize), 11, 11);
