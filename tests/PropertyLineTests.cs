@@ -1,5 +1,6 @@
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using MelteRio.GeoSite.Models;
 using MelteRio.GeoSite.Services;
 using Xunit;
@@ -94,6 +95,53 @@ public class PropertyLineTests
         points[2].EastingMeters += 0.01;
         error = Assert.Throws<InvalidOperationException>(() => PropertyLineValidationService.Validate(doc, line, points, 0));
         Assert.Contains("P3", error.Message);
+    }
+
+    static PropertyLine Square(Document doc) => PropertyLine.Sketch(doc, [Line.CreateBound(XYZ.Zero, XYZ.BasisX), Line.CreateBound(XYZ.BasisX, XYZ.BasisY)]);
+
+    [Fact]
+    public void PropertyLinesTakeTheDefaultStyleThenTheOneTheUserChooses()
+    {
+        var doc = new Document("Project");
+        var line = Square(doc);
+        PropertyLineStyleService.ApplyDefault(line, doc.ActiveView);
+        var style = doc.Settings.Categories.get_Item(BuiltInCategory.OST_Lines).SubCategories.Single(c => c.Name == "3DS_PROPERTY_LINE");
+        var pattern = (LinePatternElement)doc.GetElement(style.GetLinePatternId(GraphicsStyleType.Projection))!;
+        Assert.Equal("3DS_PROPERTY_LINE_TRAZO_DOBLE", pattern.Name);
+        Assert.Equal(4, pattern.GetLinePattern().GetSegments().Count);
+        var shown = doc.ActiveView.GetElementOverrides(line.Id);
+        Assert.Equal<object>((6, (byte)128, pattern.Id), (shown.ProjectionLineWeight!.Value, shown.ProjectionLineColor!.Green, shown.ProjectionLinePatternId!));
+
+        // A reference project lends its property-line pattern, cloned under GeoSite's name.
+        var app = new UIApplication(doc);
+        var reference = new Document("Reference", application: doc.Application);
+        var dotted = new LinePattern("Dotted");
+        dotted.SetSegments([new LinePatternSegment(LinePatternSegmentType.Dash, 0.01), new LinePatternSegment(LinePatternSegmentType.Space, 0.02)]);
+        reference.Settings.Categories.NewSubcategory(reference.Settings.Categories.get_Item(BuiltInCategory.OST_Lines), "LINEA DE PROPIEDAD")
+            .SetLinePatternId(LinePatternElement.Create(reference, dotted).Id, GraphicsStyleType.Projection);
+        PropertyLineStyleService.Apply(app, new GeoSiteRequest { LineColorHex = "255,0,0", LineWeight = 3, ReferenceProject = "Reference" });
+        shown = doc.ActiveView.GetElementOverrides(line.Id);
+        var cloned = (LinePatternElement)doc.GetElement(shown.ProjectionLinePatternId!)!;
+        Assert.Equal("3DS_PROPERTY_LINE_PATTERN", cloned.Name);
+        Assert.Equal(0.02, cloned.GetLinePattern().GetSegments()[1].Length);
+        Assert.Equal<object>((3, (byte)255), (style.GetLineWeight(GraphicsStyleType.Projection)!.Value, style.LineColor.Red));
+    }
+
+    [Fact]
+    public void StyleRequestsAreRefusedWithTheirReason()
+    {
+        var doc = new Document("Project");
+        var line = Square(doc);
+        var app = new UIApplication(doc);
+        string Refusal(GeoSiteRequest request) => Assert.Throws<InvalidOperationException>(() => PropertyLineStyleService.Apply(app, request)).Message;
+        var solid = LinePatternElement.GetSolidPatternId().Value;
+        Assert.Contains("Color inválido", Refusal(new() { LineColorHex = "#12345", LineWeight = 3, LinePatternId = solid }));
+        Assert.Contains("grosor", Refusal(new() { LineColorHex = "#123456", LineWeight = 17, LinePatternId = solid }));
+        Assert.Contains("patrón", Refusal(new() { LineColorHex = "#123456", LineWeight = 3, LinePatternId = line.Id.Value }));
+        Assert.Contains("ya no está abierto", Refusal(new() { LineColorHex = "#123456", LineWeight = 3, ReferenceProject = "Closed" }));
+        Assert.Contains("ya no es un lindero", Refusal(new() { LineColorHex = "#123456", LineWeight = 3, LinePatternId = solid, ExistingLineIds = [doc.ActiveView.Id.Value] }));
+        doc.ActiveView = doc.Add(new View());
+        Assert.Contains("Abre una planta", Refusal(new() { LineColorHex = "#123456", LineWeight = 3, LinePatternId = solid }));
     }
 
     [Fact]

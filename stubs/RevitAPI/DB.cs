@@ -9,6 +9,8 @@ namespace Autodesk.Revit.DB
         public bool Equals(ElementId? other) => other?.Value == Value;
         public override bool Equals(object? obj) => Equals(obj as ElementId);
         public override int GetHashCode() => Value.GetHashCode();
+        public static bool operator ==(ElementId? a, ElementId? b) => a is null ? b is null : a.Equals(b);
+        public static bool operator !=(ElementId? a, ElementId? b) => !(a == b);
         public override string ToString() => Value.ToString();
     }
 
@@ -57,7 +59,12 @@ namespace Autodesk.Revit.DB
         {
             Title = title; IsFamilyDocument = isFamilyDocument; Application = application ?? new(); Application.Documents.Add(this);
             ActiveProjectLocation = Add(new ProjectLocation()); ProjectInformation = Add(new ProjectInfo()); Add(new BasePoint(false)); Add(new BasePoint(true));
+            ActiveView = Add(new ViewPlan { Name = "Level 1" });
         }
+        /// <summary>The view the host shows; a new document opens on its first plan.</summary>
+        public View ActiveView { get; set; }
+        public Settings Settings { get; } = new();
+        public string PathName { get; set; } = "";
         public ApplicationServices.Application Application { get; }
         public ProjectInfo ProjectInformation { get; }
         public ProjectLocation ActiveProjectLocation { get; }

@@ -146,12 +146,21 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    public enum ViewType { Undefined, FloorPlan, AreaPlan, EngineeringPlan, ProjectPlan, DraftingView }
+
     public class View : Element
     {
+        readonly Dictionary<ElementId, OverrideGraphicSettings> overrides = new();
         public XYZ RightDirection { get; set; } = XYZ.BasisX;
         public XYZ UpDirection { get; set; } = XYZ.BasisY;
         public XYZ ViewDirection { get; set; } = XYZ.BasisZ;
+        public ViewType ViewType { get; init; }
+        public bool AreGraphicsOverridesAllowed() => ViewType != ViewType.Undefined;
+        public OverrideGraphicSettings GetElementOverrides(ElementId id) => overrides.TryGetValue(id, out var found) ? found.Copy() : new();
+        public void SetElementOverrides(ElementId id, OverrideGraphicSettings settings) => overrides[id] = settings.Copy();
     }
+    public class ViewPlan : View { public ViewPlan() => ViewType = ViewType.FloorPlan; }
+    public class ViewDrafting : View { public ViewDrafting() => ViewType = ViewType.DraftingView; }
 
     public class ForgeTypeId { internal ForgeTypeId(double metersPerUnit, int power = 1) { MetersPerUnit = metersPerUnit; Power = power; } internal double MetersPerUnit { get; } internal int Power { get; } }
     public static class UnitTypeId

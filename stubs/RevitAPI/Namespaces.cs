@@ -13,11 +13,10 @@ namespace Autodesk.Revit.DB
     public class FamilySymbol : Element { } public class SpotDimension : Element { } public class Reference { }
     public class FamilyInstance : Element { }
     public class TextNote : Element { }
-    public class ViewDrafting : View { } public class ViewPlan : View { } public class UpdaterId { }
+    public class UpdaterId { }
     public class TextNoteType : Element { }
     public enum BuiltInParameter { INVALID } public class UpdaterData { } public interface IUpdater { } public class GraphicsStyle : Element { }
     public class FamilyType { } public enum ChangePriority { Annotations } public class BoundingBoxXYZ { }
-    public class Color { } public class Category { }
 }
 namespace Autodesk.Revit.UI { public class RevitCommandId { } }
 namespace Autodesk.Revit.UI.Events { public class DialogBoxShowingEventArgs : EventArgs { } }

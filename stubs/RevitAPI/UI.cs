@@ -66,7 +66,8 @@ namespace Autodesk.Revit.UI
 
     public class UIApplication
     {
-        public UIApplication(Document? active = null) { if (active != null) ActiveUIDocument = new UIDocument(active); }
+        public UIApplication(Document? active = null) { if (active != null) ActiveUIDocument = new UIDocument(active); Application = active?.Application ?? new(); }
+        public Autodesk.Revit.ApplicationServices.Application Application { get; }
         public UIDocument? ActiveUIDocument { get; set; }
         public nint MainWindowHandle { get; set; }
     }

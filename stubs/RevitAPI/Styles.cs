@@ -1,0 +1,74 @@
+// Stand-in for the Revit API (Autodesk.Revit.DB): categories with their line styles, line patterns and
+// per-view graphic overrides, kept as plain values, not Revit.
+namespace Autodesk.Revit.DB
+{
+    public enum BuiltInCategory { OST_Lines, OST_Site, OST_GenericAnnotation, OST_SitePropertyLineSegment, OST_SitePropertyLineSegmentTags }
+    public enum GraphicsStyleType { Projection }
+
+    public class Color(byte red, byte green, byte blue)
+    {
+        public byte Red { get; } = red; public byte Green { get; } = green; public byte Blue { get; } = blue;
+    }
+
+    public class Category
+    {
+        readonly Dictionary<GraphicsStyleType, int> weights = new();
+        readonly Dictionary<GraphicsStyleType, ElementId> patterns = new();
+        internal Category(string name) => Name = name;
+        public string Name { get; }
+        public List<Category> SubCategories { get; } = new();
+        public Color LineColor { get; set; } = new(0, 0, 0);
+        public void SetLineWeight(int weight, GraphicsStyleType type) => weights[type] = weight;
+        public int? GetLineWeight(GraphicsStyleType type) => weights.TryGetValue(type, out var weight) ? weight : null;
+        public void SetLinePatternId(ElementId id, GraphicsStyleType type) => patterns[type] = id;
+        public ElementId GetLinePatternId(GraphicsStyleType type) => patterns.GetValueOrDefault(type) ?? LinePatternElement.GetSolidPatternId();
+    }
+
+    public class Categories
+    {
+        readonly Dictionary<BuiltInCategory, Category> builtIn = new();
+        public Category get_Item(BuiltInCategory category) => builtIn.TryGetValue(category, out var found) ? found : builtIn[category] = new(category.ToString());
+        public Category NewSubcategory(Category parent, string name)
+        {
+            if (parent.SubCategories.Any(c => c.Name == name)) throw new ArgumentException("The name is already in use.");
+            var category = new Category(name);
+            parent.SubCategories.Add(category);
+            return category;
+        }
+    }
+
+    public class Settings { public Categories Categories { get; } = new(); }
+
+    public enum LinePatternSegmentType { Dash, Space }
+    public class LinePatternSegment(LinePatternSegmentType type, double length)
+    {
+        public LinePatternSegmentType Type { get; } = type; public double Length { get; } = length;
+    }
+    public class LinePattern(string name)
+    {
+        List<LinePatternSegment> segments = new();
+        public string Name { get; } = name;
+        public void SetSegments(IList<LinePatternSegment> value) => segments = value.ToList();
+        public IList<LinePatternSegment> GetSegments() => segments.ToList();
+    }
+    public class LinePatternElement : Element
+    {
+        LinePattern pattern = new("");
+        /// <summary>The solid pattern is built in: it has an id but no element.</summary>
+        public static ElementId GetSolidPatternId() => new(-2);
+        public static LinePatternElement Create(Document document, LinePattern pattern) => document.Add(new LinePatternElement { Name = pattern.Name, pattern = pattern });
+        public LinePattern GetLinePattern() => pattern;
+        public void SetLinePattern(LinePattern value) { pattern = value; Name = value.Name; }
+    }
+
+    public class OverrideGraphicSettings
+    {
+        public Color? ProjectionLineColor { get; private set; }
+        public int? ProjectionLineWeight { get; private set; }
+        public ElementId? ProjectionLinePatternId { get; private set; }
+        public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
+        public OverrideGraphicSettings SetProjectionLineWeight(int weight) { ProjectionLineWeight = weight; return this; }
+        public OverrideGraphicSettings SetProjectionLinePatternId(ElementId id) { ProjectionLinePatternId = id; return this; }
+        internal OverrideGraphicSettings Copy() => (OverrideGraphicSettings)MemberwiseClone();
+    }
+}
