@@ -114,6 +114,25 @@ public sealed class UiLanguage : INotifyPropertyChanged
         return source;
     }
     public string Choose(string spanish, string english) => English ? english : spanish;
+    /// <summary>Switches the language for every open window; false when the preference could not be saved.</summary>
+    public bool Set(string code)
+    {
+        Code = code == "en" ? "en" : "es";
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(Binding.IndexerName));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Code)));
+        Changed?.Invoke(this, EventArgs.Empty);
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(PreferencePath)!);
+            File.WriteAllText(PreferencePath, Code);
+            return true;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            GeoSiteLog.Write("LANGUAGE_WRITE_ERROR", Code, ex);
+            return false;
+        }
+    }
     private sealed record Entry(string es, string en);
 }
 
