@@ -1,3 +1,4 @@
+using Autodesk.Revit.DB;
 using MelteRio.GeoSite.Services;
 using Xunit;
 using Box = MelteRio.GeoSite.Services.DocumentationLayout.Box;
@@ -37,5 +38,30 @@ public class AnnotationLayoutTests
         Assert.False(Clear(new AnnotationPlacementSolver.Candidate<string>("A", new(0, 0, 2, 1), [], 0, new Box(5, 5, 6, 6)), Balloon("B", new(5.5, 5.5, 7, 7), 0)));
         Assert.False(AnnotationPlacementSolver.TrySolve([[Balloon("A", new(0, 0, 2, 1), 0)], []], 0.1, out var none));
         Assert.Empty(none);
+    }
+
+    [Fact]
+    public void CoordinateKeepsItsPointNameAndGetsItsOwnTypeWhenItsBlockIsRefitted()
+    {
+        var doc = new Document("Project");
+        var type = doc.Add(new DimensionType { Name = "3DS_COORD" });
+        var spot = doc.Add(new SpotDimension());
+        spot.ChangeTypeId(type.Id);
+        CoordinateCaptionService.SetPoint(spot, "  P7 - ");
+        Assert.Equal("P7 -", CoordinateCaptionService.Prefix(spot));
+        Assert.Equal("P7", CoordinateCaptionService.Label(CoordinateCaptionService.Prefix(spot)));
+
+        var view = doc.ActiveView;
+        Assert.False(CoordinateCaptionService.FitNativeBlock(spot, view, new Box(0, 0, 10, 2), new Box(-1, 0, -0.5, 2), new Point(0, -0.3 * 100 / 304.8), 1));
+        Assert.True(CoordinateCaptionService.FitNativeBlock(spot, view, new Box(0, 0, 10, 2), new Box(10, 0, 12, 2), new Point(0, 0), 1));
+        Assert.True(CoordinateCaptionService.FitNativeBlock(spot, view, new Box(0, 0, 10, 2), new Box(10, 0, 12, 2), new Point(0, 0), 1));
+        var own = spot.SpotDimensionType;
+        Assert.Equal("3DS_COORD__" + spot.Id.Value, own.Name);
+        Assert.Single(doc.Elements.OfType<DimensionType>(), t => t.Name == own.Name);
+        Assert.Equal(0, type.get_Parameter((BuiltInParameter)(-1006439)).AsDouble());
+        Assert.Equal(2 * (12 + 100 / 304.8) / 100, own.get_Parameter((BuiltInParameter)(-1006439)).AsDouble(), 9);
+
+        CoordinateCaptionService.DeleteWithCaption(doc, spot.Id);
+        Assert.False(spot.IsValidObject);
     }
 }

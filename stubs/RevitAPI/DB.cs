@@ -19,9 +19,25 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public Document Document { get; internal set; } = null!;
         public string Name { get; set; } = "";
-        public string UniqueId { get; } = Guid.NewGuid().ToString();
+        public string UniqueId { get; private set; } = Guid.NewGuid().ToString();
         public bool Pinned { get; set; }
-        readonly Dictionary<Guid, ExtensibleStorage.Entity> entities = new();
+        Dictionary<Guid, ExtensibleStorage.Entity> entities = new();
+        Dictionary<BuiltInParameter, Parameter> stored = new();
+        ElementId typeId = ElementId.InvalidElementId;
+        /// <summary>Every element answers every built-in parameter; one not yet set reads empty.</summary>
+        public Parameter get_Parameter(BuiltInParameter parameter) => stored.TryGetValue(parameter, out var found) ? found : stored[parameter] = new();
+        public ElementId GetTypeId() => typeId;
+        public ElementId ChangeTypeId(ElementId id) => typeId = id;
+        /// <summary>A copy with its own id, unique id, parameters and entities, kept in the same document.</summary>
+        internal Element Copy(string name)
+        {
+            var copy = (Element)MemberwiseClone();
+            copy.UniqueId = Guid.NewGuid().ToString();
+            copy.entities = new(entities);
+            copy.stored = stored.ToDictionary(p => p.Key, p => p.Value.Copy());
+            copy.Name = name;
+            return Document.Add(copy);
+        }
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => entities.GetValueOrDefault(schema.Guid) ?? new();
         public void SetEntity(ExtensibleStorage.Entity entity) => entities[entity.Schema!.Guid] = entity;
         public bool IsValidObject { get; internal set; } = true;
@@ -29,11 +45,13 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> GetDependentElements(ElementFilter? filter) => Document.Elements.Where(e => e.Owner == this).Select(e => e.Id).ToList();
         public GeometryElement get_Geometry(Options options) => new(GeometryObjects());
         internal virtual IEnumerable<GeometryObject> GeometryObjects() => [];
-        public IEnumerable<Parameter> Parameters => OwnParameters();
+        public IEnumerable<Parameter> Parameters => OwnParameters().Concat(stored.Values);
         internal virtual IEnumerable<Parameter> OwnParameters() => [];
         internal virtual void Move(XYZ translation) => throw new NotSupportedException("The stand-in does not move a " + GetType().Name + ".");
         internal virtual Element CopyTo(Document destination, Transform transform) => throw new NotSupportedException("The stand-in does not copy a " + GetType().Name + ".");
     }
+
+    public class ElementType : Element { public ElementType Duplicate(string name) => (ElementType)Copy(name); }
 
     public class ProjectInfo : Element { }
 
@@ -81,6 +99,7 @@ namespace Autodesk.Revit.DB
             return element;
         }
         public Element? GetElement(ElementId id) => elements.FirstOrDefault(e => e.Id.Equals(id));
+        public Element? GetElement(string uniqueId) => elements.FirstOrDefault(e => e.UniqueId == uniqueId);
         /// <summary>Removes the element and what depends on it; they stop being valid.</summary>
         public ICollection<ElementId> Delete(ElementId id)
         {

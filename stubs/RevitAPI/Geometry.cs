@@ -155,6 +155,7 @@ namespace Autodesk.Revit.DB
         public XYZ UpDirection { get; set; } = XYZ.BasisY;
         public XYZ ViewDirection { get; set; } = XYZ.BasisZ;
         public ViewType ViewType { get; init; }
+        public int Scale { get; set; } = 100;
         public bool AreGraphicsOverridesAllowed() => ViewType != ViewType.Undefined;
         public OverrideGraphicSettings GetElementOverrides(ElementId id) => overrides.TryGetValue(id, out var found) ? found.Copy() : new();
         public void SetElementOverrides(ElementId id, OverrideGraphicSettings settings) => overrides[id] = settings.Copy();

@@ -79,18 +79,29 @@ namespace Autodesk.Revit.DB
             ids.Select(id => source.GetElement(id)!.CopyTo(destination, transform ?? Transform.Identity).Id).ToList();
     }
 
-    public enum StorageType { Double }
+    public enum StorageType { Double, Integer, String }
     public static class SpecTypeId { public static ForgeTypeId Area { get; } = new(1, 2); }
-    public class Definition { internal Definition(ForgeTypeId type) => type_ = type; readonly ForgeTypeId type_; public ForgeTypeId GetDataType() => type_; }
-    /// <summary>A parameter whose value the element works out when it is read.</summary>
+    public class Definition { internal Definition(ForgeTypeId? type) => type_ = type; readonly ForgeTypeId? type_; public ForgeTypeId? GetDataType() => type_; }
+    /// <summary>A stored value, or one the element works out when it is read (and which cannot be set).</summary>
     public class Parameter
     {
-        readonly Func<double> value;
-        internal Parameter(ForgeTypeId type, Func<double> value) { Definition = new(type); this.value = value; }
+        readonly Func<double>? computed;
+        object? value;
+        internal Parameter(ForgeTypeId type, Func<double> value) { Definition = new(type); computed = value; }
+        internal Parameter() => Definition = new(null);
         public Definition Definition { get; }
-        public StorageType StorageType => StorageType.Double;
-        public bool HasValue => true;
-        public double AsDouble() => value();
+        object? Value => computed is null ? value : computed();
+        public StorageType StorageType => Value switch { string => StorageType.String, int => StorageType.Integer, _ => StorageType.Double };
+        public bool HasValue => Value is not null;
+        public bool IsReadOnly => computed is not null;
+        public double AsDouble() => Value is double number ? number : 0;
+        public int AsInteger() => Value is int number ? number : 0;
+        public string? AsString() => Value as string;
+        public bool Set(double number) => Store(number);
+        public bool Set(int number) => Store(number);
+        public bool Set(string text) => Store(text);
+        bool Store(object stored) { if (IsReadOnly) return false; value = stored; return true; }
+        internal Parameter Copy() => computed is null ? new() { value = value } : this;
     }
 
     public class CurveElement : Element

@@ -72,3 +72,11 @@ namespace Autodesk.Revit.DB
         internal OverrideGraphicSettings Copy() => (OverrideGraphicSettings)MemberwiseClone();
     }
 }
+
+namespace Autodesk.Revit.DB
+{
+    public enum DimensionStyleType { SpotCoordinate }
+    public class DimensionType : ElementType { public DimensionStyleType StyleType { get; init; } }
+    /// <summary>A spot coordinate: its type is a DimensionType.</summary>
+    public class SpotDimension : Element { public DimensionType SpotDimensionType => (DimensionType)Document.GetElement(GetTypeId())!; }
+}
