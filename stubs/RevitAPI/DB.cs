@@ -41,6 +41,13 @@ namespace Autodesk.Revit.DB
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => entities.GetValueOrDefault(schema.Guid) ?? new();
         public void SetEntity(ExtensibleStorage.Entity entity) => entities[entity.Schema!.Guid] = entity;
         public bool IsValidObject { get; internal set; } = true;
+        public Category? Category { get; init; }
+        public ElementId OwnerViewId { get; init; } = ElementId.InvalidElementId;
+        public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
+        /// <summary>Whether views draw it; documents, types, views and settings are not drawn.</summary>
+        internal virtual bool Graphical => false;
+        public virtual BoundingBoxXYZ? get_BoundingBox(View? view) =>
+            BoundingBoxXYZ.Around(GeometryObjects().OfType<Curve>().SelectMany(c => Enumerable.Range(0, 17).Select(i => c.Evaluate(i / 16.0, true))));
         internal Element? Owner { get; init; }
         public ICollection<ElementId> GetDependentElements(ElementFilter? filter) => Document.Elements.Where(e => e.Owner == this).Select(e => e.Id).ToList();
         public GeometryElement get_Geometry(Options options) => new(GeometryObjects());
@@ -107,11 +114,53 @@ namespace Autodesk.Revit.DB
             foreach (var e in gone) { elements.Remove(e); e.IsValidObject = false; }
             return gone.Select(e => e.Id).ToList();
         }
-        internal void Restore(List<Element> kept)
+        /// <summary>The elements and a copy of each one's fields (collections, parameters and entities copied too).</summary>
+        internal sealed record Snapshot(List<Element> Elements, List<(Element Element, object?[] Fields)> States);
+        static readonly Dictionary<Type, System.Reflection.FieldInfo[]> fieldsByType = new();
+        static System.Reflection.FieldInfo[] Fields(Type type)
+        {
+            lock (fieldsByType)
+            {
+                if (fieldsByType.TryGetValue(type, out var known)) return known;
+                var all = new List<System.Reflection.FieldInfo>();
+                for (var t = type; t != null && t != typeof(object); t = t.BaseType)
+                    all.AddRange(t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.DeclaredOnly));
+                return fieldsByType[type] = all.ToArray();
+            }
+        }
+        static object? CopyValue(object? value) => value switch
+        {
+            Parameter parameter => parameter.Copy(),
+            ExtensibleStorage.Entity entity => entity.Copy(),
+            System.Collections.IDictionary map => CopyDictionary(map),
+            System.Collections.IList list => CopyList(list),
+            System.Collections.IEnumerable set when value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(HashSet<>) =>
+                Activator.CreateInstance(value.GetType(), set, null),
+            _ => value
+        };
+        static object CopyDictionary(System.Collections.IDictionary map)
+        {
+            var copy = (System.Collections.IDictionary)Activator.CreateInstance(map.GetType())!;
+            foreach (System.Collections.DictionaryEntry entry in map) copy[entry.Key] = CopyValue(entry.Value);
+            return copy;
+        }
+        static object CopyList(System.Collections.IList list)
+        {
+            if (list.GetType().IsArray) return ((Array)list).Clone();
+            var copy = (System.Collections.IList)Activator.CreateInstance(list.GetType())!;
+            foreach (var item in list) copy.Add(CopyValue(item));
+            return copy;
+        }
+        internal Snapshot Capture() => new(elements.ToList(), elements.Select(e => (e, Fields(e.GetType()).Select(f => CopyValue(f.GetValue(e))).ToArray())).ToList());
+        internal void Restore(Snapshot snapshot)
         {
             foreach (var e in elements) e.IsValidObject = false;
-            elements.Clear(); elements.AddRange(kept);
-            foreach (var e in elements) e.IsValidObject = true;
+            elements.Clear(); elements.AddRange(snapshot.Elements);
+            foreach (var (element, state) in snapshot.States)
+            {
+                var fields = Fields(element.GetType());
+                for (int i = 0; i < fields.Length; i++) fields[i].SetValue(element, CopyValue(state[i]));
+            }
         }
         /// <summary>Geometry here is worked out when it is read, so nothing waits for regeneration.</summary>
         public void Regenerate() { }

@@ -148,7 +148,7 @@ namespace Autodesk.Revit.DB
 
     public enum ViewType { Undefined, FloorPlan, AreaPlan, EngineeringPlan, ProjectPlan, DraftingView }
 
-    public class View : Element
+    public partial class View : Element
     {
         readonly Dictionary<ElementId, OverrideGraphicSettings> overrides = new();
         public XYZ RightDirection { get; set; } = XYZ.BasisX;
@@ -160,8 +160,8 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings GetElementOverrides(ElementId id) => overrides.TryGetValue(id, out var found) ? found.Copy() : new();
         public void SetElementOverrides(ElementId id, OverrideGraphicSettings settings) => overrides[id] = settings.Copy();
     }
-    public class ViewPlan : View { public ViewPlan() => ViewType = ViewType.FloorPlan; }
-    public class ViewDrafting : View { public ViewDrafting() => ViewType = ViewType.DraftingView; }
+    public partial class ViewPlan : View { public ViewPlan() => ViewType = ViewType.FloorPlan; }
+    public partial class ViewDrafting : View { public ViewDrafting() => ViewType = ViewType.DraftingView; }
 
     public class ForgeTypeId { internal ForgeTypeId(double metersPerUnit, int power = 1) { MetersPerUnit = metersPerUnit; Power = power; } internal double MetersPerUnit { get; } internal int Power { get; } }
     public static class UnitTypeId

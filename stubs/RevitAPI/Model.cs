@@ -23,19 +23,19 @@ namespace Autodesk.Revit.DB
     public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
 
     /// <summary>Start, commit or roll back; a transaction opens its document to changes while it runs.
-    /// Rolling back takes out the elements added since the start and puts back those deleted; it does not undo edits.</summary>
+    /// Rolling back puts the document's elements, and every element's state, back as they were at the start.</summary>
     public abstract class TransactionScope : IDisposable
     {
         readonly Document document;
         readonly bool opensDocument;
-        List<Element> before = new();
+        Document.Snapshot? before;
         TransactionStatus status = TransactionStatus.Uninitialized;
         private protected TransactionScope(Document document, bool opensDocument) { this.document = document; this.opensDocument = opensDocument; }
         public TransactionStatus Start()
         {
             if (status == TransactionStatus.Started) throw new InvalidOperationException("Already started.");
             if (opensDocument) document.IsModifiable = true;
-            before = document.Elements.ToList();
+            before = document.Capture();
             return status = TransactionStatus.Started;
         }
         TransactionStatus End(TransactionStatus end)
@@ -45,7 +45,7 @@ namespace Autodesk.Revit.DB
             return status = end;
         }
         public TransactionStatus Commit() => End(TransactionStatus.Committed);
-        public TransactionStatus RollBack() { document.Restore(before); return End(TransactionStatus.RolledBack); }
+        public TransactionStatus RollBack() { document.Restore(before!); return End(TransactionStatus.RolledBack); }
         public TransactionStatus GetStatus() => status;
         public void Dispose() { if (status == TransactionStatus.Started) RollBack(); }
     }
@@ -60,7 +60,17 @@ namespace Autodesk.Revit.DB
     {
         IEnumerable<Element> elements;
         public FilteredElementCollector(Document document) => elements = document.Elements;
+        /// <summary>With a view: what the view shows.</summary>
+        public FilteredElementCollector(Document document, ElementId view) : this(document)
+        {
+            var shown = (View)document.GetElement(view)!;
+            elements = elements.Where(shown.Shows);
+        }
         public FilteredElementCollector OfClass(Type type) { elements = elements.Where(type.IsInstanceOfType); return this; }
+        public FilteredElementCollector OfCategory(BuiltInCategory category) { elements = elements.Where(e => e.Category?.Id.Value == (long)category); return this; }
+        public FilteredElementCollector OwnedByView(ElementId view) { elements = elements.Where(e => e.OwnerViewId == view); return this; }
+        public FilteredElementCollector WhereElementIsNotElementType() { elements = elements.Where(e => e is not ElementType); return this; }
+        public FilteredElementCollector WhereElementIsElementType() { elements = elements.Where(e => e is ElementType); return this; }
         public IEnumerator<Element> GetEnumerator() => elements.ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -106,9 +116,11 @@ namespace Autodesk.Revit.DB
 
     public class CurveElement : Element
     {
+        public GraphicsStyle? LineStyle { get; set; }
         public Curve GeometryCurve { get; private set; } = null!;
         public void SetGeometryCurve(Curve curve, bool overrideJoins) => GeometryCurve = curve;
         internal override IEnumerable<GeometryObject> GeometryObjects() => [GeometryCurve];
+        internal override bool Graphical => true;
     }
     public class ModelCurve : CurveElement { }
 
@@ -124,6 +136,7 @@ namespace Autodesk.Revit.DB
         }
         IEnumerable<Curve> Curves() => GetDependentElements(null).Select(Document.GetElement).OfType<ModelCurve>().Select(c => c.GeometryCurve);
         internal override IEnumerable<GeometryObject> GeometryObjects() => Curves();
+        internal override bool Graphical => true;
         internal override Element CopyTo(Document destination, Transform transform) => Sketch(destination, Curves().Select(c => c.CreateTransformed(transform)));
         internal override IEnumerable<Parameter> OwnParameters() => [new(SpecTypeId.Area, () => Math.Abs(Curves().Sum(c =>
             c is Arc arc ? arc.AreaTerm() : (c.GetEndPoint(0).X * c.GetEndPoint(1).Y - c.GetEndPoint(1).X * c.GetEndPoint(0).Y) / 2)))];

@@ -15,8 +15,8 @@ namespace Autodesk.Revit.DB
     public class TextNote : Element { }
     public class UpdaterId { }
     public class TextNoteType : ElementType { }
-    public enum BuiltInParameter { INVALID, ALL_MODEL_INSTANCE_COMMENTS, ARROW_SIZE, LEADER_ARROWHEAD, LINE_COLOR, PLAN_VIEW_NORTH, ROUNDING_RULE_ROUND_VALUE_TO, SPOT_ELEV_VALUE_TYPE, TEXT_BACKGROUND, TEXT_FONT, TEXT_SIZE, TEXT_STYLE_BOLD, TEXT_STYLE_ITALIC, TEXT_WIDTH_SCALE } public class UpdaterData { } public interface IUpdater { } public class GraphicsStyle : Element { }
-    public class FamilyType { } public enum ChangePriority { Annotations } public class BoundingBoxXYZ { }
+    public enum BuiltInParameter { INVALID, ALL_MODEL_INSTANCE_COMMENTS, ARROW_SIZE, LEADER_ARROWHEAD, LINE_COLOR, PLAN_VIEW_NORTH, ROUNDING_RULE_ROUND_VALUE_TO, SPOT_ELEV_VALUE_TYPE, TEXT_BACKGROUND, TEXT_FONT, TEXT_SIZE, TEXT_STYLE_BOLD, TEXT_STYLE_ITALIC, TEXT_WIDTH_SCALE } public class UpdaterData { } public interface IUpdater { }
+    public class FamilyType { } public enum ChangePriority { Annotations }
 }
 namespace Autodesk.Revit.UI { public class RevitCommandId { } }
 namespace Autodesk.Revit.UI.Events { public class DialogBoxShowingEventArgs : EventArgs { } }

@@ -39,5 +39,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public bool IsValid() => Schema != null;
         public void Set<T>(Field field, T value) => Values[field] = value;
         public T Get<T>(Field field) => (T)Values[field]!;
+        internal Entity Copy() { var copy = Schema is null ? new Entity() : new Entity(Schema); foreach (var v in Values) copy.Values[v.Key] = v.Value; return copy; }
     }
 }

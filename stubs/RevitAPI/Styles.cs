@@ -2,7 +2,13 @@
 // per-view graphic overrides, kept as plain values, not Revit.
 namespace Autodesk.Revit.DB
 {
-    public enum BuiltInCategory { OST_Lines, OST_Site, OST_GenericAnnotation, OST_SitePropertyLineSegment, OST_SitePropertyLineSegmentTags }
+    /// <summary>Built-in categories; a category's id is its value. The two values the project's code compares
+    /// with literals are those literals; the others only need to differ.</summary>
+    public enum BuiltInCategory
+    {
+        OST_GenericAnnotation = -2000150, OST_SitePropertyLineSegmentTags = -2001269,
+        OST_Lines = -1000010, OST_Site = -1000011, OST_SitePropertyLine = -1000012, OST_SitePropertyLineSegment = -1000013
+    }
     public enum GraphicsStyleType { Projection }
 
     public class Color(byte red, byte green, byte blue)
@@ -14,8 +20,12 @@ namespace Autodesk.Revit.DB
     {
         readonly Dictionary<GraphicsStyleType, int> weights = new();
         readonly Dictionary<GraphicsStyleType, ElementId> patterns = new();
-        internal Category(string name) => Name = name;
+        GraphicsStyle? style;
+        internal Category(string name, ElementId id, Category? parent = null) { Name = name; Id = id; Parent = parent; }
         public string Name { get; }
+        public ElementId Id { get; }
+        public Category? Parent { get; }
+        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => style ??= new GraphicsStyle { Name = Name, GraphicsStyleCategory = this };
         public List<Category> SubCategories { get; } = new();
         public Color LineColor { get; set; } = new(0, 0, 0);
         public void SetLineWeight(int weight, GraphicsStyleType type) => weights[type] = weight;
@@ -27,17 +37,19 @@ namespace Autodesk.Revit.DB
     public class Categories
     {
         readonly Dictionary<BuiltInCategory, Category> builtIn = new();
-        public Category get_Item(BuiltInCategory category) => builtIn.TryGetValue(category, out var found) ? found : builtIn[category] = new(category.ToString());
+        long nextSubcategory = -3_000_000;
+        public Category get_Item(BuiltInCategory category) => builtIn.TryGetValue(category, out var found) ? found : builtIn[category] = new(category.ToString(), new((long)category));
         public Category NewSubcategory(Category parent, string name)
         {
             if (parent.SubCategories.Any(c => c.Name == name)) throw new ArgumentException("The name is already in use.");
-            var category = new Category(name);
+            var category = new Category(name, new(nextSubcategory--), parent);
             parent.SubCategories.Add(category);
             return category;
         }
     }
 
     public class Settings { public Categories Categories { get; } = new(); }
+    public class GraphicsStyle : Element { public Category GraphicsStyleCategory { get; init; } = null!; }
 
     public enum LinePatternSegmentType { Dash, Space }
     public class LinePatternSegment(LinePatternSegmentType type, double length)
