@@ -14,7 +14,7 @@ namespace Autodesk.Revit.DB
         public override string ToString() => Value.ToString();
     }
 
-    public class Element
+    public partial class Element
     {
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public Document Document { get; internal set; } = null!;
@@ -41,7 +41,12 @@ namespace Autodesk.Revit.DB
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => entities.GetValueOrDefault(schema.Guid) ?? new();
         public void SetEntity(ExtensibleStorage.Entity entity) => entities[entity.Schema!.Guid] = entity;
         public bool IsValidObject { get; internal set; } = true;
-        public Category? Category { get; init; }
+        internal Category? OwnCategory { get; init; }
+        public virtual Category? Category => OwnCategory;
+        public virtual Location? Location => null;
+        Dictionary<string, Parameter> named = new();
+        internal Parameter Named(string name) => named.TryGetValue(name, out var found) ? found : named[name] = new();
+        internal virtual void Rotate(Line axis, double angle) => throw new NotSupportedException("The stand-in does not rotate a " + GetType().Name + ".");
         public ElementId OwnerViewId { get; init; } = ElementId.InvalidElementId;
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
         /// <summary>Whether views draw it; documents, types, views and settings are not drawn.</summary>
@@ -49,7 +54,7 @@ namespace Autodesk.Revit.DB
         public virtual BoundingBoxXYZ? get_BoundingBox(View? view) =>
             BoundingBoxXYZ.Around(GeometryObjects().OfType<Curve>().SelectMany(c => Enumerable.Range(0, 17).Select(i => c.Evaluate(i / 16.0, true))));
         internal Element? Owner { get; init; }
-        public ICollection<ElementId> GetDependentElements(ElementFilter? filter) => Document.Elements.Where(e => e.Owner == this).Select(e => e.Id).ToList();
+        public ICollection<ElementId> GetDependentElements(ElementFilter? filter) => Document.Elements.Where(e => e.Owner == this && filter?.Passes(e) != false).Select(e => e.Id).ToList();
         public GeometryElement get_Geometry(Options options) => new(GeometryObjects());
         internal virtual IEnumerable<GeometryObject> GeometryObjects() => [];
         public IEnumerable<Parameter> Parameters => OwnParameters().Concat(stored.Values);
@@ -89,6 +94,7 @@ namespace Autodesk.Revit.DB
         /// <summary>The view the host shows; a new document opens on its first plan.</summary>
         public View ActiveView { get; set; }
         public Settings Settings { get; } = new();
+        public Creation.Document Create => new(this);
         public string PathName { get; set; } = "";
         public ApplicationServices.Application Application { get; }
         public ProjectInfo ProjectInformation { get; }

@@ -42,7 +42,7 @@ namespace Autodesk.Revit.DB
         public GeometryElement GetInstanceGeometry() => geometry;
     }
 
-    public class Options { public bool IncludeNonVisibleObjects { get; set; } }
+    public class Options { public bool IncludeNonVisibleObjects { get; set; } public bool ComputeReferences { get; set; } public View? View { get; set; } }
 
     /// <summary>An affine map: a point goes to Origin + BasisX*x + BasisY*y + BasisZ*z.</summary>
     public class Transform
@@ -85,6 +85,9 @@ namespace Autodesk.Revit.DB
 
     public abstract class Curve : GeometryObject
     {
+        /// <summary>The element whose geometry a curve is, for the references to its ends.</summary>
+        internal static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Curve, Element> Owners = new();
+        public Reference? GetEndPointReference(int index) => Owners.TryGetValue(this, out var owner) ? new Reference(owner) { GlobalPoint = GetEndPoint(index) } : null;
         public abstract Curve CreateTransformed(Transform transform);
         public bool IsBound { get; protected init; } = true;
         public abstract XYZ GetEndPoint(int index);

@@ -44,7 +44,11 @@ namespace Autodesk.Revit.DB
             if (opensDocument) document.IsModifiable = false;
             return status = end;
         }
-        public TransactionStatus Commit() => End(TransactionStatus.Committed);
+        public TransactionStatus Commit()
+        {
+            if (opensDocument && status == TransactionStatus.Started) UpdaterRegistry.Run(document, before!.Elements);
+            return End(TransactionStatus.Committed);
+        }
         public TransactionStatus RollBack() { document.Restore(before!); return End(TransactionStatus.RolledBack); }
         public TransactionStatus GetStatus() => status;
         public void Dispose() { if (status == TransactionStatus.Started) RollBack(); }
@@ -75,7 +79,10 @@ namespace Autodesk.Revit.DB
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public abstract class ElementFilter { }
+    public abstract class ElementFilter { internal abstract bool Passes(Element element); }
+    public class ElementClassFilter(Type type) : ElementFilter { internal override bool Passes(Element element) => type.IsInstanceOfType(element); }
+    public class ElementCategoryFilter(BuiltInCategory category) : ElementFilter { internal override bool Passes(Element element) => element.Category?.Id.Value == (long)category; }
+    public class LogicalOrFilter(IList<ElementFilter> filters) : ElementFilter { internal override bool Passes(Element element) => filters.Any(f => f.Passes(element)); }
 
     public interface IDuplicateTypeNamesHandler { }
     public class DuplicateTypeNamesHandlerArgs { }
@@ -118,7 +125,8 @@ namespace Autodesk.Revit.DB
     {
         public GraphicsStyle? LineStyle { get; set; }
         public Curve GeometryCurve { get; private set; } = null!;
-        public void SetGeometryCurve(Curve curve, bool overrideJoins) => GeometryCurve = curve;
+        public void SetGeometryCurve(Curve curve, bool overrideJoins) { GeometryCurve = curve; Curve.Owners.AddOrUpdate(curve, this); }
+        public override Location? Location => new LocationCurve { Curve = GeometryCurve };
         internal override IEnumerable<GeometryObject> GeometryObjects() => [GeometryCurve];
         internal override bool Graphical => true;
     }
@@ -130,8 +138,8 @@ namespace Autodesk.Revit.DB
         /// <summary>Host side: a property line drawn with these curves, as a seed file holds one.</summary>
         public static PropertyLine Sketch(Document document, IEnumerable<Curve> curves)
         {
-            var line = document.Add(new PropertyLine());
-            foreach (var curve in curves) document.Add(new ModelCurve { Owner = line }).SetGeometryCurve(curve, true);
+            var line = document.Add(new PropertyLine { OwnCategory = document.Settings.Categories.get_Item(BuiltInCategory.OST_SitePropertyLine) });
+            foreach (var curve in curves) document.Add(new ModelCurve { Owner = line, OwnCategory = document.Settings.Categories.get_Item(BuiltInCategory.OST_SitePropertyLineSegment) }).SetGeometryCurve(curve, true);
             return line;
         }
         IEnumerable<Curve> Curves() => GetDependentElements(null).Select(Document.GetElement).OfType<ModelCurve>().Select(c => c.GeometryCurve);
@@ -142,5 +150,4 @@ namespace Autodesk.Revit.DB
             c is Arc arc ? arc.AreaTerm() : (c.GetEndPoint(0).X * c.GetEndPoint(1).Y - c.GetEndPoint(1).X * c.GetEndPoint(0).Y) / 2)))];
     }
 
-    public class IndependentTag : Element { public XYZ TagHeadPosition { get; set; } = XYZ.Zero; }
 }

@@ -10,13 +10,9 @@ namespace Autodesk.Revit.DB.Visual { public class Asset { } }
 namespace Autodesk.Revit.UI.Selection { public enum ObjectType { Element, PointOnElement } }
 namespace Autodesk.Revit.DB
 {
-    public class FamilySymbol : ElementType { } public class Reference { }
-    public class FamilyInstance : Element { }
-    public class TextNote : Element { }
-    public class UpdaterId { }
     public class TextNoteType : ElementType { }
-    public enum BuiltInParameter { INVALID, ALL_MODEL_INSTANCE_COMMENTS, ARROW_SIZE, LEADER_ARROWHEAD, LINE_COLOR, PLAN_VIEW_NORTH, ROUNDING_RULE_ROUND_VALUE_TO, SPOT_ELEV_VALUE_TYPE, TEXT_BACKGROUND, TEXT_FONT, TEXT_SIZE, TEXT_STYLE_BOLD, TEXT_STYLE_ITALIC, TEXT_WIDTH_SCALE } public class UpdaterData { } public interface IUpdater { }
-    public class FamilyType { } public enum ChangePriority { Annotations }
+    public enum BuiltInParameter { INVALID, ALL_MODEL_INSTANCE_COMMENTS, ARROW_SIZE, LEADER_ARROWHEAD, LINE_COLOR, PLAN_VIEW_NORTH, ROUNDING_RULE_ROUND_VALUE_TO, SPOT_ELEV_VALUE_TYPE, TEXT_BACKGROUND, TEXT_FONT, TEXT_SIZE, TEXT_STYLE_BOLD, TEXT_STYLE_ITALIC, TEXT_WIDTH_SCALE }
+    public class FamilyType { }
 }
 namespace Autodesk.Revit.UI { public class RevitCommandId { } }
 namespace Autodesk.Revit.UI.Events { public class DialogBoxShowingEventArgs : EventArgs { } }

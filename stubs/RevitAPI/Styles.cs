@@ -90,5 +90,5 @@ namespace Autodesk.Revit.DB
     public enum DimensionStyleType { SpotCoordinate }
     public class DimensionType : ElementType { public DimensionStyleType StyleType { get; init; } }
     /// <summary>A spot coordinate: its type is a DimensionType.</summary>
-    public class SpotDimension : Element { public DimensionType SpotDimensionType => (DimensionType)Document.GetElement(GetTypeId())!; }
+    public partial class SpotDimension : Element { public DimensionType SpotDimensionType => (DimensionType)Document.GetElement(GetTypeId())!; }
 }
