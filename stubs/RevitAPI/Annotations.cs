@@ -182,7 +182,7 @@ namespace Autodesk.Revit.DB
         internal override void Move(XYZ translation) { TextPosition += translation; LeaderEndPosition += translation; LeaderShoulderPosition += translation; }
     }
 
-    public class Family : Element { public Category? FamilyCategory { get; init; } }
+    public class Family : Element { public Category? FamilyCategory { get; init; } internal Document? Definition { get; set; } }
 
     public class FamilySymbol : ElementType
     {

@@ -46,6 +46,9 @@ namespace Autodesk.Revit.DB
         public virtual Location? Location => null;
         Dictionary<string, Parameter> named = new();
         internal Parameter Named(string name) => named.TryGetValue(name, out var found) ? found : named[name] = new();
+        public GeometryObject? GetGeometryObjectFromReference(Reference reference) => FromReference(reference);
+        internal virtual GeometryObject? FromReference(Reference reference) => null;
+        public bool CanBeHidden(View view) => Graphical;
         internal virtual void Rotate(Line axis, double angle) => throw new NotSupportedException("The stand-in does not rotate a " + GetType().Name + ".");
         public ElementId OwnerViewId { get; init; } = ElementId.InvalidElementId;
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
@@ -61,6 +64,20 @@ namespace Autodesk.Revit.DB
         internal virtual IEnumerable<Parameter> OwnParameters() => [];
         internal virtual void Move(XYZ translation) => throw new NotSupportedException("The stand-in does not move a " + GetType().Name + ".");
         internal virtual Element CopyTo(Document destination, Transform transform) => throw new NotSupportedException("The stand-in does not copy a " + GetType().Name + ".");
+    }
+
+    public class Subelement(Element element, Reference reference)
+    {
+        public GeometryObject? GetGeometryObject(View? view) => element.GetGeometryObjectFromReference(reference);
+    }
+
+    /// <summary>The types of a family document; one of them is current.</summary>
+    public class FamilyManager
+    {
+        readonly List<FamilyType> types = new();
+        public FamilyType? CurrentType { get; set; }
+        public IEnumerable<FamilyType> Types => types;
+        public FamilyType NewType(string name) { var type = new FamilyType { Name = name }; types.Add(type); return CurrentType = type; }
     }
 
     public class ElementType : Element { public ElementType Duplicate(string name) => (ElementType)Copy(name); }
@@ -98,6 +115,13 @@ namespace Autodesk.Revit.DB
         public string PathName { get; set; } = "";
         public ApplicationServices.Application Application { get; }
         public ProjectInfo ProjectInformation { get; }
+        public bool IsReadOnly { get; set; }
+        public bool IsValidObject => Application.Documents.Contains(this) || !Closed;
+        bool Closed { get; set; }
+        public Subelement? GetSubelement(Reference reference) => GetElement(reference.ElementId) is { } element ? new(element, reference) : null;
+        /// <summary>A family document to edit: it holds the family's types, and the symbol's own elements when the host put them there.</summary>
+        public Document EditFamily(Family family) => family.Definition ??= new Document(family.Name, true, Application);
+        public FamilyManager FamilyManager { get; } = new();
         public ProjectLocation ActiveProjectLocation { get; }
         public string Title { get; }
         public bool IsFamilyDocument { get; }
@@ -114,6 +138,7 @@ namespace Autodesk.Revit.DB
         public Element? GetElement(ElementId id) => elements.FirstOrDefault(e => e.Id.Equals(id));
         public Element? GetElement(string uniqueId) => elements.FirstOrDefault(e => e.UniqueId == uniqueId);
         /// <summary>Removes the element and what depends on it; they stop being valid.</summary>
+        public ICollection<ElementId> Delete(ICollection<ElementId> ids) => ids.SelectMany(Delete).ToList();
         public ICollection<ElementId> Delete(ElementId id)
         {
             var gone = elements.Where(e => e.Id.Equals(id) || e.Owner?.Id.Equals(id) == true).ToList();
@@ -170,7 +195,7 @@ namespace Autodesk.Revit.DB
         }
         /// <summary>Geometry here is worked out when it is read, so nothing waits for regeneration.</summary>
         public void Regenerate() { }
-        public bool Close(bool saveModified) => Application.Documents.Remove(this);
+        public bool Close(bool saveModified) { Closed = true; return Application.Documents.Remove(this); }
     }
 
     public class SharedParameterElement : Element

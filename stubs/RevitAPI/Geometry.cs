@@ -38,9 +38,13 @@ namespace Autodesk.Revit.DB
     public class GeometryInstance : GeometryObject
     {
         readonly GeometryElement geometry;
-        internal GeometryInstance(GeometryElement geometry) => this.geometry = geometry;
-        public GeometryElement GetInstanceGeometry() => geometry;
+        internal GeometryInstance(GeometryElement geometry, Transform transform) { this.geometry = geometry; Transform = transform; }
+        public Transform Transform { get; }
+        public GeometryElement GetSymbolGeometry() => geometry;
+        public GeometryElement GetInstanceGeometry() => new(geometry.OfType<Curve>().Select(c => c.CreateTransformed(Transform)));
     }
+    public class Edge : GeometryObject { readonly Curve curve; internal Edge(Curve curve) => this.curve = curve; public Curve AsCurve() => curve; }
+    public class PlanarFace : GeometryObject { public XYZ FaceNormal { get; init; } = XYZ.BasisZ; }
 
     public class Options { public bool IncludeNonVisibleObjects { get; set; } public bool ComputeReferences { get; set; } public View? View { get; set; } }
 
@@ -55,6 +59,19 @@ namespace Autodesk.Revit.DB
         public static Transform CreateTranslation(XYZ vector) => new() { Origin = vector };
         public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
         public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
+        /// <summary>This map after the other: first other, then this.</summary>
+        public Transform Multiply(Transform other) => new() { Origin = OfPoint(other.Origin), BasisX = OfVector(other.BasisX), BasisY = OfVector(other.BasisY), BasisZ = OfVector(other.BasisZ) };
+        public Transform Inverse
+        {
+            get
+            {
+                XYZ a = BasisX, b = BasisY, c = BasisZ;
+                double det = a.DotProduct(b.CrossProduct(c));
+                XYZ r0 = b.CrossProduct(c) / det, r1 = c.CrossProduct(a) / det, r2 = a.CrossProduct(b) / det;
+                var inverse = new Transform { BasisX = new(r0.X, r1.X, r2.X), BasisY = new(r0.Y, r1.Y, r2.Y), BasisZ = new(r0.Z, r1.Z, r2.Z) };
+                return new() { BasisX = inverse.BasisX, BasisY = inverse.BasisY, BasisZ = inverse.BasisZ, Origin = -inverse.OfVector(Origin) };
+            }
+        }
     }
 
     /// <summary>Curves joined end to start.</summary>
@@ -89,6 +106,12 @@ namespace Autodesk.Revit.DB
         internal static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Curve, Element> Owners = new();
         public Reference? GetEndPointReference(int index) => Owners.TryGetValue(this, out var owner) ? new Reference(owner) { GlobalPoint = GetEndPoint(index) } : null;
         public abstract Curve CreateTransformed(Transform transform);
+        /// <summary>Points along the curve: its ends for a line, every 1/64 of the sweep for an arc.</summary>
+        public IList<XYZ> Tessellate() => Enumerable.Range(0, this is Arc ? 65 : 2).Select(i => Evaluate(i / (this is Arc ? 64.0 : 1.0), true)).ToList();
+        /// <summary>Distance from the point to the nearest point of the curve.</summary>
+        public double Distance(XYZ point) => Enumerable.Range(0, 1025).Select(i => Evaluate(i / 1024.0, true)).Min(p => p.DistanceTo(point)) is var sampled && this is Line line
+            ? Math.Min(sampled, point.DistanceTo(line.Origin + line.Direction * Math.Clamp((point - line.Origin).DotProduct(line.Direction), 0, line.Length)))
+            : sampled;
         public bool IsBound { get; protected init; } = true;
         public abstract XYZ GetEndPoint(int index);
         public abstract double Length { get; }
@@ -133,6 +156,13 @@ namespace Autodesk.Revit.DB
         }
         public override XYZ GetEndPoint(int index) => Evaluate(index == 0 ? 0 : 1, true);
         public override double Length => Radius * (endAngle - startAngle);
+        /// <summary>The point (Origin), first derivative (BasisX) and second derivative (BasisY) at a parameter.</summary>
+        public Transform ComputeDerivatives(double parameter, bool normalized)
+        {
+            double sweep = endAngle - startAngle, angle = normalized ? startAngle + sweep * parameter : parameter, k = normalized ? sweep : 1;
+            XYZ radial = XDirection * Math.Cos(angle) + YDirection * Math.Sin(angle), tangent = YDirection * Math.Cos(angle) - XDirection * Math.Sin(angle);
+            return new() { Origin = Center + radial * Radius, BasisX = tangent * (Radius * k), BasisY = -radial * (Radius * k * k), BasisZ = Normal };
+        }
         public override XYZ Evaluate(double parameter, bool normalized)
         {
             var angle = normalized ? startAngle + (endAngle - startAngle) * parameter : parameter;

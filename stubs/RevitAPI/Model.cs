@@ -9,6 +9,8 @@ namespace Autodesk.Revit.ApplicationServices
         public List<Document> Documents { get; } = new();
         /// <summary>Host side: the documents that files on disk hold, by full path.</summary>
         public Dictionary<string, Document> Files { get; } = new();
+        public event EventHandler<DB.Events.DocumentChangedEventArgs>? DocumentChanged;
+        internal void Changed(Document document) => DocumentChanged?.Invoke(this, new(document));
         public Document OpenDocumentFile(string path)
         {
             var document = Files.TryGetValue(System.IO.Path.GetFullPath(path), out var found) ? found : throw new System.IO.FileNotFoundException("No document is stored at " + path);
@@ -47,7 +49,9 @@ namespace Autodesk.Revit.DB
         public TransactionStatus Commit()
         {
             if (opensDocument && status == TransactionStatus.Started) UpdaterRegistry.Run(document, before!.Elements);
-            return End(TransactionStatus.Committed);
+            var end = End(TransactionStatus.Committed);
+            if (opensDocument) document.Application.Changed(document);
+            return end;
         }
         public TransactionStatus RollBack() { document.Restore(before!); return End(TransactionStatus.RolledBack); }
         public TransactionStatus GetStatus() => status;
@@ -92,6 +96,7 @@ namespace Autodesk.Revit.DB
     public static class ElementTransformUtils
     {
         public static void MoveElement(Document document, ElementId id, XYZ translation) => document.GetElement(id)!.Move(translation);
+        public static void RotateElement(Document document, ElementId id, Line axis, double angle) => document.GetElement(id)!.Rotate(axis, angle);
         public static ICollection<ElementId> CopyElements(Document source, ICollection<ElementId> ids, Document destination, Transform? transform, CopyPasteOptions options) =>
             ids.Select(id => source.GetElement(id)!.CopyTo(destination, transform ?? Transform.Identity).Id).ToList();
     }
@@ -113,6 +118,8 @@ namespace Autodesk.Revit.DB
         public bool IsReadOnly => computed is not null;
         public double AsDouble() => Value is double number ? number : 0;
         public int AsInteger() => Value is int number ? number : 0;
+        public ElementId? AsElementId() => Value as ElementId;
+        public bool Set(ElementId id) => Store(id);
         public string? AsString() => Value as string;
         public bool Set(double number) => Store(number);
         public bool Set(int number) => Store(number);
@@ -127,6 +134,7 @@ namespace Autodesk.Revit.DB
         public Curve GeometryCurve { get; private set; } = null!;
         public void SetGeometryCurve(Curve curve, bool overrideJoins) { GeometryCurve = curve; Curve.Owners.AddOrUpdate(curve, this); }
         public override Location? Location => new LocationCurve { Curve = GeometryCurve };
+        internal override GeometryObject? FromReference(Reference reference) => GeometryCurve;
         internal override IEnumerable<GeometryObject> GeometryObjects() => [GeometryCurve];
         internal override bool Graphical => true;
     }

@@ -1,6 +1,9 @@
 // Stand-in for the Revit API: namespace shells, filled as callers need their members.
 namespace Autodesk.Revit.DB.Structure { public enum StructuralType { NonStructural } }
-namespace Autodesk.Revit.DB.Events { public class DocumentChangedEventArgs : EventArgs { } }
+namespace Autodesk.Revit.DB.Events
+{
+    public class DocumentChangedEventArgs(Autodesk.Revit.DB.Document document) : EventArgs { public Autodesk.Revit.DB.Document GetDocument() => document; }
+}
 namespace Autodesk.Revit.DB.Architecture { public class Room : Autodesk.Revit.DB.Element { } }
 namespace Autodesk.Revit.DB.Plumbing { public class Pipe : Autodesk.Revit.DB.Element { } }
 namespace Autodesk.Revit.DB.Mechanical { public class Duct : Autodesk.Revit.DB.Element { } }
@@ -12,7 +15,5 @@ namespace Autodesk.Revit.DB
 {
     public class TextNoteType : ElementType { }
     public enum BuiltInParameter { INVALID, ALL_MODEL_INSTANCE_COMMENTS, ARROW_SIZE, LEADER_ARROWHEAD, LINE_COLOR, PLAN_VIEW_NORTH, ROUNDING_RULE_ROUND_VALUE_TO, SPOT_ELEV_VALUE_TYPE, TEXT_BACKGROUND, TEXT_FONT, TEXT_SIZE, TEXT_STYLE_BOLD, TEXT_STYLE_ITALIC, TEXT_WIDTH_SCALE }
-    public class FamilyType { }
+    public class FamilyType { public string Name { get; init; } = ""; }
 }
-namespace Autodesk.Revit.UI { public class RevitCommandId { } }
-namespace Autodesk.Revit.UI.Events { public class DialogBoxShowingEventArgs : EventArgs { } }

@@ -39,6 +39,8 @@ namespace Autodesk.Revit.DB
         readonly Dictionary<BuiltInCategory, Category> builtIn = new();
         long nextSubcategory = -3_000_000;
         public Category get_Item(BuiltInCategory category) => builtIn.TryGetValue(category, out var found) ? found : builtIn[category] = new(category.ToString(), new((long)category));
+        /// <summary>The project's code reads a category both as get_Item(c) and as [c]; an object indexer keeps both forms apart.</summary>
+        public Category this[object category] => get_Item((BuiltInCategory)category);
         public Category NewSubcategory(Category parent, string name)
         {
             if (parent.SubCategories.Any(c => c.Name == name)) throw new ArgumentException("The name is already in use.");
@@ -88,7 +90,28 @@ namespace Autodesk.Revit.DB
 namespace Autodesk.Revit.DB
 {
     public enum DimensionStyleType { SpotCoordinate }
-    public class DimensionType : ElementType { public DimensionStyleType StyleType { get; init; } }
+    public class FormatOptions(ForgeTypeId unit)
+    {
+        public FormatOptions() : this(UnitTypeId.Meters) => UseDefault = true;
+        public bool UseDefault { get; set; }
+        public double Accuracy { get; set; } = 0.01;
+        public ForgeTypeId GetUnitTypeId() => unit;
+    }
+    public class DimensionType : ElementType
+    {
+        FormatOptions format = new();
+        public DimensionStyleType StyleType { get; init; }
+        public FormatOptions GetUnitsFormatOptions() => format;
+        public void SetUnitsFormatOptions(FormatOptions options) => format = options;
+    }
+    public class FilledRegion : Element
+    {
+        public IList<CurveLoop> GetBoundaries() => [CurveLoop.Create(GeometryObjects().OfType<Curve>().ToList())];
+    }
+    public class ReferencePlane : Element { public XYZ BubbleEnd { get; init; } = XYZ.Zero; public XYZ FreeEnd { get; init; } = XYZ.BasisX; }
+    public class ImageInstance : Element { }
+    public class ImportInstance : Element { }
+    public class RevitLinkInstance : Element { }
     /// <summary>A spot coordinate: its type is a DimensionType.</summary>
     public partial class SpotDimension : Element { public DimensionType SpotDimensionType => (DimensionType)Document.GetElement(GetTypeId())!; }
 }

@@ -70,12 +70,30 @@ namespace Autodesk.Revit.UI
         public Autodesk.Revit.ApplicationServices.Application Application { get; }
         public UIDocument? ActiveUIDocument { get; set; }
         public nint MainWindowHandle { get; set; }
+        public event EventHandler<Events.DialogBoxShowingEventArgs>? DialogBoxShowing;
+        /// <summary>Host side: the commands posted and not yet run.</summary>
+        public Queue<RevitCommandId> Posted { get; } = new();
+        public bool CanPostCommand(RevitCommandId command) => true;
+        public void PostCommand(RevitCommandId command) => Posted.Enqueue(command);
+        /// <summary>Host side: shows a dialog, which handlers may answer.</summary>
+        public void ShowDialog(Events.DialogBoxShowingEventArgs dialog) => DialogBoxShowing?.Invoke(this, dialog);
+    }
+
+    public enum PostableCommand { RotateProjectNorth }
+    public class RevitCommandId
+    {
+        public PostableCommand Command { get; private init; }
+        public static RevitCommandId LookupPostableCommandId(PostableCommand command) => new() { Command = command };
     }
 
     public class UIDocument
     {
         public UIDocument(Document document) => Document = document;
         public Document Document { get; }
+        public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
+        public Selection.Selection Selection { get; } = new();
+        public void RequestViewChange(View view) => Document.ActiveView = view;
+        public void ShowElements(ICollection<ElementId> ids) { }
     }
 
     public class ExternalCommandData
@@ -88,6 +106,13 @@ namespace Autodesk.Revit.UI
 namespace Autodesk.Revit.UI.Events
 {
     public class IdlingEventArgs : EventArgs { }
+    public class DialogBoxShowingEventArgs : EventArgs { }
+    public class TaskDialogShowingEventArgs(string dialogId) : DialogBoxShowingEventArgs
+    {
+        public string DialogId { get; } = dialogId;
+        public int? Result { get; private set; }
+        public bool OverrideResult(int result) { Result = result; return true; }
+    }
 }
 
 namespace Autodesk.Revit.Attributes
@@ -104,6 +129,7 @@ namespace Autodesk.Revit.Attributes
 namespace Autodesk.Revit.Exceptions
 {
     public class ArgumentException(string message) : System.ArgumentException(message) { }
+    public class OperationCanceledException(string message) : Exception(message) { }
 }
 
 namespace Autodesk.Revit.UI
@@ -127,5 +153,20 @@ namespace Autodesk.Revit.UI
         /// <summary>Host side: the next raised handler, or null.</summary>
         public static IExternalEventHandler? TakeRaised() { lock (Raised) return Raised.Count > 0 ? Raised.Dequeue() : null; }
         public void Dispose() { }
+    }
+}
+
+namespace Autodesk.Revit.UI.Selection
+{
+    /// <summary>The selection, and the picks the host (the user) makes; with none left, picking is cancelled as by ESC.</summary>
+    public class Selection
+    {
+        ICollection<ElementId> selected = new List<ElementId>();
+        public Queue<XYZ> Points { get; } = new();
+        public Queue<Reference> Objects { get; } = new();
+        public ICollection<ElementId> GetElementIds() => selected.ToList();
+        public void SetElementIds(ICollection<ElementId> ids) => selected = ids.ToList();
+        public XYZ PickPoint(string prompt) => Points.Count > 0 ? Points.Dequeue() : throw new Exceptions.OperationCanceledException(prompt);
+        public Reference PickObject(ObjectType type, string prompt) => Objects.Count > 0 ? Objects.Dequeue() : throw new Exceptions.OperationCanceledException(prompt);
     }
 }

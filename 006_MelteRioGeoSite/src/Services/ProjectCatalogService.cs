@@ -148,7 +148,7 @@ public static class ProjectCatalogService
         if (planBoundaries is not null)
             catalog.PlanBoundaryIds = new FilteredElementCollector(doc).OfClass(typeof(PropertyLine))
                 .Where(l => planBoundaries.Contains(l.UniqueId)).Select(l => l.Id.Value).ToList();
-        var style = doc.Settings.Categories.get_Item(BuiltInCategory.OST_Lines).SubCategories.Cast<RevitCategory>()
+        var style = doc.Settings.Categories[BuiltInCategory.OST_Lines].SubCategories.Cast<RevitCategory>()
             .FirstOrDefault(c => c.Name == "3DS_PROPERTY_LINE");
         if (style is not null)
         {
