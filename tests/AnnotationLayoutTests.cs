@@ -41,6 +41,23 @@ public class AnnotationLayoutTests
     }
 
     [Fact]
+    public void PolygonsContainHitAndBalanceAsTheirShapeSays()
+    {
+        // An L: the notch at the upper right is outside.
+        Point[] l = [new(0, 0), new(4, 0), new(4, 2), new(2, 2), new(2, 4), new(0, 4)];
+        Assert.True(DocumentationLayout.Contains(l, new Point(1, 3)));
+        Assert.False(DocumentationLayout.Contains(l, new Point(3, 3)));
+        Assert.True(DocumentationLayout.Hits(l, new Point(3, 3), new Point(3, 1)));
+        Assert.False(DocumentationLayout.Hits(l, new Point(3, 3), new Point(5, 3)));
+        var centroid = DocumentationLayout.Centroid(l);
+        Assert.Equal(5.0 / 3, centroid.X, 9);
+        Assert.Equal(5.0 / 3, centroid.Y, 9);
+        Assert.True(new Box(0, 0, 1, 1).Intersects(new Box(1, 0, 2, 1)));
+        Assert.False(new Box(0, 0, 1, 1).Overlaps(new Box(1, 0, 2, 1)));
+        Assert.All(new Box(0, 0, 1, 1).Corners, c => Assert.True(c.X is 0 or 1 && c.Y is 0 or 1));
+    }
+
+    [Fact]
     public void CoordinateKeepsItsPointNameAndGetsItsOwnTypeWhenItsBlockIsRefitted()
     {
         var doc = new Document("Project");

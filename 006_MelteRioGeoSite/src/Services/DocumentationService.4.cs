@@ -83,7 +83,7 @@ public static partial class DocumentationService
                 {GeoSiteLog.Write("BEARING_COMPACT_FRAME_SKIPPED",$"Tag={tag.Id.Value}; native footprint could not be verified");continue;}
                 var a=Project(segment.A);var z=Project(segment.Z);var normal=new Point(-(z-a).Y/(z-a).Length,(z-a).X/(z-a).Length);int sign=(Rotated(center).Average(p=>p.X)>=0?1:-1);
                 double currentGap=Rotated(center).Min(p=>p.X);if(currentGap<=clearance+tolerance)continue;
-                var head=center+normal*((clearance-currentGap)*sign);var polygon=Rotated(head);if(_crop!=null&&!polygon.All(_crop.Contains))continue;
+                var head=center+normal*((clearance-currentGap)*sign);var polygon=Rotated(head);if(_crop!=null&&!polygon.All(p=>DocumentationLayout.Contains(_crop,p)))continue;
                 if(_occupied.Any(o=>o.Value.Intersects(Bounds(polygon))||LineBoundaryClearance.Hits(Bounds(polygon),o.Value,0)))continue;
                 if(_edges.Any(e=>DocumentationLayout.Hits(polygon,e.A,e.B))||_leaders.Any(e=>DocumentationLayout.Hits(polygon,e.A,e.B)))continue;
                 using var transaction=new SubTransaction(_doc);transaction.Start();
