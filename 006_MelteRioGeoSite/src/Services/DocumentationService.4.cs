@@ -22,8 +22,8 @@ public static partial class DocumentationService
                 var head=tag.TagHeadPosition;
                 var start=Project(tag.GetLeaderEnd(reference));
                 var armBox=CalloutTextBox(tag);
-                var oldEdges=_leaders.Where(p=>p.Line==tag.Id.Value).ToList();
-                _leaders.RemoveAll(p=>p.Line==tag.Id.Value);
+                var oldEdges=_leaders.Where(p=>p.Id==tag.Id.Value).ToList();
+                _leaders.RemoveAll(p=>p.Id==tag.Id.Value);
                 _occupied.Remove(tag.Id.Value);
                 bool accepted=false;
                 foreach(var route in BearingLeaderRoutes.Candidates(start,armBox,_gap*0.15))

@@ -56,7 +56,7 @@ namespace MelteRio.GeoSite.Services
                                 .Concat(_leaders
                                     .Where(e => DocumentationLayout.SegmentHitsBox(
                                         e.A, e.B, expanded))
-                                    .Select(e => e.ElementId))
+                                    .Select(e => e.Id))
                                 .Distinct()
                                 .ToArray();
                             if (colliding.Length == 0 || colliding.Length > 3 ||
