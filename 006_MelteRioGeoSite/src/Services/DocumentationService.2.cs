@@ -23,10 +23,10 @@ public static partial class DocumentationService
         var boundaries = PolygonPlanService.Boundaries(view);
         if (boundaries != null)
         {
-            if (!request.DocumentAllTraverses && lines.Any(line => !boundaries.Contains(line.AreaId)))
+            if (!request.DocumentAllTraverses && lines.Any(line => !boundaries.Contains(line.UniqueId)))
                 throw new InvalidOperationException(
                     "El polígono elegido no está incluido en esta planta 3DS. Selecciona uno de los polígonos de esta vista.");
-            lines = lines.Where(line => request.DocumentAllTraverses || boundaries.Contains(line.AreaId)).ToList();
+            lines = lines.Where(line => request.DocumentAllTraverses || boundaries.Contains(line.UniqueId)).ToList();
         }
         if (lines.Count == 0) throw new InvalidOperationException("No se encontraron derroteros para documentar.");
         foreach (PropertyLine line in lines) BearingLabelService.Synchronize(doc, line);
