@@ -213,7 +213,6 @@ namespace Autodesk.Revit.DB
             BasisX = new(Math.Cos(location.Rotation), Math.Sin(location.Rotation), 0),
             BasisY = new(-Math.Sin(location.Rotation), Math.Cos(location.Rotation), 0)
         };
-        public Parameter? LookupParameter(string name) => Named(name);
         public override BoundingBoxXYZ? get_BoundingBox(View? view)
         {
             double half = 5 / 304.8 * ((Document.GetElement(OwnerViewId) as View)?.Scale ?? 1);

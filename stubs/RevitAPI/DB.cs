@@ -45,7 +45,8 @@ namespace Autodesk.Revit.DB
         public virtual Category? Category => OwnCategory;
         public virtual Location? Location => null;
         Dictionary<string, Parameter> named = new();
-        internal Parameter Named(string name) => named.TryGetValue(name, out var found) ? found : named[name] = new();
+        /// <summary>A parameter by name; like the built-in ones, every name answers, empty until set.</summary>
+        public Parameter? LookupParameter(string name) => named.TryGetValue(name, out var found) ? found : named[name] = new();
         public GeometryObject? GetGeometryObjectFromReference(Reference reference) => FromReference(reference);
         internal virtual GeometryObject? FromReference(Reference reference) => null;
         public bool CanBeHidden(View view) => Graphical;

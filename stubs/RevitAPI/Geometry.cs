@@ -222,6 +222,8 @@ namespace Autodesk.Revit.DB
         ProjectPosition origin = new(0, 0, 0, 0);
         static (double East, double North) Turn(XYZ point, double angle) =>
             (point.X * Math.Cos(angle) - point.Y * Math.Sin(angle), point.X * Math.Sin(angle) + point.Y * Math.Cos(angle));
+        /// <summary>The property lines that bound the project.</summary>
+        public ICollection<ElementId> GetBoundaryLines(ViewType viewType) => Document.Elements.OfType<PropertyLine>().Select(l => l.Id).ToList();
         public ProjectPosition GetProjectPosition(XYZ point)
         {
             var (east, north) = Turn(point, origin.Angle);

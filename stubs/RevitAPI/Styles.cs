@@ -95,6 +95,8 @@ namespace Autodesk.Revit.DB
         public FormatOptions() : this(UnitTypeId.Meters) => UseDefault = true;
         public bool UseDefault { get; set; }
         public double Accuracy { get; set; } = 0.01;
+        public bool SuppressTrailingZeros { get; set; }
+        public bool UseDigitGrouping { get; set; }
         public ForgeTypeId GetUnitTypeId() => unit;
     }
     public class DimensionType : ElementType

@@ -93,6 +93,7 @@ namespace Autodesk.Revit.DB
         public static ViewPlan Create(Document document, ElementId viewFamilyType, ElementId level) =>
             document.Add(new ViewPlan { GenLevel = (Level)document.GetElement(level)!, Name = document.GetElement(level)!.Name });
         public PlanViewRange GetViewRange() { var copy = new PlanViewRange(); foreach (var p in range.Planes) copy.Planes[p.Key] = p.Value; return copy; }
+        public ICollection<ElementId> GetVisibleModelCategoryElementIds() => Document.Elements.Where(Shows).Select(e => e.Id).ToList();
         public void SetViewRange(PlanViewRange value) { range = new(); foreach (var p in value.Planes) range.Planes[p.Key] = p.Value; }
     }
 

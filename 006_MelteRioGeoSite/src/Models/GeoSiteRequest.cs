@@ -67,4 +67,12 @@ public sealed class GeoSiteRequest
     public string TableSiteLabel { get; set; } = "";
     public bool CreateAdditionalTableView { get; set; }
     public long TableViewId { get; set; }
+    public string CoordinateReportFormat { get; set; } = "";
+    public long BoundaryId { get; set; }
+    public string NorthCategory { get; set; } = "";
+    public string NorthFamily { get; set; } = "";
+    public string NorthSymbol { get; set; } = "";
+    public string BearingCategory { get; set; } = "";
+    public string BearingFamily { get; set; } = "";
+    public string BearingSymbol { get; set; } = "";
 }

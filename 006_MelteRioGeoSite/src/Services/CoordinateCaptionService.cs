@@ -37,6 +37,18 @@ public static class CoordinateCaptionService
         e.SetEntity(entity);
     }
     public static bool IsCaption(Element e)=>Read(e)?.Role=="point-row";
+    /// <summary>The spot-coordinate type the documentation uses for the chosen type id.</summary>
+    public static DimensionType PrepareType(Document doc,long typeId)=>
+        doc.GetElement(new ElementId(typeId)) is DimensionType{StyleType:DimensionStyleType.SpotCoordinate} type
+            ? type : throw new InvalidOperationException("El tipo de coordenadas no es una coordenada puntual.");
+    /// <summary>The report text of a point: its name, then its shared northing and easting in metres.</summary>
+    public static string CoordinateText(string name,XYZ point,string format)
+    {
+        Document doc=GeoSiteSession.Document??throw new InvalidOperationException("Abre un proyecto de Revit antes de documentar.");
+        ProjectPosition p=doc.ActiveProjectLocation.GetProjectPosition(point);
+        double M(double v)=>UnitUtils.ConvertFromInternalUnits(v,UnitTypeId.Meters);
+        return $"{name}N {M(p.NorthSouth):F3}\nE {M(p.EastWest):F3}";
+    }
     public static string Prefix(SpotDimension spot)
     {
         return spot.get_Parameter((BuiltInParameter)(-1006482))?.AsString()??"";

@@ -59,7 +59,7 @@ public static class CoordinateSymbolGeometry
                     }
                     else if(e is FilledRegion region)
                         foreach(CurveLoop loop in region.GetBoundaries())
-                            foreach(Curve curve in loop)points.AddRange(curve.Tessellate());
+                            foreach(Curve edge in loop)points.AddRange(edge.Tessellate());
                     else if(e is FamilyInstance instance && instance.get_BoundingBox(null) is BoundingBoxXYZ box)
                         foreach(double x in new[]{box.Min.X,box.Max.X})
                             foreach(double y in new[]{box.Min.Y,box.Max.Y})

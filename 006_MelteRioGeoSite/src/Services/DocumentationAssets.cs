@@ -6,6 +6,11 @@ using System.Text.Json;
 
 public static class DocumentationAssets
 {
+    public const string NorthFamilyName = "3DS_NORTH";
+    /// <summary>Drawn by GeoSite: it carries the boundary it documents.</summary>
+    public static bool Generated(Element? element) => element is not null && DocumentationService.GeneratedBoundary(element) is not null;
+    /// <summary>A name GeoSite gives its own types.</summary>
+    public static bool GeneratedName(string name) => name.StartsWith("3DS_", StringComparison.Ordinal);
     private static string Folder => Path.Combine(Path.GetDirectoryName(typeof(DocumentationAssets).Assembly.Location)!, "Assets");
 
     public static void EnsureLoaded(Document target)

@@ -80,3 +80,10 @@ public static class DocumentationLayout
         return Side(a, b, c) * Side(a, b, d) < 0 && Side(c, d, a) * Side(c, d, b) < 0;
     }
 }
+
+/// <summary>Clearance between two boxes.</summary>
+public static class LineBoundaryClearance
+{
+    /// <summary>True when the boxes come closer than the clearance.</summary>
+    public static bool Hits(DocumentationLayout.Box a, DocumentationLayout.Box b, double clearance) => a.Expand(clearance).Overlaps(b);
+}

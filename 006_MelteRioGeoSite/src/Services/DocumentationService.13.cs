@@ -203,6 +203,6 @@ public static partial class DocumentationService
         return reports;
     }
 
-    private sealed record Segment(XYZ A, XYZ Z, Reference? TagReference, Reference? StartReference,
+    private sealed partial record Segment(XYZ A, XYZ Z, Reference? TagReference, Reference? StartReference,
         Curve Curve);
 }

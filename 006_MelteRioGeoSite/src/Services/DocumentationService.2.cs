@@ -151,7 +151,7 @@ public static partial class DocumentationService
                 (c.line, c.segment,
                     reportText: CoordinateCaptionService.CoordinateText(PointName(sourcePoints, c.segment.A), c.segment.A, request.CoordinateReportFormat))).ToList();
             if (!layout.TryPlaceJoint(jointCandidates, coordinateTypeId, bearing, report,
-                    allowLargeReportLeaders: searchVariant >= 6))
+                    allowRouted: searchVariant >= 6))
                 throw new InvalidOperationException("No hay espacio en la primera distribución conjunta: se continúa buscando otras rutas.");
             jointReportsPlaced = true;
         }
@@ -186,7 +186,7 @@ public static partial class DocumentationService
                 throw new InvalidOperationException($"Revit no devolvió referencia de vértice para coordenadas del lindero {line.Id.Value}.");
             string vertexName = PointName(sourcePoints, segment.A);
             layout.PlaceCoordinate(segment, coordinateTypeId, line, vertexName,
-                report, allowLargeReportLeaders: true);
+                report, allowRepair: true);
         }
         if (!honeycombDimensions && !jointReportsPlaced && !pointNamesPlaced)
             TryPlaceHoneycombBearingDimensions(doc, view, lines, allSegments, request, report);
@@ -214,7 +214,7 @@ public static partial class DocumentationService
         if (!doc.IsModifiable)
             throw new InvalidOperationException("La simplificación requiere una operación activa.");
         var segments = lines.SelectMany(l => ReadSegments(l, view)).ToList();
-        var layout = new LayoutContext(doc, view, segments, 3, forceBackgroundReports: false);
+        var layout = new LayoutContext(doc, view, segments, 3, preferOutside: false);
         return layout.SimplifyBearingLeaders(lines);
     }
 

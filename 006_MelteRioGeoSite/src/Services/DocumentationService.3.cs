@@ -145,19 +145,19 @@ public static partial class DocumentationService
         private readonly double _offset;
         private readonly double _gap;
         private readonly List<(Point A, Point B)> _edges;
-        private readonly List<(long Id, Point A, Point B)> _leaders;
+        private readonly List<(long Id, Point A, Point B)> _leaders = new();
         private readonly List<Segment> _segments;
         private readonly List<Point> _crop;
         private readonly bool _preferOutside;
         private readonly Dictionary<DocumentationLayout.Point, HashSet<int>> _pointExitClusters =
             new Dictionary<DocumentationLayout.Point, HashSet<int>>();
-        private readonly Dictionary<long, Box> _occupied;
-        private readonly List<(Point Center, double Radius)> _pointCircles;
-        private readonly Dictionary<long, CoordinatePlacement> _generatedCoordinates;
+        private readonly Dictionary<long, Box> _occupied = new();
+        private readonly List<(Point Center, double Radius)> _pointCircles = new();
+        private readonly Dictionary<long, CoordinatePlacement> _generatedCoordinates = new();
         // Cached coordinate text bodies, keyed by the coordinate state of each annotation.
         private readonly Dictionary<CoordinateCacheKey, Box> _coordinateTextBodies = new();
         private int _coordinateCacheChecks;
-        private readonly HashSet<string> _crowded;
+        private readonly HashSet<string> _crowded = new();
 
         private Box? CoordinateTextBox(SpotDimension spot, bool includeSymbol = false, int fit = 0)
         {

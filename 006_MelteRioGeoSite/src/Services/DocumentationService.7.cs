@@ -177,7 +177,7 @@ public static partial class DocumentationService
                         Domains = candidateGroups.Select((values, id) => new
                         {
                             Id = id, values[0].Target.Coordinate, values[0].Target.Prefix,
-                            Candidates = values.Select(c => new { c.Body, c.Cost, c.Arrow, c.ArrowLength, Leaders = c.Leaders.Select(l => new { l.Start, l.End }) })
+                            Candidates = values.Select(c => new { c.Body, c.Cost, c.Arrow, c.ArrowLength, Leaders = c.Leaders.Select(l => new { Start = l.From, End = l.To }) })
                         })
                     }));
             }

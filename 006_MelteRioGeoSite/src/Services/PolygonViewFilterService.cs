@@ -80,6 +80,25 @@ namespace MelteRio.GeoSite.Services
             return excluded.Distinct().ToList();
         }
 
+        /// <summary>Hides in a 3DS view every boundary outside its stored selection, through the view's own selection filter.</summary>
+        public static void Apply(Document doc, View view)
+        {
+            List<string> boundaries = PolygonPlanService.Boundaries(view);
+            if (boundaries == null)
+            {
+                return;
+            }
+
+            SelectionFilterElement filter = new FilteredElementCollector(doc)
+                .OfClass(typeof(SelectionFilterElement))
+                .Cast<SelectionFilterElement>()
+                .FirstOrDefault(f => f.Name == FilterName(view))
+                ?? SelectionFilterElement.Create(doc, FilterName(view));
+            filter.SetElementIds(Excluded(doc, view, boundaries));
+            view.AddFilter(filter.Id);
+            view.SetFilterVisibility(filter.Id, false);
+        }
+
         public static void Register()
         {
             if (_registered)
