@@ -21,7 +21,7 @@ public class PropertyLineTests
         new() { Number = 4, EastingMeters = E0, NorthingMeters = N0 + 30 },
     ];
 
-    /// <summary>A project whose location is turned by 30 degrees, with the boundary seed stored where the core looks for it.</summary>
+    /// <summary>A project with the boundary seed stored where the core looks for it.</summary>
     static Document Project()
     {
         var app = new Application();
@@ -30,48 +30,50 @@ public class PropertyLineTests
             .Concat(Enumerable.Range(0, 2).Select(i => Arc.Create(new XYZ(i, 2, 0), new XYZ(i + 1, 2, 0), new XYZ(i + 0.5, 2.5, 0)))));
         seed.Close(false);
         app.Files[Path.Combine(Path.GetDirectoryName(typeof(RevitCompatibility).Assembly.Location)!, "Assets", "3DS_BoundarySeed_Revit2026.rvt")] = seed;
-        var doc = new Document("Project", application: app);
-        doc.ActiveProjectLocation.SetProjectPosition(XYZ.Zero, new ProjectPosition(E0 / 0.3048, N0 / 0.3048, 0, Math.PI / 6));
-        return doc;
+        return new Document("Project", application: app);
     }
 
-    static IList<CurveLoop> Boundary(Document doc, IReadOnlyList<SurveyPoint> points)
+    /// <summary>Georeferences the project at the control point (shared coordinates turned by 30°) and draws the lot, as the handler does.</summary>
+    static PropertyLine Georeference(Document doc, List<SurveyPoint> points)
     {
-        var transform = SharedCoordinateTransform2D.FromDocument(doc);
-        XYZ At(SurveyPoint p) => transform.SharedDeltaMetersToInternalVector(p.EastingMeters - E0, p.NorthingMeters - N0);
-        var loop = new CurveLoop();
-        for (int i = 0; i < points.Count; i++)
+        var control = new XYZ(3, 4, 0);
+        using (var tx = new Transaction(doc, "coordinates"))
         {
-            var (a, b) = (points[i], points[(i + 1) % points.Count]);
-            loop.Append(a.OutgoingArc is null ? Line.CreateBound(At(a), At(b)) : Arc.Create(At(a), At(b), At(SurveyArcMath.Resolve(a, b).At(0.5))));
+            tx.Start();
+            SharedCoordinatesService.SetSharedCoordinatesAtPoint(doc, control, E0, N0, 10, Math.PI / 6);
+            SharedCoordinatesService.AlignSurveyPointToProjectBase(doc, true);
+            tx.Commit();
         }
-        return [loop];
+        using var create = new Transaction(doc, "create");
+        create.Start();
+        var line = PropertyLineService.CreateFromAbsoluteSharedCoordinates(doc, points, E0, N0, control);
+        ProjectCatalogService.SaveSource(line, points);
+        create.Commit();
+        return line;
     }
 
     [Fact]
-    public void SeedLineIsCopiedAndResizedToTheLotThenValidatedAndItsVerticesReadBack()
+    public void GeoreferencedLotIsDrawnFromTheSeedValidatedAndReadBackByTheCatalog()
     {
         var doc = Project();
         var points = Lot();
-        using var tx = new Transaction(doc, "test");
-        tx.Start();
-        var line = RevitCompatibility.Create(doc, Boundary(doc, points));
-        NativeVertexIdentityService.Capture(line, points);
-        tx.Commit();
+        var line = Georeference(doc, points);
 
-        Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(PropertyLine)));
+        var control = doc.ActiveProjectLocation.GetProjectPosition(new XYZ(3, 4, 0));
+        Assert.Equal((E0, N0, 10.0), (Math.Round(control.EastWest * 0.3048, 6), Math.Round(control.NorthSouth * 0.3048, 6), Math.Round(control.Elevation * 0.3048, 6)));
+        Assert.True(BasePoint.GetSurveyPoint(doc).Position.IsAlmostEqualTo(BasePoint.GetProjectBasePoint(doc).Position));
         Assert.Equal(4, line.GetDependentElements(null).Count);
         Assert.DoesNotContain(doc.Application.Documents, d => d.Title == "Seed");
-        var result = PropertyLineValidationService.Validate(doc, line, points, 0);
+        var result = PropertyLineValidationService.Validate(doc, line, points, 10);
         Assert.True(result.MaxHorizontalErrorMeters < 1e-6);
         Assert.Equal(1200 + Math.PI * 15 * 15 / 2, result.AreaRevitSquareMeters, 4);
         Assert.Single(result.Arcs);
 
-        var read = NativeVertexIdentityService.Read(line)!;
-        Assert.Equal([1, 2, 3, 4], read.Select(p => p.Number));
-        Assert.Equal(E0 + 40, read[2].EastingMeters, 6);
-        Assert.Equal(N0 + 15, read[1].OutgoingArc!.CenterNorthingMeters, 6);
-        Assert.False(read[1].OutgoingArc!.Clockwise);
+        var traverse = ProjectCatalogService.Read(new UIApplication(doc)).Traverses.Single();
+        Assert.Equal([1, 2, 3, 4], traverse.Points.Select(p => p.Number));
+        Assert.Equal(E0 + 40, traverse.Points[2].EastingMeters, 6);
+        Assert.Equal(N0 + 15, traverse.Points[1].OutgoingArc!.CenterNorthingMeters, 6);
+        Assert.False(traverse.Points[1].OutgoingArc!.Clockwise);
     }
 
     [Fact]
@@ -79,21 +81,23 @@ public class PropertyLineTests
     {
         var doc = Project();
         var points = Lot();
-        var error = Assert.Throws<InvalidOperationException>(() => RevitCompatibility.Create(doc, Boundary(doc, points)));
+        var error = Assert.Throws<InvalidOperationException>(() => PropertyLineService.CreateFromAbsoluteSharedCoordinates(doc, points, E0, N0, XYZ.Zero));
         Assert.Contains("requiere una transacción", error.Message);
 
+        var line = Georeference(doc, points);
         using var tx = new Transaction(doc, "test");
         tx.Start();
-        var circles = Enumerable.Range(0, 3).Select(i => new SurveyPoint { Number = i + 1, EastingMeters = E0 + 10 * Math.Cos(i * 2 * Math.PI / 3), NorthingMeters = N0 + 10 * Math.Sin(i * 2 * Math.PI / 3) }).ToList();
-        foreach (var (p, i) in circles.Select((p, i) => (p, i)))
+        Assert.Contains("ya existe", Assert.Throws<InvalidOperationException>(() =>
+            PropertyLineService.CreateFromAbsoluteSharedCoordinates(doc, points, E0, N0, new XYZ(3, 4, 0))).Message);
+        var circle = Enumerable.Range(0, 3).Select(i => new SurveyPoint { Number = i + 1, EastingMeters = E0 + 10 * Math.Cos(i * 2 * Math.PI / 3), NorthingMeters = N0 + 10 * Math.Sin(i * 2 * Math.PI / 3) }).ToList();
+        foreach (var (p, i) in circle.Select((p, i) => (p, i)))
             p.OutgoingArc = new SurveyArc { EndPointNumber = i == 2 ? 1 : i + 2, CenterEastingMeters = E0, CenterNorthingMeters = N0 };
-        error = Assert.Throws<InvalidOperationException>(() => RevitCompatibility.Create(doc, Boundary(doc, circles)));
+        error = Assert.Throws<InvalidOperationException>(() => PropertyLineService.CreateFromAbsoluteSharedCoordinates(doc, circle, E0, N0, XYZ.Zero));
         Assert.Contains("capacidad de arcos", error.Message);
-        Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(PropertyLine)));
+        Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(PropertyLine)));
 
-        var line = RevitCompatibility.Create(doc, Boundary(doc, points));
         points[2].EastingMeters += 0.01;
-        error = Assert.Throws<InvalidOperationException>(() => PropertyLineValidationService.Validate(doc, line, points, 0));
+        error = Assert.Throws<InvalidOperationException>(() => PropertyLineValidationService.Validate(doc, line, points, 10));
         Assert.Contains("P3", error.Message);
     }
 
