@@ -9,10 +9,10 @@ namespace MelteRio.Tests;
 
 public class PropertyLineTests
 {
-    const double E0 = 500000, N0 = 2000000;
+    internal const double E0 = 500000, N0 = 2000000;
 
     /// <summary>A 40 x 30 m lot whose east side bulges as a half circle of radius 15 m.</summary>
-    static List<SurveyPoint> Lot() =>
+    internal static List<SurveyPoint> Lot() =>
     [
         new() { Number = 1, EastingMeters = E0, NorthingMeters = N0 },
         new() { Number = 2, EastingMeters = E0 + 40, NorthingMeters = N0,
@@ -22,7 +22,7 @@ public class PropertyLineTests
     ];
 
     /// <summary>A project with the boundary seed stored where the core looks for it.</summary>
-    static Document Project()
+    internal static Document Project()
     {
         var app = new Application();
         var seed = new Document("Seed", application: app);
@@ -34,7 +34,7 @@ public class PropertyLineTests
     }
 
     /// <summary>Georeferences the project at the control point (shared coordinates turned by 30°) and draws the lot, as the handler does.</summary>
-    static PropertyLine Georeference(Document doc, List<SurveyPoint> points)
+    internal static PropertyLine Georeference(Document doc, List<SurveyPoint> points)
     {
         var control = new XYZ(3, 4, 0);
         using (var tx = new Transaction(doc, "coordinates"))

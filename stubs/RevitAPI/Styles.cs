@@ -115,5 +115,10 @@ namespace Autodesk.Revit.DB
     public class ImportInstance : Element { }
     public class RevitLinkInstance : Element { }
     /// <summary>A spot coordinate: its type is a DimensionType.</summary>
-    public partial class SpotDimension : Element { public DimensionType SpotDimensionType => (DimensionType)Document.GetElement(GetTypeId())!; }
+    public partial class SpotDimension : Element
+    {
+        public DimensionType SpotDimensionType => (DimensionType)Document.GetElement(GetTypeId())!;
+        /// <summary>A spot coordinate is named by its type.</summary>
+        public new string Name => (Document.GetElement(GetTypeId()) as DimensionType)?.Name ?? "";
+    }
 }

@@ -41,13 +41,15 @@ public static class CoordinateCaptionService
     public static DimensionType PrepareType(Document doc,long typeId)=>
         doc.GetElement(new ElementId(typeId)) is DimensionType{StyleType:DimensionStyleType.SpotCoordinate} type
             ? type : throw new InvalidOperationException("El tipo de coordenadas no es una coordenada puntual.");
-    /// <summary>The report text of a point: its name, then its shared northing and easting in metres.</summary>
+    /// <summary>The text a coordinate reports beside its own values: the point's name, or the request's format
+    /// with the name ({0}) and the shared easting ({1}) and northing ({2}) in metres.</summary>
     public static string CoordinateText(string name,XYZ point,string format)
     {
+        if(string.IsNullOrEmpty(format))return name;
         Document doc=GeoSiteSession.Document??throw new InvalidOperationException("Abre un proyecto de Revit antes de documentar.");
         ProjectPosition p=doc.ActiveProjectLocation.GetProjectPosition(point);
-        double M(double v)=>UnitUtils.ConvertFromInternalUnits(v,UnitTypeId.Meters);
-        return $"{name}N {M(p.NorthSouth):F3}\nE {M(p.EastWest):F3}";
+        return string.Format(System.Globalization.CultureInfo.InvariantCulture,format,name,
+            UnitUtils.ConvertFromInternalUnits(p.EastWest,UnitTypeId.Meters),UnitUtils.ConvertFromInternalUnits(p.NorthSouth,UnitTypeId.Meters));
     }
     public static string Prefix(SpotDimension spot)
     {

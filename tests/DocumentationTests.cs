@@ -1,0 +1,52 @@
+using Autodesk.Revit.DB;
+using MelteRio.GeoSite.Models;
+using MelteRio.GeoSite.Services;
+using Xunit;
+
+namespace MelteRio.Tests;
+
+public class DocumentationTests
+{
+    /// <summary>The georeferenced lot in its plan, with the types the documentation asks for.</summary>
+    static (Document Doc, PropertyLine Line, GeoSiteRequest Request) Documented()
+    {
+        var doc = PropertyLineTests.Project();
+        var line = PropertyLineTests.Georeference(doc, PropertyLineTests.Lot());
+        GeoSiteSession.SynchronizeDocument(doc);
+        using var tx = new Transaction(doc, "types");
+        tx.Start();
+        var coordinate = doc.Add(new DimensionType { Name = "3DS_COORD", StyleType = DimensionStyleType.SpotCoordinate });
+        var area = doc.Add(new TextNoteType { Name = "3DS_ARIAL_6.00 mm" });
+        area.get_Parameter(BuiltInParameter.TEXT_SIZE).Set(6 / 304.8);
+        var family = doc.Add(new Family { Name = "3DS_BEARING", FamilyCategory = doc.Settings.Categories.get_Item(BuiltInCategory.OST_SitePropertyLineSegmentTags) });
+        var bearing = doc.Add(new FamilySymbol { Name = "3DS_CUADRANTAL", Family = family });
+        var glyphs = doc.Add(new Family { Name = "3DS_COORD_ROUTED_SYMBOL", FamilyCategory = doc.Settings.Categories.get_Item(BuiltInCategory.OST_GenericAnnotation) });
+        doc.Add(new FamilySymbol { Name = "3DS_COORD_ROUTED_SYMBOL", Family = glyphs });
+        tx.Commit();
+        doc.ActiveView.Scale = 200;
+        return (doc, line, new GeoSiteRequest
+        {
+            Type = GeoSiteRequestType.GenerateDocumentation, DocumentationViewIds = [doc.ActiveView.Id.Value],
+            CoordinateTypeId = coordinate.Id.Value, AreaTypeId = area.Id.Value, BearingTypeId = bearing.Id.Value,
+            IncludeBearingAnnotations = true, AnnotationOffsetMillimeters = 3, PointCircleDiameterMillimeters = 1.5
+        });
+    }
+
+    [Fact]
+    public void PlanGetsACoordinatePerVertexTheAreaAndTheBearings()
+    {
+        var (doc, line, request) = Documented();
+        using var tx = new Transaction(doc, "documentation");
+        tx.Start();
+        var report = DocumentationService.GenerateForViews(doc, request).Single().Result;
+        tx.Commit();
+
+        var view = doc.ActiveView;
+        var generated = new FilteredElementCollector(doc, view.Id).Where(e => DocumentationService.GeneratedBoundary(e) == line.UniqueId).ToList();
+        var spots = generated.OfType<SpotDimension>().ToList();
+        Assert.Equal(["1 -", "2 -", "3 -", "4 -"], spots.Select(CoordinateCaptionService.Prefix).Order());
+        Assert.Contains(generated.OfType<TextNote>(), n => n.Text.Contains("m²"));
+        Assert.Equal(3, generated.OfType<IndependentTag>().Count());
+        Assert.Equal(generated.Count, report.Created);
+    }
+}
