@@ -48,6 +48,8 @@ public sealed class ExistingTraverse
     public double AreaSquareMeters { get; set; }
     public List<SurveyPoint> Points { get; set; } = new();
     public string NumberingEvidence { get; set; } = "";
+    /// <summary>Its vertices come from GeoSite's own source or identities, not from the native boundary order.</summary>
+    public bool IsReally3DSPropertyLine { get; set; }
     /// <summary>The scale typed for this boundary's own plan, kept while the list refreshes.</summary>
     public string ViewScale { get; set; } = "";
     public string DisplayLabel => UiLanguage.Current.Text(Label);

@@ -34,4 +34,4 @@ public sealed class SurveyArc
 }
 
 /// <summary>Celda de la tabla de origen completada por cálculo, no leída.</summary>
-public sealed record CalculatedSurveyCell(int Row, int Column, string Value);
+public sealed record CalculatedSurveyCell(int Row, int Column, string Reason);

@@ -1,5 +1,7 @@
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using MelteRio.GeoSite.Models;
+using MelteRio.GeoSite.UI;
 
 namespace MelteRio.GeoSite.Services;
 
@@ -11,6 +13,35 @@ public static class GeoSiteSession
     public static long DocumentContextVersion { get; private set; }
     internal static bool LiveStateStale { get; private set; } = true;
     internal static bool DraftsStale { get; private set; }
+    static string? _pushedState;
+    /// <summary>The open GeoSite window, which the live state goes to.</summary>
+    public static GeoSiteWindow? Window { get; set; }
+
+    /// <summary>
+    /// Called while Revit idles: a change of project resets the window's context; the state of base point, survey
+    /// point and north goes to the window when it changed or was invalidated, and drafts refill its inputs.
+    /// </summary>
+    public static void PushLiveState(UIApplication app)
+    {
+        var window = Window;
+        if (window is null) return;
+        var doc = app.ActiveUIDocument?.Document;
+        bool available = doc is { IsValidObject: true, IsFamilyDocument: false };
+        if (!ReferenceEquals(doc, Document))
+        {
+            SynchronizeDocument(doc);
+            string title = doc?.Title ?? "", key = doc is null ? "" : doc.PathName.Length > 0 ? doc.PathName : doc.Title;
+            window.Dispatcher.BeginInvoke(() => window.SetProjectContext(title, available, key));
+        }
+        if (!available) return;
+        var snapshot = ProjectStateService.Read(doc!);
+        string state = System.Text.Json.JsonSerializer.Serialize(snapshot);
+        if (!LiveStateStale && state == _pushedState) return;
+        bool drafts = DraftsStale;
+        LiveStateStale = DraftsStale = false;
+        _pushedState = state;
+        window.Dispatcher.BeginInvoke(() => { if (drafts) window.RefillLiveInputs(); window.UpdateLiveState(snapshot); });
+    }
 
     public static void SynchronizeDocument(Document? doc)
     {

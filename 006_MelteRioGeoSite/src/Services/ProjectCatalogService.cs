@@ -130,7 +130,8 @@ public static class ProjectCatalogService
             Label = $"Lindero {line.Id.Value} · {UnitUtils.ConvertFromInternalUnits(RevitCompatibility.NativeArea(line), UnitTypeId.SquareMeters):N3} m² · {points.Count} puntos",
             AreaSquareMeters = UnitUtils.ConvertFromInternalUnits(RevitCompatibility.NativeArea(line), UnitTypeId.SquareMeters),
             Points = points,
-            NumberingEvidence = evidence
+            NumberingEvidence = evidence,
+            IsReally3DSPropertyLine = restored
         };
     }
 

@@ -71,7 +71,7 @@ public sealed class AccountPasswordField : Grid
         string data = _visible
             ? "M2,12 Q12,1 22,12 Q12,23 2,12 M15,12 A3,3 0 1 1 9,12 A3,3 0 1 1 15,12"
             : "M3,9 Q12,21 21,9 M4,14 L2,17 M9,17 L8,21 M15,17 L16,21 M20,14 L22,17";
-        var outline = new Path { Data = Geometry.Parse(data), Stroke = TryFindResource("AccentText") as Brush ?? Brushes.LightSkyBlue, StrokeThickness = 1.7, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round };
+        var outline = new System.Windows.Shapes.Path { Data = Geometry.Parse(data), Stroke = TryFindResource("AccentText") as Brush ?? Brushes.LightSkyBlue, StrokeThickness = 1.7, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round };
         var icon = new Viewbox { Width = 20, Height = 20, Child = new Canvas { Width = 24, Height = 24, Children = { outline } }, RenderTransformOrigin = new Point(.5, .5), RenderTransform = new ScaleTransform(1, 1) };
         _eye.Content = icon;
         _eye.ToolTip = UiLanguage.Current.Choose(_visible ? "Ocultar contraseña" : "Mostrar contraseña", _visible ? "Hide password" : "Show password");

@@ -58,7 +58,7 @@ public sealed class GeoSiteLicenseStatusWindow : MelteRioWindow
         titles.Children.Add(new TextBlock
         {
             Text = "V1.0.1 · Revit 2026",
-            Foreground = MelteRio.GeoSite.Branding.MelteRioWindow.Palette("AccentText")
+            Foreground = Palette("AccentText")
         });
         brand.Children.Add(titles);
         _language = new Button
@@ -109,7 +109,7 @@ public sealed class GeoSiteLicenseStatusWindow : MelteRioWindow
         var path = new System.Windows.Shapes.Path
         {
             Data = System.Windows.Media.Geometry.Parse("M12 2A10 10 0 1 0 12 22A10 10 0 1 0 12 2 M2 12H22 M4 7H20 M4 17H20 M12 2C5 6 5 18 12 22 M12 2C19 6 19 18 12 22"),
-            Stroke = MelteRio.GeoSite.Branding.MelteRioWindow.Palette("TextMuted"),
+            Stroke = Palette("TextMuted"),
             StrokeThickness = 1.2,
             Width = 20,
             Height = 20,
@@ -130,7 +130,7 @@ public sealed class GeoSiteLicenseStatusWindow : MelteRioWindow
         _state.Foreground = snapshot.State == "ACTIVE"
             ? new System.Windows.Media.SolidColorBrush(
                 System.Windows.Media.Color.FromRgb(105, 225, 153))
-            : MelteRioWindow.Palette("ErrorBrush");
+            : Palette("ErrorBrush");
         _details.Text =
             (account is null
                 ? ""

@@ -314,7 +314,7 @@ namespace MelteRio.GeoSite.UI
             cellStyle.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(6, 2, 6, 2)));
             cellStyle.Setters.Add(new Setter(Control.BackgroundProperty,
                 new Binding("[" + e.PropertyName + "]") { Converter = new SourceCellReviewColor(), ConverterParameter = index }));
-            cellStyle.Setters.Add(new Setter(Control.ForegroundProperty, CalculatedCellBinding(e.PropertyName, index)));
+            cellStyle.Setters.Add(new Setter(Control.ForegroundProperty, CalculatedCellBinding(e.PropertyName, index, false)));
             cellStyle.Setters.Add(new Setter(FrameworkElement.ToolTipProperty, CalculatedCellBinding(e.PropertyName, index, true)));
             e.Column.CellStyle = cellStyle;
         }

@@ -187,8 +187,8 @@ namespace MelteRio.GeoSite.UI
             Canvas.SetLeft(topLabel, 30);
             Canvas.SetTop(topLabel, 7);
             CompassCanvas.Children.Add(topLabel);
-            DrawNorthArrow(projectNorthDegrees, 118, (Brush)FindResource("BluePrimary"));
-            DrawNorthArrow(trueNorthDegrees, 138, (Brush)FindResource("TrueNorthBrush"));
+            DrawCompassNeedle(projectNorthDegrees, 118, (Brush)FindResource("BluePrimary"));
+            DrawCompassNeedle(trueNorthDegrees, 138, (Brush)FindResource("TrueNorthBrush"));
         }
 
         private void AddCompassText(string text, double left, double top, Brush brush, bool bold)
