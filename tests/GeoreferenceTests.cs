@@ -1,0 +1,34 @@
+using Autodesk.Revit.DB;
+using MelteRio.GeoSite.Services;
+using Xunit;
+
+namespace MelteRio.Tests;
+
+public class GeoreferenceTests
+{
+    [Fact]
+    public void BaseCoordinatesAndTrueNorthMoveTheProjectAroundItsControlPoint()
+    {
+        var doc = PropertyLineTests.Project();
+        PropertyLineTests.Georeference(doc, PropertyLineTests.Lot());
+        GeoSiteSession.SynchronizeDocument(doc);
+        var control = doc.ActiveProjectLocation.GetProjectPosition(GeographicControlService.InternalPoint(doc));
+
+        ProjectNorthService.ApplyTrueNorthRotation(doc, 15);
+        var state = ProjectStateService.Read(doc);
+        Assert.Equal(45, state.TrueNorthAngleDegrees, 6);
+        var after = doc.ActiveProjectLocation.GetProjectPosition(GeographicControlService.InternalPoint(doc));
+        Assert.Equal(Math.Round(control.EastWest, 6), Math.Round(after.EastWest, 6));
+        Assert.Equal(Math.Round(control.NorthSouth, 6), Math.Round(after.NorthSouth, 6));
+
+        using (var tx = new Transaction(doc, "base"))
+        {
+            tx.Start();
+            SharedCoordinatesService.SetProjectBaseCoordinates(doc, 100, 200, 3);
+            tx.Commit();
+        }
+        state = ProjectStateService.Read(doc);
+        Assert.Equal((100.0, 200.0, 3.0), (Math.Round(state.ProjectBaseEastingMeters, 6), Math.Round(state.ProjectBaseNorthingMeters, 6), Math.Round(state.ProjectBaseElevationMeters, 6)));
+        Assert.Equal(45, state.TrueNorthAngleDegrees, 6);
+    }
+}
