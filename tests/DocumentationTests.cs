@@ -49,4 +49,26 @@ public class DocumentationTests
         Assert.Equal(3, generated.OfType<IndependentTag>().Count());
         Assert.Equal(generated.Count, report.Created);
     }
+
+    [Fact]
+    public void DocumentationTypesAreCopiedFromThePackageLibrary()
+    {
+        var doc = PropertyLineTests.Project();
+        var library = new Document("Library", application: doc.Application);
+        var bearings = library.Add(new Family { Name = "3DS_BEARING", FamilyCategory = library.Settings.Categories.get_Item(BuiltInCategory.OST_SitePropertyLineSegmentTags) });
+        library.Add(new FamilySymbol { Name = "3DS_CUADRANTAL", Family = bearings });
+        library.Add(new DimensionType { Name = "3DS_COORD", StyleType = DimensionStyleType.SpotCoordinate });
+        library.Add(new TextNoteType { Name = "3DS_ARIAL_6.00 mm" });
+        library.Close(false);
+        doc.Application.Files[Path.Combine(Path.GetDirectoryName(typeof(DocumentationAssets).Assembly.Location)!, "Assets", "3DS_GeoSite_Standards_Revit2026.rvt")] = library;
+        doc.Add(new TextNoteType { Name = "Text" });
+
+        DocumentationAssets.EnsureLoaded(doc);
+
+        Assert.Contains(doc.Elements.OfType<FamilySymbol>(), s => s.FamilyName == "3DS_BEARING");
+        var coordinate = doc.Elements.OfType<DimensionType>().Single(t => t.Name == "3DS_COORD");
+        Assert.Equal(0.001, coordinate.GetUnitsFormatOptions().Accuracy);
+        Assert.Equal(["3DS_ARIAL_2.00 mm", "3DS_ARIAL_4.00 mm", "3DS_ARIAL_6.00 mm"], doc.Elements.OfType<TextNoteType>().Select(t => t.Name).Where(n => n.StartsWith("3DS_ARIAL")).Order());
+        Assert.DoesNotContain(doc.Application.Documents, d => d.Title == "Library");
+    }
 }

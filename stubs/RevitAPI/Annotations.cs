@@ -182,12 +182,22 @@ namespace Autodesk.Revit.DB
         internal override void Move(XYZ translation) { TextPosition += translation; LeaderEndPosition += translation; LeaderShoulderPosition += translation; }
     }
 
-    public class Family : Element { public Category? FamilyCategory { get; init; } internal Document? Definition { get; set; } }
+    public class Family : Element
+    {
+        public Category? FamilyCategory { get; init; }
+        internal Document? Definition { get; set; }
+        /// <summary>A family copied into another document keeps its name and falls in that document's same category.</summary>
+        internal Family In(Document target) =>
+            target.Elements.OfType<Family>().FirstOrDefault(f => f.Name == Name)
+            ?? target.Add(new Family { Name = Name, FamilyCategory = FamilyCategory is null ? null : target.Settings.Categories.get_Item((BuiltInCategory)FamilyCategory.Id.Value) });
+    }
 
     public class FamilySymbol : ElementType
     {
         public Family Family { get; init; } = null!;
         public string FamilyName => Family.Name;
+        internal override Element CopyTo(Document destination, Transform transform) =>
+            destination.Add(new FamilySymbol { Name = Name, Family = Family.In(destination) });
         public override Category? Category => Family.FamilyCategory;
         public bool IsActive { get; private set; }
         public void Activate() => IsActive = true;

@@ -29,14 +29,15 @@ namespace Autodesk.Revit.DB
         public ElementId GetTypeId() => typeId;
         public ElementId ChangeTypeId(ElementId id) => typeId = id;
         /// <summary>A copy with its own id, unique id, parameters and entities, kept in the same document.</summary>
-        internal Element Copy(string name)
+        internal Element Copy(string name) => CopyInto(Document, name);
+        internal Element CopyInto(Document target, string name)
         {
             var copy = (Element)MemberwiseClone();
             copy.UniqueId = Guid.NewGuid().ToString();
             copy.entities = new(entities);
             copy.stored = stored.ToDictionary(p => p.Key, p => p.Value.Copy());
             copy.Name = name;
-            return Document.Add(copy);
+            return target.Add(copy);
         }
         public ExtensibleStorage.Entity GetEntity(ExtensibleStorage.Schema schema) => entities.GetValueOrDefault(schema.Guid) ?? new();
         public void SetEntity(ExtensibleStorage.Entity entity) => entities[entity.Schema!.Guid] = entity;
@@ -81,7 +82,11 @@ namespace Autodesk.Revit.DB
         public FamilyType NewType(string name) { var type = new FamilyType { Name = name }; types.Add(type); return CurrentType = type; }
     }
 
-    public class ElementType : Element { public ElementType Duplicate(string name) => (ElementType)Copy(name); }
+    public class ElementType : Element
+    {
+        public ElementType Duplicate(string name) => (ElementType)Copy(name);
+        internal override Element CopyTo(Document destination, Transform transform) => CopyInto(destination, Name);
+    }
 
     public class ProjectInfo : Element { }
 
