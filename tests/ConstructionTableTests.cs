@@ -5,6 +5,7 @@ using Xunit;
 
 namespace MelteRio.Tests;
 
+[Collection("GeoSite session")]
 public class ConstructionTableTests
 {
     [Fact]

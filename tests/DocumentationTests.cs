@@ -5,6 +5,7 @@ using Xunit;
 
 namespace MelteRio.Tests;
 
+[Collection("GeoSite session")]
 public class DocumentationTests
 {
     /// <summary>The georeferenced lot in its plan, with the types the documentation asks for.</summary>

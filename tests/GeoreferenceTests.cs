@@ -4,6 +4,7 @@ using Xunit;
 
 namespace MelteRio.Tests;
 
+[Collection("GeoSite session")]
 public class GeoreferenceTests
 {
     [Fact]

@@ -13,7 +13,8 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         internal Schema(Guid guid, IEnumerable<string> names) { Guid = guid; fields = names.ToDictionary(n => n, n => new Field(n)); }
         internal Guid Guid { get; }
         public static Schema? Lookup(Guid guid) { lock (registered) return registered.GetValueOrDefault(guid); }
-        internal static Schema Register(Schema schema) { lock (registered) return registered.TryAdd(schema.Guid, schema) ? schema : throw new InvalidOperationException("Schema already exists."); }
+        /// <summary>A schema built twice at once (tests run in parallel here) is the one registered first.</summary>
+        internal static Schema Register(Schema schema) { lock (registered) return registered.TryAdd(schema.Guid, schema) ? schema : registered[schema.Guid]; }
         public Field GetField(string name) => fields[name];
     }
 
