@@ -65,7 +65,7 @@ public sealed class ConstructionViewOption
 }
 
 /// <summary>Base point, survey point and north of the active project, as ProjectStateService reads them.</summary>
-public sealed class ProjectStateSnapshot
+public sealed record ProjectStateSnapshot
 {
     public string DocumentTitle { get; set; } = "";
     public double TrueNorthAngleDegrees { get; set; }

@@ -23,10 +23,13 @@ public static partial class DocumentationService
 
     private static bool Near(XYZ a, XYZ b, double tolerance) => a.DistanceTo(b) < tolerance;
 
+    /// <summary>The source points at this vertex in the session's project (see the overload).</summary>
+    private static string PointName(List<SurveyPoint> sourcePoints, XYZ anchor) =>
+        PointName(GeoSiteSession.Document ?? throw new InvalidOperationException("Abre un proyecto de Revit antes de documentar."), sourcePoints, anchor);
+
     /// <summary>The source points at this vertex (same shared coordinates within 0.1 mm), joined and followed by " - ".</summary>
-    private static string PointName(List<SurveyPoint> sourcePoints, XYZ anchor)
+    private static string PointName(Document doc, List<SurveyPoint> sourcePoints, XYZ anchor)
     {
-        var doc = GeoSiteSession.Document ?? throw new InvalidOperationException("Abre un proyecto de Revit antes de documentar.");
         var position = doc.ActiveProjectLocation.GetProjectPosition(anchor);
         double easting = UnitUtils.ConvertFromInternalUnits(position.EastWest, UnitTypeId.Meters);
         double northing = UnitUtils.ConvertFromInternalUnits(position.NorthSouth, UnitTypeId.Meters);
@@ -50,27 +53,34 @@ public static partial class DocumentationService
             .Where(n => GeneratedArea(doc, n) && !layout.IsManual(n.Id.Value)).ToList();
         foreach (PropertyLine line in lines)
         {
-            var polygon = allSegments[line.Id.Value].SelectMany(s => Samples(s.Curve).SkipLast(1)).Select(layout.Project).ToList();
-            var oldNote = existingAreas
-                .Where(n => !usedAreas.Contains(n.Id.Value) && DocumentationLayout.Contains(polygon, layout.Project(n.Coord)))
-                .OrderBy(n => (layout.Project(n.Coord) - DocumentationLayout.Centroid(polygon)).Length)
-                .FirstOrDefault();
-            string areaText = FormatArea(UnitUtils.ConvertFromInternalUnits(RevitCompatibility.NativeArea(line), UnitTypeId.SquareMeters));
-            if (oldNote is not null)
-            {
-                usedAreas.Add(oldNote.Id.Value);
-                layout.RemoveOccupied(oldNote.Id.Value);
-                oldNote.Text = areaText;
-                doc.Regenerate();
-                layout.PlaceAreaNote(oldNote, polygon, line);
-                layout.AddOccupied(oldNote);
-                report.AreasUpdated++;
-            }
-            else layout.CreateArea(line, polygon, areaText, new ElementId(request.AreaTypeId), report);
+            PlaceOrRefreshArea(doc, layout, line, allSegments[line.Id.Value], existingAreas, usedAreas, request.AreaTypeId, report);
             if (searchVariant is < 4 or > 7)
                 foreach (var segment in allSegments[line.Id.Value].Where(s => s.Curve is Arc))
                     layout.PlaceArcLabel(segment, line, new ElementId(request.AreaTypeId), report);
         }
+    }
+
+    /// <summary>Refreshes the unused area note inside the boundary nearest its centroid, or writes a new one.</summary>
+    private static void PlaceOrRefreshArea(Document doc, LayoutContext layout, PropertyLine line, List<Segment> segments,
+        List<TextNote> existingAreas, HashSet<long> usedAreas, long areaTypeId, Report report)
+    {
+        var polygon = segments.SelectMany(s => Samples(s.Curve).SkipLast(1)).Select(layout.Project).ToList();
+        var oldNote = existingAreas
+            .Where(n => !usedAreas.Contains(n.Id.Value) && DocumentationLayout.Contains(polygon, layout.Project(n.Coord)))
+            .OrderBy(n => (layout.Project(n.Coord) - DocumentationLayout.Centroid(polygon)).Length)
+            .FirstOrDefault();
+        string areaText = FormatArea(UnitUtils.ConvertFromInternalUnits(RevitCompatibility.NativeArea(line), UnitTypeId.SquareMeters));
+        if (oldNote is not null)
+        {
+            usedAreas.Add(oldNote.Id.Value);
+            layout.RemoveOccupied(oldNote.Id.Value);
+            oldNote.Text = areaText;
+            doc.Regenerate();
+            layout.PlaceAreaNote(oldNote, polygon, line);
+            layout.AddOccupied(oldNote);
+            report.AreasUpdated++;
+        }
+        else layout.CreateArea(line, polygon, areaText, new ElementId(areaTypeId), report);
     }
 
     /// <summary>Places the bearing of every straight segment that no tag of the bearing type already shows.</summary>

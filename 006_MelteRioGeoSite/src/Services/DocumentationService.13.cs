@@ -108,22 +108,7 @@ public static partial class DocumentationService
                     .SelectMany(l => ProjectCatalogService.ReadTraverse(l).Points)
                     .ToList();
 
-                string labelFor(XYZ anchor)
-                {
-                    ProjectPosition position = doc.ActiveProjectLocation.GetProjectPosition(anchor);
-                    double easting = UnitUtils.ConvertFromInternalUnits(
-                        position.EastWest, UnitTypeId.Meters);
-                    double northing = UnitUtils.ConvertFromInternalUnits(
-                        position.NorthSouth, UnitTypeId.Meters);
-                    List<string> identifiers = sourcePoints
-                        .Where(p => Math.Abs(p.EastingMeters - easting) < .0001
-                                 && Math.Abs(p.NorthingMeters - northing) < .0001)
-                        .Select(p => p.DisplayId).Distinct(StringComparer.OrdinalIgnoreCase)
-                        .ToList();
-                    if (identifiers.Count == 0)
-                        throw new InvalidOperationException("No se pudo contrastar el número del punto con el derrotero.");
-                    return string.Join(" / ", identifiers) + " - ";
-                }
+                string labelFor(XYZ anchor) => PointName(doc, sourcePoints, anchor);
 
                 if (bearing is not null)
                     foreach (PropertyLine line in lines)
@@ -168,33 +153,8 @@ public static partial class DocumentationService
                         }
 
                 foreach (PropertyLine line in lines)
-                {
-                    List<DocumentationLayout.Point> polygon = allSegments[line.Id.Value]
-                        .SelectMany(s => Samples(s.Curve).SkipLast(1))
-                        .Select(layout.Project).ToList();
-                    TextNote oldNote = existingAreas
-                        .Where(n => !usedAreas.Contains(n.Id.Value)
-                                 && DocumentationLayout.Contains(
-                                     polygon, layout.Project(n.Coord)))
-                        .OrderBy(n => (layout.Project(n.Coord)
-                                     - DocumentationLayout.Centroid(polygon)).Length)
-                        .FirstOrDefault();
-                    string areaText = FormatArea(UnitUtils.ConvertFromInternalUnits(
-                        RevitCompatibility.NativeArea(line), UnitTypeId.SquareMeters));
-                    if (oldNote is not null)
-                    {
-                        usedAreas.Add(oldNote.Id.Value);
-                        layout.RemoveOccupied(oldNote.Id.Value);
-                        oldNote.Text = areaText;
-                        doc.Regenerate();
-                        layout.PlaceAreaNote(oldNote, polygon, line);
-                        layout.AddOccupied(oldNote);
-                        report.AreasUpdated++;
-                    }
-                    else
-                        layout.CreateArea(line, polygon, areaText,
-                            new ElementId(request.AreaTypeId), report);
-                }
+                    PlaceOrRefreshArea(doc, layout, line, allSegments[line.Id.Value], existingAreas, usedAreas,
+                        request.AreaTypeId, report);
 
                 trans.Commit();
                 reports.Add(new ViewReport(view.Id.Value, view.Name, report));

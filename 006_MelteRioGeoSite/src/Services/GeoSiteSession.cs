@@ -13,7 +13,7 @@ public static class GeoSiteSession
     public static long DocumentContextVersion { get; private set; }
     internal static bool LiveStateStale { get; private set; } = true;
     internal static bool DraftsStale { get; private set; }
-    static string? _pushedState;
+    static ProjectStateSnapshot? _pushedState;
     /// <summary>The open GeoSite window, which the live state goes to.</summary>
     public static GeoSiteWindow? Window { get; set; }
 
@@ -35,11 +35,10 @@ public static class GeoSiteSession
         }
         if (!available) return;
         var snapshot = ProjectStateService.Read(doc!);
-        string state = System.Text.Json.JsonSerializer.Serialize(snapshot);
-        if (!LiveStateStale && state == _pushedState) return;
+        if (!LiveStateStale && snapshot.Equals(_pushedState)) return;
         bool drafts = DraftsStale;
         LiveStateStale = DraftsStale = false;
-        _pushedState = state;
+        _pushedState = snapshot;
         window.Dispatcher.BeginInvoke(() => { if (drafts) window.RefillLiveInputs(); window.UpdateLiveState(snapshot); });
     }
 
