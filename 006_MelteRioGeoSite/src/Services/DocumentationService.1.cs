@@ -240,19 +240,21 @@ public static partial class DocumentationService
                 sub.RollBack();
             }
             if (text is not { } body || !includeSymbol) return text;
-            var glyph = RoutedCoordinateService.Glyph(spot);
-            Box? symbol = glyph != null ? TextBox(glyph)
-                : spot.HasLeader ? CoordinateSymbolGeometry.At(spot, Project(spot.LeaderEndPosition), _view.Scale) : null;
-            if (symbol is not { } mark) return body;
+            if (CoordinateSymbolBox(spot) is not { } mark) return body;
             if (fit > 0 && spot.HasLeader)
             {
                 var end = Project(spot.LeaderEndPosition);
-                double side = Math.Sign((Project(spot.LeaderEndPosition) - Project(spot.LeaderShoulderPosition)).X);
+                double side = Math.Sign((end - Project(spot.LeaderShoulderPosition)).X);
                 if (CoordinateCaptionService.FitNativeBlock(spot, _view, body, mark, end, side == 0 ? 1 : side))
                     return CoordinateTextBoxUncached(spot, true, fit - 1);
             }
             return CoordinateBlockGeometry.Union(body, mark);
         }
+
+        /// <summary>The coordinate's symbol: its routed glyph, or else the symbol drawn at its leader's end.</summary>
+        private Box? CoordinateSymbolBox(SpotDimension spot) =>
+            RoutedCoordinateService.Glyph(spot) is { } glyph ? TextBox(glyph)
+            : spot.HasLeader ? CoordinateSymbolGeometry.At(spot, Project(spot.LeaderEndPosition), _view.Scale) : null;
 
         /// <summary>Names every vertex once (circle and text), then, when asked, the bearing of each straight segment.</summary>
         public bool PlacePointNames(List<(PropertyLine line, Segment segment, string name)> candidates, TextNoteType type,

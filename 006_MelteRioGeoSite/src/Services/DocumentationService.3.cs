@@ -197,12 +197,7 @@ public static partial class DocumentationService
             }
             if (!includeSymbol)
                 return body;
-            var glyph = RoutedCoordinateService.Glyph(spot);
-            Box? symbol = glyph != null ? TextBox(glyph)
-                : spot.HasLeader
-                    ? CoordinateSymbolGeometry.At(spot, Project(spot.LeaderEndPosition), _view.Scale)
-                    : (Box?)null;
-            return symbol is { } m ? CoordinateBlockGeometry.Union(body, m) : body;
+            return CoordinateSymbolBox(spot) is { } m ? CoordinateBlockGeometry.Union(body, m) : body;
         }
         private void Crowded(string role)
         {
