@@ -61,7 +61,7 @@ public class DocumentationTests
         library.Add(new DimensionType { Name = "3DS_COORD", StyleType = DimensionStyleType.SpotCoordinate });
         library.Add(new TextNoteType { Name = "3DS_ARIAL_6.00 mm" });
         library.Close(false);
-        doc.Application.Files[Path.Combine(Path.GetDirectoryName(typeof(DocumentationAssets).Assembly.Location)!, "Assets", "3DS_GeoSite_Standards_Revit2026.rvt")] = library;
+        doc.Application.Files[Path.Combine(DocumentationAssets.Folder, "3DS_GeoSite_Standards_Revit2026.rvt")] = library;
         doc.Add(new TextNoteType { Name = "Text" });
 
         DocumentationAssets.EnsureLoaded(doc);

@@ -11,7 +11,7 @@ public static class DocumentationAssets
     public static bool Generated(Element? element) => element is not null && DocumentationService.GeneratedBoundary(element) is not null;
     /// <summary>A name GeoSite gives its own types.</summary>
     public static bool GeneratedName(string name) => name.StartsWith("3DS_", StringComparison.Ordinal);
-    private static string Folder => Path.Combine(Path.GetDirectoryName(typeof(DocumentationAssets).Assembly.Location)!, "Assets");
+    internal static string Folder => Path.Combine(Path.GetDirectoryName(typeof(DocumentationAssets).Assembly.Location)!, "Assets");
 
     public static void EnsureLoaded(Document target)
     {

@@ -91,7 +91,7 @@ public static class RoutedCoordinateService
     {
         if (new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
             .Any(s => s.FamilyName.StartsWith(SymbolFamily, StringComparison.Ordinal))) return;
-        var library = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(RoutedCoordinateService).Assembly.Location)!, "Assets", "3DS_GeoSite_Standards_Revit2026.rvt");
+        var library = System.IO.Path.Combine(DocumentationAssets.Folder, "3DS_GeoSite_Standards_Revit2026.rvt");
         if (!File.Exists(library)) return;
         var source = doc.Application.OpenDocumentFile(library);
         try
