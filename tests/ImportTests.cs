@@ -123,4 +123,23 @@ public class ImportTests
         Assert.Equal(Points(result), string.Join(" ", back.Datasets[0].Points.Select(p => $"{p.DisplayId}:{p.EastingMeters:0.###},{p.NorthingMeters:0.###}")));
         Assert.Equal(5000, back.Datasets[0].CalculatedAreaSquareMeters, 6);
     }
+
+    // The reader's result JSON as VisualOcrService reads it: Tesseract's words miss point 12, Windows OCR's (Signals) do not.
+    [Fact]
+    public void SecondOcrReadingWinsWhereTheFirstMissesAPointName()
+    {
+        static object Word(string text, double left, double top) => new { Text = text, Left = left, Top = top, Width = 60, Height = 12 };
+        string[][] table = [["PUNTO", "ESTE", "NORTE"], ["10", "500000", "2000000"], ["11", "500100", "2000000"], ["12", "500100", "2000050"], ["13", "500000", "2000050"]];
+        var signals = table.SelectMany((row, r) => row.Select((text, c) => Word(text, 40 + c * 120, 40 + r * 30))).ToList();
+        var words = signals.Where((_, i) => i != 9).ToList();
+        var json = System.Text.Json.JsonSerializer.Serialize(new[] { new { PageNumber = 1, Width = 600, Height = 300, Text = "", Words = words,
+            Candidates = Array.Empty<object>(), Signals = signals, Source = "Windows.Media.Ocr", Engine = "Tesseract 5.2 LSTM (local)", Language = "eng", Scale = 1.0 } });
+        var pages = System.Text.Json.JsonSerializer.Deserialize<List<MelteRio.GeoSite.Models.OcrPage>>(json,
+            new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
+
+        var dataset = Assert.Single(DerroteroTableReader.ReadOcr("plano.pdf", pages));
+
+        Assert.Contains("Lectura elegida: Windows.Media.Ocr. Los motores se evaluaron por separado; no se mezclaron filas ni coordenadas.", dataset.Warnings);
+        Assert.Equal(new[] { 10, 11, 12, 13 }, dataset.Points.Select(p => p.Number));
+    }
 }

@@ -21,8 +21,6 @@ public enum GeoSiteRequestType
     GenerateDocumentation,
     RefreshPolygonViewFilters,
     CreatePolygonPlans,
-    CreateConstructionTable,
-    RegenerateConstructionTable,
     GenerateConstructionTables,
     RegenerateConstructionTables
 }

@@ -63,14 +63,36 @@ public partial class GeoSiteWindow
         _licenseWindow.Activate();
     }
 
-    /// <summary>Shows the arrival table: its rows, sides derived from the vertices, headers in the current language.</summary>
+    /// <summary>
+    /// Shows the arrival table: its rows, sides derived from the vertices, headers in the current language;
+    /// the window is left in compact mode with the mapping panel open, and a person's edits are followed.
+    /// </summary>
     private void ShowArrivalTable()
     {
         if (_sourceCellsTable is null) return;
-        ResetArrivalSides();
+        _syncingClosure = true;
+        try { ResetArrivalSides(); }
+        finally { _syncingClosure = false; }
+        _compactSource = true;
+        ArrivalGroupHeader.Visibility = Visibility.Visible;
+        PointsGrid.Visibility = AdvancedMappingControls.Visibility = MappingIntro.Visibility = Visibility.Collapsed;
+        ColumnMappingPanel.IsExpanded = true;
+        _sourceCellsTable.RowChanged -= SourceCellsEdited;
+        _sourceCellsTable.RowChanged += SourceCellsEdited;
+        _sourceCellsTable.RowDeleted -= SourceCellsEdited;
+        _sourceCellsTable.RowDeleted += SourceCellsEdited;
         SourceRowsGrid.ItemsSource = null;
         SourceRowsGrid.ItemsSource = _sourceCellsTable.DefaultView;
         SourceRowsGrid.Height = Math.Clamp(_sourceCellsTable.Rows.Count * 36 + 40, 140, 380);
+    }
+
+    /// <summary>A cell edited, a row added or deleted: the table is read again before it is used, and the review is withdrawn.</summary>
+    private void SourceCellsEdited(object sender, DataRowChangeEventArgs e)
+    {
+        if (_syncingClosure || _applyingCompletion || _loadingDataset) return;
+        _compactDirty = true;
+        _ocrReviewConfirmed = false;
+        QueueTableCompletion();
     }
 
     /// <summary>Each leg runs from the previous row's vertex to its own; the last row closes on the first vertex.</summary>

@@ -67,7 +67,7 @@ namespace MelteRio.GeoSite.UI
                 if (_compactSource && _compactDirty) { CommitSourceCells(); ApplyCompactSource(false); }
                 var points = ids.Count == 1 && !_compactDirty ? Points.Select(p => p.Clone()).ToList() : new List<SurveyPoint>();
                 RaiseRequest(new GeoSiteRequest {
-                    Type = regenerate ? GeoSiteRequestType.RegenerateConstructionTable : GeoSiteRequestType.CreateConstructionTable,
+                    Type = regenerate ? GeoSiteRequestType.RegenerateConstructionTables : GeoSiteRequestType.GenerateConstructionTables,
                     ExistingLineIds = ids, TableSiteLabel = TableAllCheck.IsChecked == true ? "" : TableSiteText.Text, Points = points,
                     CreateAdditionalTableView = !regenerate && TableAdditionalCheck.IsChecked == true,
                     TableViewId = regenerate && TableAllCheck.IsChecked == true ? 0 :
