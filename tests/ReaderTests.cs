@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Text.Json;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
-using NPOI.XSSF.UserModel;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
 using UglyToad.PdfPig.Writer;
@@ -23,14 +22,12 @@ public class ReaderTests
         return (process.ExitCode, error);
     }
 
-    [Theory]
-    [InlineData(".xlsx")]
-    [InlineData(".xls")]
-    public void ExcelModeWritesEverySheetInWorkbookOrder(string extension)
+    [Fact]
+    public void ExcelModeWritesEverySheetInWorkbookOrder()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
-        var input = Path.Combine(dir, "derrotero" + extension);
-        IWorkbook book = extension == ".xls" ? new HSSFWorkbook() : new XSSFWorkbook();
+        var input = Path.Combine(dir, "derrotero.xls");
+        IWorkbook book = new HSSFWorkbook();
         var sheet = book.CreateSheet("Zeta");
         var header = sheet.CreateRow(0);
         header.CreateCell(0).SetCellValue("EST");

@@ -11,8 +11,8 @@ static class LegacySpreadsheetReader
 		if (new FileInfo(path).Length > 100L * 1024 * 1024) throw new InvalidDataException("El libro supera 100 MB. Divide sus hojas para leerlo.");
 		Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 		using var stream = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-		using var reader = ExcelReaderFactory.CreateReader(stream);
-		// the reader keeps the workbook's real sheet order (.xls and .xlsx); never re-sort it alphabetically.
+		using var reader = ExcelReaderFactory.CreateBinaryReader(stream);
+		// the binary reader retains the workbook's real sheet order; never re-sort it alphabetically.
 		var sheets = new List<object>(); int cells = 0, rows = 0;
 		do
 		{

@@ -12,7 +12,7 @@ internal static class InstallerUiTests
         var checks = new List<object>(); string full = Path.GetFullPath(folder);
         string ix = Path.Combine(full, "Installed"); InstallerTests.CopyLegacy(ix);
         var e = new InstallEngine(ix, Path.Combine(full, "Maintenance"), InstallerWindow.Payload());
-        e.Install(InstallEngine.Years, true, "es", _ => { });
+        e.Install(InstallEngine.Years, true, "es", _ => { }, false, null);
         void Capture(InstallerWindow w, string name)
         {
             Pump();

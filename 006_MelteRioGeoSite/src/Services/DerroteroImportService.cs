@@ -1,8 +1,9 @@
 /*
  * Loads a boundary traverse file by its extension. Delimited text goes through
  * StructuredTextTable. .xlsx workbooks are opened as zip archives, and each worksheet's XML is turned
- * into rows of strings; .xls goes to the Excel reader and .pdf to the local OCR. Every set of rows is handed to DerroteroTableReader.ReadRows to become
- * datasets. ImportAsync runs the read off the calling thread and turns format or access failures
+ * into rows of strings; .xls sheets come from the Excel reader. Every set of rows is handed to
+ * DerroteroTableReader.ReadRows to become datasets; a .pdf goes to the local OCR, whose pages
+ * DerroteroTableReader.ReadOcr reads. ImportAsync runs the read off the calling thread and turns format or access failures
  * into a result that carries only a message. Otherwise it keeps the points of valid datasets and
  * the warnings of every dataset, and shared strings are loaded once per workbook and reused for
  * all of its sheets.
@@ -42,8 +43,8 @@ public static class DerroteroImportService
     }
 
     /// <summary>
-    /// The token is only passed to Task.Run, so it can stop a read that has not started but not one
-    /// already running.
+    /// The token stops a delimited or .xlsx read only before it starts (it is passed to Task.Run); the
+    /// Excel reader and the OCR take it too, and end their running process when it is cancelled.
     /// </summary>
     public static async Task<DerroteroImportResult> ImportAsync(string path, CancellationToken cancellationToken = default)
     {
