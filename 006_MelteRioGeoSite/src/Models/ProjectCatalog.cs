@@ -40,8 +40,10 @@ public sealed class CatalogOption
 }
 
 /// <summary>A property line of the project with the vertices read back from it.</summary>
-public sealed class ExistingTraverse
+public sealed class ExistingTraverse : System.ComponentModel.INotifyPropertyChanged
 {
+    private string _viewScale = "";
+    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
     public long ElementId { get; set; }
     public string UniqueId { get; set; } = "";
     public string Label { get; set; } = "";
@@ -50,8 +52,12 @@ public sealed class ExistingTraverse
     public string NumberingEvidence { get; set; } = "";
     /// <summary>Its vertices come from GeoSite's own source or identities, not from the native boundary order.</summary>
     public bool IsReally3DSPropertyLine { get; set; }
-    /// <summary>The scale typed for this boundary's own plan, kept while the list refreshes.</summary>
-    public string ViewScale { get; set; } = "";
+    /// <summary>The scale typed (or picked from a preset) for this boundary's own plan, kept while the list refreshes.</summary>
+    public string ViewScale
+    {
+        get => _viewScale;
+        set { _viewScale = value; PropertyChanged?.Invoke(this, new(nameof(ViewScale))); }
+    }
     public string DisplayLabel => UiLanguage.Current.Text(Label);
 }
 

@@ -1,5 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
+using System.Windows.Media;
 
 namespace MelteRio.GeoSite.UI
 {
@@ -187,12 +190,20 @@ namespace MelteRio.GeoSite.UI
 
         private void InitializeComponent()
         {
+            // The palette and styles the window's code looks up by name, as MelteRioWindow merges them.
+            Resources.MergedDictionaries.Add(new ResourceDictionary
+            {
+                Source = new Uri("pack://application:,,,/" + typeof(GeoSiteWindow).Assembly.GetName().Name + ";component/UI/Theme.xaml")
+            });
             StateChanged += Window_StateChanged;
             SourceInitialized += Caption_SourceInitialized;
 
             // Caption bar
+            MinimizeWindowButton.Content = "–";
             MinimizeWindowButton.Click += MinimizeWindow_Click;
+            MaximizeGlyph.SetBinding(System.Windows.Shapes.Shape.StrokeProperty, new Binding("Foreground") { Source = MaximizeWindowButton });
             MaximizeWindowButton.Content = MaximizeGlyph;
+            CloseWindowButton.Content = "×";
             MaximizeWindowButton.Click += MaximizeWindow_Click;
             CloseWindowButton.Click += CloseWindow_Click;
             var titlebar = new Border
@@ -207,7 +218,9 @@ namespace MelteRio.GeoSite.UI
             var header = LayoutRow(HeaderLogo, DocumentText, LanguageButton);
 
             // Load: source import
+            ImportButton.Content = "Import";
             ImportButton.Click += Import_Click;
+            ClearSourceButton.Content = "Clear";
             ClearSourceButton.Click += ClearSource_Click;
             CopyImportPromptButton.Click += CopyImportPrompt_Click;
             ImportHelpExpander.Header = ImportHelpHeader;
@@ -216,6 +229,7 @@ namespace MelteRio.GeoSite.UI
             DatasetCombo.SelectionChanged += DatasetCombo_SelectionChanged;
             DatasetReviewPanel.Child = LayoutColumn(DatasetCombo, DatasetReviewText);
 
+            LayoutChoices(CompactCoordinateOrder, new ComboBoxItem(), new ComboBoxItem());
             CompactCoordinateOrder.SelectionChanged += CompletionOrderChanged;
             CoordinateOrderPanel.Orientation = Orientation.Horizontal;
             CoordinateOrderPanel.Children.Add(CoordinateOrderLabel);
@@ -251,6 +265,10 @@ namespace MelteRio.GeoSite.UI
             PointPrefixPanel.Children.Add(PointPrefixText);
             PointPrefixPanel.Children.Add(ApplyPointPrefixButton);
 
+            LayoutChoices(MappingModeCombo, "Coordinates", "Bearings and distances");
+            LayoutChoices(MappingUnitsCombo, "Metres", "Feet", "Centimetres", "Millimetres");
+            FirstColumnText.ToolTip = SecondColumnText.ToolTip = PointColumnText.ToolTip = "Column number (1 = first)";
+            SkipRowsText.ToolTip = "Rows to skip at the top";
             AdvancedMappingControls.Children.Add(MappingModeCombo);
             AdvancedMappingControls.Children.Add(MappingUnitsCombo);
             AdvancedMappingControls.Children.Add(FirstColumnLabel);
@@ -275,6 +293,7 @@ namespace MelteRio.GeoSite.UI
                 RawCellsText,
                 AdvancedMappingControls);
 
+            DatasetWarningsExpander.Header = "Warnings";
             DatasetWarningsExpander.Content = DatasetWarningsText;
 
             LoadScroll.PreviewMouseWheel += LoadWheel;
@@ -292,8 +311,15 @@ namespace MelteRio.GeoSite.UI
             AddPointButton.Click += AddPoint_Click;
             RemovePointButton.Click += RemovePoint_Click;
             ConfirmOcrReviewButton.Click += ConfirmOcrReview_Click;
+            ValidateButton.Content = "Validate";
             ValidateButton.Click += Validate_Click;
+            CreateButton.Content = "Create";
             CreateButton.Click += Create_Click;
+            // The points the window edits and validates: name, number and coordinates in metres.
+            PointsGrid.AutoGenerateColumns = false;
+            PointsGrid.SetBinding(ItemsControl.ItemsSourceProperty, new Binding());
+            foreach (var (column, property) in new[] { ("Point", "Label"), ("No.", "Number"), ("East (m)", "EastingMeters"), ("North (m)", "NorthingMeters") })
+                PointsGrid.Columns.Add(new DataGridTextColumn { Header = column, Binding = new Binding(property) { ValidatesOnExceptions = true, NotifyOnValidationError = true } });
             var pointsPage = LayoutColumn(
                 LayoutRow(PasteSourceButton, ManualDraftButton, AddPointButton, RemovePointButton),
                 ManualHintText,
@@ -303,8 +329,15 @@ namespace MelteRio.GeoSite.UI
                 LayoutRow(ConfirmOcrReviewButton, ValidateButton, CreateButton));
 
             // Load: curves
+            CurveStartCombo.DisplayMemberPath = nameof(Models.SurveyPoint.DisplayId);
             CurveStartCombo.SelectionChanged += CurveStart_Changed;
+            CurveCenterEastText.ToolTip = "Centre east (m)";
+            CurveCenterNorthText.ToolTip = "Centre north (m)";
+            CurveRadiusText.ToolTip = "Radius (m)";
+            LayoutChoices(CurveDirectionCombo, "From geometry", "Counter-clockwise", "Clockwise");
+            CurveConfirmReviewButton.Content = "Confirm review";
             CurveConfirmReviewButton.Click += ConfirmOcrReview_Click;
+            CurveCreateButton.Content = "Create";
             CurveCreateButton.Click += CreateGeo_Click;
             var curvesPage = LayoutColumn(
                 LayoutRow(CurveStartCombo, CurveEndText),
@@ -318,6 +351,20 @@ namespace MelteRio.GeoSite.UI
             LoadTabs.Items.Add(LayoutTab("Curves", curvesPage));
 
             // Locate: control point and base coordinates
+            UseDerroteroControlRadio.Content = "Traverse point";
+            UseManualControlRadio.Content = "Manual";
+            GeoControlPointCombo.DisplayMemberPath = nameof(Models.SurveyPoint.DisplayId);
+            GeoControlEastText.ToolTip = BaseEastText.ToolTip = "East (m)";
+            GeoControlNorthText.ToolTip = BaseNorthText.ToolTip = "North (m)";
+            GeoControlElevationText.ToolTip = BaseElevationText.ToolTip = "Elevation (m)";
+            UseSourceControlButton.Content = "Use source P1";
+            ClearPointButton.Content = "Clear";
+            SelectPointButton.Content = "Pick point";
+            GeoButton.Content = "Georeference and create";
+            LoadAnchorButton.Content = "Load into base point";
+            AlignSurveyCheck.Content = "Also align survey point";
+            AlignSurveyButton.Content = "Align survey point";
+            SetBaseCoordinatesButton.Content = "Set base point";
             UseDerroteroControlRadio.Checked += GeoControlMode_Changed;
             UseManualControlRadio.Checked += GeoControlMode_Changed;
             GeoControlPointCombo.SelectionChanged += GeoControlPointCombo_SelectionChanged;
@@ -345,6 +392,12 @@ namespace MelteRio.GeoSite.UI
                 SetBaseCoordinatesButton);
 
             // Locate: north
+            CompassCanvas.Width = CompassCanvas.Height = 360;
+            TrueNorthInputText.ToolTip = "True north angle (degrees)";
+            ProjectNorthRotationInputText.ToolTip = "Project north rotation (degrees)";
+            ApplyTrueNorthButton.Content = "Apply true north";
+            CaptureProjectReferenceButton.Content = "Pick reference";
+            RotateProjectNorthButton.Content = "Rotate project north";
             ApplyTrueNorthButton.Click += ApplyTrueNorth_Click;
             ProjectNorthRotationInputText.TextChanged += ProjectNorthRotation_TextChanged;
             CaptureProjectReferenceButton.Click += CaptureProjectReference_Click;
@@ -358,7 +411,8 @@ namespace MelteRio.GeoSite.UI
                     LayoutButton("-", TrueNorthMinus_Click),
                     TrueNorthInputText,
                     LayoutButton("+", TrueNorthPlus_Click),
-                    ApplyTrueNorthButton),
+                    ApplyTrueNorthButton,
+                    LayoutButton("Pick two points", CaptureTrueNorth_Click)),
                 LayoutRow(
                     LayoutButton("-", ProjectNorthMinus_Click),
                     ProjectNorthRotationInputText,
@@ -367,20 +421,35 @@ namespace MelteRio.GeoSite.UI
                     LayoutButton("-90°", ProjectNorthMinus90_Click),
                     LayoutButton("0°", ProjectNorthZero_Click),
                     LayoutButton("+90°", ProjectNorthPlus90_Click)),
-                LayoutRow(CaptureProjectReferenceButton, RotateProjectNorthButton));
+                LayoutRow(CaptureProjectReferenceButton, LayoutButton("Pick axis", CaptureProjectNorth_Click), RotateProjectNorthButton));
 
             LocateTabs.Items.Add(LayoutTab("Control", controlPage));
             LocateTabs.Items.Add(LayoutTab("North", northPage));
 
             // Documentation: existing traverses, line style, plans and annotation
             ExistingTraverseCombo.SelectionChanged += ExistingTraverse_Changed;
+            LineColorText.ToolTip = "Line colour: #RRGGBB or R, G, B";
+            LineWeightText.ToolTip = "Line weight (1–16)";
+            LinePatternCombo.ToolTip = "Line pattern";
+            ReferenceProjectCombo.ToolTip = "Copy the style from an open project";
             LineColorText.TextChanged += LineColor_Changed;
             ColorPreview.Child = ColorPreviewText;
+            PlanAllCheck.Content = "All polygons";
+            PlanTraverseList.SelectionMode = SelectionMode.Extended;
+            PlanTraverseList.ItemTemplate = PlanTraverseRow();
+            LayoutChoices(PlanModeCombo, "One plan per polygon", "Combined plan");
+            PlanLevelCombo.ToolTip = "Plan level";
+            PlanScaleText.Text = "100";
+            PlanScaleText.ToolTip = "View scale 1:N (N from 1 to 10000)";
+            PlanLabelText.ToolTip = "Plan name";
+            CreatePlanButton.Content = "Create plans";
             PlanAllCheck.Checked += PlanScope_Changed;
             PlanAllCheck.Unchecked += PlanScope_Changed;
             PlanTraverseList.SelectionChanged += PlanSelection_Changed;
             CreatePlanButton.Click += CreatePolygonPlans_Click;
 
+            PointTextTypeCombo.DisplayMemberPath = nameof(Models.CatalogOption.DisplayLabel);
+            PointCircleDiameterText.Text = "1.5";
             DocumentationCoordinatesRadio.Checked += DocumentationModeChanged;
             DocumentationPointsRadio.Checked += DocumentationModeChanged;
             DocumentationCompactRadio.Checked += DocumentationModeChanged;
@@ -394,7 +463,18 @@ namespace MelteRio.GeoSite.UI
                 LayoutRow(DocumentationCoordinatesRadio, DocumentationPointsRadio, DocumentationCompactRadio),
                 PointNamesOnlyCheck,
                 PointTextSettings);
+            DocumentationCoordinatesRadio.IsChecked = true;
 
+            DocumentationAllViewsCheck.Content = "All views";
+            DocumentationViewList.SelectionMode = SelectionMode.Extended;
+            DocumentationViewList.DisplayMemberPath = nameof(Models.CatalogOption.DisplayLabel);
+            AreaTypeCombo.ToolTip = "Area text type";
+            BearingTypeCombo.ToolTip = "Bearing type";
+            CoordinateTypeCombo.ToolTip = "Coordinate type";
+            NorthTypeCombo.ToolTip = "North symbol type";
+            PlaceManualNorthCheck.Content = "Place north symbol";
+            AnnotationOffsetText.ToolTip = "Annotation offset (paper mm, above 0 and up to 100)";
+            GenerateDocumentationButton.Content = "Document";
             DocumentationAllViewsCheck.Checked += DocumentationScope_Changed;
             DocumentationAllViewsCheck.Unchecked += DocumentationScope_Changed;
             DocumentationViewList.SelectionChanged += DocumentationSelection_Changed;
@@ -412,10 +492,10 @@ namespace MelteRio.GeoSite.UI
                         LayoutButton("Load", LoadExisting_Click)),
                     LayoutRow(LineColorText, ColorPreview),
                     LayoutRow(
-                        LayoutButton(null, ColorPreset_Click),
-                        LayoutButton(null, ColorPreset_Click),
-                        LayoutButton(null, ColorPreset_Click),
-                        LayoutButton(null, ColorPreset_Click)),
+                        LayoutColorPreset("#0080FF"),
+                        LayoutColorPreset("#E12D39"),
+                        LayoutColorPreset("#00A651"),
+                        LayoutColorPreset("#000000")),
                     LayoutRow(LineWeightText, LinePatternCombo, ReferenceProjectCombo),
                     LayoutRow(
                         LayoutButton("Refresh", RefreshCatalog_Click),
@@ -444,6 +524,13 @@ namespace MelteRio.GeoSite.UI
 
             // Tables
             TableTraverseCombo.SelectionChanged += TableTraverse_Changed;
+            TableTraverseCombo.ToolTip = "Polygon";
+            TableAllCheck.Content = "All polygons";
+            TableSiteText.ToolTip = "Site name on the table";
+            TableAdditionalCheck.Content = "Additional view";
+            TableViewCombo.ToolTip = "Table view";
+            CreateTableButton.Content = "Create tables";
+            RegenerateTableButton.Content = "Regenerate tables";
             TableAllCheck.Checked += TableScope_Changed;
             TableAllCheck.Unchecked += TableScope_Changed;
             CreateTableButton.Click += GenerateConstructionTables_Click;
@@ -490,6 +577,7 @@ namespace MelteRio.GeoSite.UI
 
             WindowFrame.Child = root;
             Content = WindowFrame;
+            Window_StateChanged(this, EventArgs.Empty);
         }
 
         private static StackPanel LayoutColumn(params UIElement[] children) => LayoutStack(Orientation.Vertical, children);
@@ -509,6 +597,54 @@ namespace MelteRio.GeoSite.UI
             var button = new Button { Content = content };
             button.Click += handler;
             return button;
+        }
+
+        /// <summary>A combo's fixed choices, read by position; the first is chosen.</summary>
+        private static void LayoutChoices(ComboBox combo, params object[] choices)
+        {
+            foreach (var choice in choices)
+                combo.Items.Add(choice);
+            combo.SelectedIndex = 0;
+        }
+
+        /// <summary>A colour preset: its Tag holds the colour text LineColorText takes, and it shows that colour.</summary>
+        private Button LayoutColorPreset(string hex)
+        {
+            var button = LayoutButton(null, ColorPreset_Click);
+            button.Tag = button.ToolTip = hex;
+            button.Width = 28;
+            button.Background = (Brush)new BrushConverter().ConvertFromString(hex)!;
+            return button;
+        }
+
+        /// <summary>
+        /// A polygon in the plan list: its label, its own scale and a preset combo (first item without Tag,
+        /// the others with the scale text in Tag) that PlanScalePreset_Changed copies into ViewScale.
+        /// </summary>
+        private DataTemplate PlanTraverseRow()
+        {
+            var row = new FrameworkElementFactory(typeof(StackPanel));
+            row.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+            var label = new FrameworkElementFactory(typeof(TextBlock));
+            label.SetBinding(TextBlock.TextProperty, new Binding(nameof(Models.ExistingTraverse.DisplayLabel)));
+            row.AppendChild(label);
+            var scale = new FrameworkElementFactory(typeof(TextBox));
+            scale.SetBinding(TextBox.TextProperty, new Binding(nameof(Models.ExistingTraverse.ViewScale)) { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+            scale.SetValue(FrameworkElement.MinWidthProperty, 48.0);
+            scale.SetValue(FrameworkElement.ToolTipProperty, "This polygon's scale 1:N (blank: the common scale)");
+            row.AppendChild(scale);
+            var presets = new FrameworkElementFactory(typeof(ComboBox));
+            presets.AddHandler(Selector.SelectionChangedEvent, new SelectionChangedEventHandler(PlanScalePreset_Changed));
+            foreach (var preset in new[] { "", "100", "200", "250", "500", "1000" })
+            {
+                var item = new FrameworkElementFactory(typeof(ComboBoxItem));
+                item.SetValue(ContentControl.ContentProperty, preset.Length == 0 ? "Scale" : "1:" + preset);
+                if (preset.Length > 0) item.SetValue(FrameworkElement.TagProperty, preset);
+                presets.AppendChild(item);
+            }
+            presets.SetValue(Selector.SelectedIndexProperty, 0);
+            row.AppendChild(presets);
+            return new DataTemplate { VisualTree = row };
         }
 
         private static TabItem LayoutTab(string header, object content) => new() { Header = header, Content = content };

@@ -181,7 +181,7 @@ namespace MelteRio.GeoSite.UI
             BaseNorthText.Text = n1.ToString("F3", CultureInfo.InvariantCulture);
             BaseElevationText.Text = z1.ToString("F3", CultureInfo.InvariantCulture);
             MainTabs.SelectedIndex = 1;
-            LocateTabs.SelectedIndex = 1;
+            LocateTabs.SelectedIndex = 0;
             SetStatus("Coordenada de control cargada en Puntos Base.");
         }
         private void SetBaseCoordinates_Click(object sender, RoutedEventArgs e)

@@ -22,7 +22,7 @@ public partial class GeoSiteWindow
 
     private void EnsureDocumentationAssetsIfNeeded()
     {
-        if (MainTabs.SelectedIndex != 6 || _previewMode || _busy || RequiresAccess ||
+        if (MainTabs.SelectedIndex != 2 || _previewMode || _busy || RequiresAccess ||
             _documentationAssetsRequested || HasDocumentationAssets)
             return;
         _documentationAssetsRequested = true;
@@ -138,7 +138,7 @@ public partial class GeoSiteWindow
         RaiseRequest(
             new GeoSiteRequest {
                 Type = GeoSiteRequestType.RefreshProjectCatalog,
-                PrepareDocumentationAssets = MainTabs.SelectedIndex == 6
+                PrepareDocumentationAssets = MainTabs.SelectedIndex == 2
             },
             "Leyendo linderos y tipos del proyecto…");
     }
