@@ -65,7 +65,7 @@ public partial class GeoSiteWindow
 
     /// <summary>
     /// Shows the arrival table: its rows, sides derived from the vertices, headers in the current language;
-    /// the window is left in compact mode with the mapping panel open, and a person's edits are followed.
+    /// the window is left in compact mode, and a person's edits are followed.
     /// </summary>
     private void ShowArrivalTable()
     {
@@ -76,7 +76,6 @@ public partial class GeoSiteWindow
         _compactSource = true;
         ArrivalGroupHeader.Visibility = Visibility.Visible;
         PointsGrid.Visibility = AdvancedMappingControls.Visibility = MappingIntro.Visibility = Visibility.Collapsed;
-        ColumnMappingPanel.IsExpanded = true;
         _sourceCellsTable.RowChanged -= SourceCellsEdited;
         _sourceCellsTable.RowChanged += SourceCellsEdited;
         _sourceCellsTable.RowDeleted -= SourceCellsEdited;

@@ -266,6 +266,7 @@ public partial class GeoSiteWindow : Window
         CoordinateOrderPanel.Visibility = CompactCoordinateOrder.Visibility = Visibility.Collapsed;
         SourceFileText.Text = UiLanguage.Current.Choose("Derrotero manual", "Manual survey");
         MappingHeader.Text = UiLanguage.Current.Choose("Tabla de datos", "Data table");
+        ColumnMappingPanel.IsExpanded = true;
         SourceStatusText.Text = UiLanguage.Current.Choose("Y = Norte · X = Este. La fila final repite el cierre.", "Y = Northing · X = Easting. The final row repeats the closure.");
         ShowArrivalTable();
         UpdateMetrics(false);
