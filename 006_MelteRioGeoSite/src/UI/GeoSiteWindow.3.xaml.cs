@@ -242,6 +242,7 @@ namespace MelteRio.GeoSite.UI
             AddToGridColumn(ArrivalGroupHeader, ArrivalDistanceHeader, 2);
             AddToGridColumn(ArrivalGroupHeader, ArrivalCoordinateHeader, 3);
 
+            SourceRowsGrid.RowBackground = (Brush)FindResource("Surface");
             SourceRowsGrid.BeginningEdit += ArrivalBeginningEdit;
             SourceRowsGrid.AutoGeneratingColumn += SourceColumnGenerated;
             SourceRowsGrid.LayoutUpdated += SourceGridLayoutUpdated;
@@ -557,6 +558,7 @@ namespace MelteRio.GeoSite.UI
                 OperationResultTitle,
                 OperationResultScroll,
                 LayoutButton("×", DismissOperationResult_Click));
+            LicenseButton.Background = (Brush)FindResource("BlueDark");
             LicenseButton.Click += License_Click;
             TrialButton.Click += Trial_Click;
             BuyLicenseButton.Click += BuyLicense_Click;

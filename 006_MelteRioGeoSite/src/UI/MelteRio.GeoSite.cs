@@ -269,6 +269,7 @@ public partial class GeoSiteWindow : Window
         ColumnMappingPanel.IsExpanded = true;
         SourceStatusText.Text = UiLanguage.Current.Choose("Y = Norte · X = Este. La fila final repite el cierre.", "Y = Northing · X = Easting. The final row repeats the closure.");
         ShowArrivalTable();
+        LoadTabs.SelectedIndex = 0;
         UpdateMetrics(false);
         SetBusy(false);
     }
