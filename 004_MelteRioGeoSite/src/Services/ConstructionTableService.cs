@@ -398,7 +398,7 @@ public static class ConstructionTableService{
    name=$"{name}_{signature}";
    var existing=new FilteredElementCollector(doc).OfClass(typeof(TextNoteType)).Cast<TextNoteType>().FirstOrDefault(t=>t.Name==name);if(existing!=null)return existing.Id;
    var type=(TextNoteType)seed.Duplicate(name);var color=ParseColor(hex);
-   type.get_Parameter(BuiltInParameter.TEXT_FONT)?.Set(style.FontFor(role));type.get_Parameter(BuiltInParameter.TEXT_SIZE)?.Set(Mm(size));type.get_Parameter(BuiltInParameter.TEXT_COLOR)?.Set(color.Red|color.Green<<8|color.Blue<<16);type.get_Parameter(BuiltInParameter.TEXT_BACKGROUND)?.Set(0);type.get_Parameter(BuiltInParameter.TEXT_BOX_VISIBILITY)?.Set(0);type.get_Parameter(BuiltInParameter.LEADER_LINE_VISIBILITY)?.Set(1);type.get_Parameter(BuiltInParameter.TEXT_WIDTH_SCALE)?.Set(1.0);return type.Id;
+   type.get_Parameter(BuiltInParameter.TEXT_FONT)?.Set(style.FontFor(role));type.get_Parameter(BuiltInParameter.TEXT_SIZE)?.Set(Mm(size));type.get_Parameter(BuiltInParameter.TEXT_COLOR)?.Set(color.Red|color.Green<<8|color.Blue<<16);type.get_Parameter(BuiltInParameter.TEXT_BACKGROUND)?.Set(1);type.get_Parameter(BuiltInParameter.TEXT_BOX_VISIBILITY)?.Set(0);type.get_Parameter(BuiltInParameter.LEADER_LINE_VISIBILITY)?.Set(1);type.get_Parameter(BuiltInParameter.TEXT_WIDTH_SCALE)?.Set(1.0);return type.Id;
   }
   return (Create("FENDELOR_CUADRO_TITULO",style.TitleSize,style.TitleColor,"title"),Create("FENDELOR_CUADRO_ENCABEZADO",style.HeaderSize,style.HeaderColor,"header"),Create("FENDELOR_CUADRO_DATO",style.BodySize,style.BodyColor,"body"));
  }
