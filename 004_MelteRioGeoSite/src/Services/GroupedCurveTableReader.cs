@@ -149,7 +149,7 @@ internal static class GroupedCurveTableReader
         string content = string.Join(" ", details.SelectMany(row => row));
         double? radius = ReadNumber(content, "(?:RADIO|RADIUS)");
         double? length = ReadNumber(content, @"(?:LONG\.?\s*(?:DE\s+)?CURVA|LONGITUD(?:\s+DE\s+CURVA)?)");
-        var deltaMatch = System.Text.RegularExpressions.Regex.Match(content, @"(?:DELTA|Δ)\s*[:=]?\s*(\d+(?:[.,]\d+)?)\s*°(?:\s*(\d+)\s*['′])?(?:\s*(\d+(?:[.,]\d+)?)\s*[\""″])?", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        var deltaMatch = System.Text.RegularExpressions.Regex.Match(content, @"(?:DELTA|Δ|∆)\s*[:=]?\s*(\d+(?:[.,]\d+)?)\s*°(?:\s*(\d+)\s*['′])?(?:\s*(\d+(?:[.,]\d+)?)\s*[\""″])?", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         // For example, 12° 30' 36" gives 12 + 0.5 + 0.01 = 12.51 degrees.
         double? delta = deltaMatch.Success ? Decimal(deltaMatch.Groups[1].Value) + Decimal(deltaMatch.Groups[2].Value) / 60d + Decimal(deltaMatch.Groups[3].Value) / 3600d : null;
         if (length is null && delta is null) throw new InvalidOperationException("Indica delta o longitud de curva para distinguir los dos sentidos del arco.");
