@@ -83,7 +83,7 @@ internal static class TraverseReviewDrawing
                 start.DistanceTo(end) <= doc.Application.ShortCurveTolerance)
                 continue;
             Curve curve;
-            if (segment.Start.OutgoingArc is not null)
+            if (segment.Start.OutgoingArc is not null && !segment.UnresolvedArc)
             {
                 // Arc through the midpoint of the resolved survey arc.
                 var mid = SurveyArcMath.Resolve(segment.Start, segment.End).At(0.5);
