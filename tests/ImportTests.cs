@@ -45,6 +45,19 @@ public class ImportTests
         Assert.Equal(5000, dataset.CalculatedAreaSquareMeters, 6);
     }
 
+    // Seconds closed by two apostrophes, as layouts write them; OCR may also read the degree sign as 0.
+    [Fact]
+    public void BearingsWithSecondsClosedByTwoApostrophesAreRead()
+    {
+        var result = DerroteroImportService.Import(Write("rumbos-apostrofos.txt",
+            "EST\tPV\tRUMBO\tDISTANCIA\n1\t2\tN 90°00'00'' E\t100.00\n2\t3\tN 00°00'00'' E\t50.00\n3\t4\tS 90°00'00'' W\t100.00\n4\t1\tS 00°00'00'' E\t50.00\n"));
+        Assert.Equal("1:0,0 2:100,0 3:100,50 4:0,50", Points(result));
+
+        var ocr = BearingTraverseService.Read("plano.pdf", [["S 28044'42'' E", "10"]], 0, 1, "", ocr: true);
+        Assert.Single(ocr.Rows);
+        Assert.Contains("Fila 1: posible ° leído como 0. Fuente «S 28044'42'' E» → interpretación «S 28°44'42\" E». Confirma en la imagen.", ocr.Warnings);
+    }
+
     [Fact]
     public void CurveRowAddsItsArcToAreaAndPerimeter()
     {

@@ -16,7 +16,7 @@ public static class BearingTraverseService
         var ocrDms = Regex.Match(body, @"^(\d{1,3})\s+(\d{1,2})\s+(\d{1,2}(?:[.,]\d+)?)$");
         if (ocrDms.Success)
             body = $"{ocrDms.Groups[1].Value}°{ocrDms.Groups[2].Value}'{ocrDms.Groups[3].Value}\"";
-        var dms = Regex.Match(body, @"^(\d{1,3})\s*(?:°|\s)\s*(\d{1,2})\s*(?:'|\s)\s*(\d{1,2}(?:[.,]\d+)?)?\s*[""']?$");
+        var dms = Regex.Match(body, @"^(\d{1,3})\s*(?:°|\s)\s*(\d{1,2})\s*(?:'|\s)\s*(\d{1,2}(?:[.,]\d+)?)?\s*(?:''|[""'])?$");
         if (dms.Success)
         {
             double s2 = 0;
@@ -51,7 +51,7 @@ public static class BearingTraverseService
             // is interpreted conservatively as S 28°44'42" E, but the row remains under review.
             if (ocr && !TryAzimuth(bearingText, out _))
             {
-                var zeroDegree = Regex.Match(bearingText.Trim(), @"^([NS])\s*(\d{1,2})0(\d{2})\s*'\s*(\d{2}(?:[.,]\d+)?)\s*""?\s*([EOW])$", RegexOptions.IgnoreCase);
+                var zeroDegree = Regex.Match(bearingText.Trim(), @"^([NS])\s*(\d{1,2})0(\d{2})\s*'\s*(\d{2}(?:[.,]\d+)?)\s*(?:''|"")?\s*([EOW])$", RegexOptions.IgnoreCase);
                 if (zeroDegree.Success)
                 {
                     var candidate = $"{zeroDegree.Groups[1].Value} {zeroDegree.Groups[2].Value}°{zeroDegree.Groups[3].Value}'{zeroDegree.Groups[4].Value}\" {zeroDegree.Groups[5].Value}";
