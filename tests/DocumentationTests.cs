@@ -51,6 +51,21 @@ public class DocumentationTests
         Assert.Equal(generated.Count, report.Created);
     }
 
+    // With 2.5 mm coordinate text, every edge of the lot is under six text heights on paper at 1:5000.
+    [Fact]
+    public void EdgesSmallForTheCoordinateTextAreWarnedOf()
+    {
+        var (doc, _, request) = Documented();
+        doc.ActiveView.Scale = 5000;
+        using var tx = new Transaction(doc, "documentation");
+        tx.Start();
+        doc.GetElement(new ElementId(request.CoordinateTypeId))!.get_Parameter(BuiltInParameter.TEXT_SIZE).Set(2.5 / 304.8);
+        var report = DocumentationService.GenerateForViews(doc, request).Single().Result;
+        tx.Commit();
+
+        Assert.Contains(report.Warnings, w => w.StartsWith("A escala 1:5000, 4 tramos quedan muy pequeños"));
+    }
+
     [Fact]
     public void DocumentationTypesAreCopiedFromThePackageLibrary()
     {

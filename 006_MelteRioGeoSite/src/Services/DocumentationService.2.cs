@@ -45,7 +45,7 @@ public static partial class DocumentationService
                 .get_Parameter(BuiltInParameter.TEXT_SIZE)?.AsDouble()
                 ?? UnitUtils.ConvertToInternalUnits(2.5, UnitTypeId.Millimeters);
             var everySegment = allSegments.Values.SelectMany(s => s).ToList();
-            int small = everySegment.Count(s => s.Length * view.Scale < 6 * size);
+            int small = everySegment.Count(s => s.Length / view.Scale < 6 * size);
             if (small >= Math.Max(3, everySegment.Count / 4))
                 report.Warnings.Add(UiLanguage.Current.Choose(
                     $"A escala 1:{view.Scale}, {small} tramos quedan muy pequeños respecto al texto de coordenadas. Usa una escala con más detalle o una vista de detalle si la documentación queda congestionada. Se conserva el tipo elegido.",
