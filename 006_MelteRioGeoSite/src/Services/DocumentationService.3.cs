@@ -289,7 +289,7 @@ public static partial class DocumentationService
             {
                 var candidateElbow = target + new Point(0, _offset * multiple * side);
                 var candidateHead = candidateElbow + new Point(_offset * 6 * horizontal, 0);
-                var body = ShiftCrowded(old, candidateElbow - elbow);
+                var body = ShiftCrowded(old, candidateHead - head);
                 candidates.Add((candidateHead, candidateElbow,
                     CrowdingCost(body, new[] { (target, candidateElbow), (candidateElbow, candidateHead) }) * 1000 + multiple));
             }
