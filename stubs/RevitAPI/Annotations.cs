@@ -112,6 +112,7 @@ namespace Autodesk.Revit.DB
         public Reference(Element element) => ElementId = element.Id;
         public ElementId ElementId { get; }
         public XYZ? GlobalPoint { get; internal init; }
+        public bool EqualTo(Reference other) => ElementId == other.ElementId && Equals(GlobalPoint, other.GlobalPoint);
     }
 
     public abstract class Location { }

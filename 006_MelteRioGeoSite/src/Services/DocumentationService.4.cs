@@ -18,7 +18,7 @@ public static partial class DocumentationService
             foreach(IndependentTag tag in new FilteredElementCollector(_doc, _view.Id).OfClass(typeof(IndependentTag)).Cast<IndependentTag>().Where(t=>t.IsTagVisibleInView(_view)).ToList())
             {
                 var reference = tag.GetTaggedReferences().FirstOrDefault();
-                if(reference==null) continue;
+                if(reference==null||!tag.HasLeader||tag.LeaderEndCondition!=LeaderEndCondition.Free) continue;
                 var head=tag.TagHeadPosition;
                 var start=Project(tag.GetLeaderEnd(reference));
                 var armBox=CalloutTextBox(tag);
@@ -63,7 +63,8 @@ public static partial class DocumentationService
                 &&Math.Abs(actual.Bottom-expected.Bottom)<=tolerance&&Math.Abs(actual.Top-expected.Top)<=tolerance;
             foreach(var tag in new FilteredElementCollector(_doc,_view.Id).OfClass(typeof(IndependentTag)).Cast<IndependentTag>().Where(t=>t.IsTagVisibleInView(_view)).ToList())
             {
-                var segment=_segments.FirstOrDefault(s=>s.TagReference.Equals(tag.GetTaggedReferences().FirstOrDefault()));
+                var tagged=tag.GetTaggedReferences().FirstOrDefault();
+                var segment=tagged==null?null:_segments.FirstOrDefault(s=>s.TagReference?.EqualTo(tagged)==true);
                 if(segment==null)continue;
                 var center=Project(tag.TagHeadPosition);
                 double angle=tag.RotationAngle;
@@ -81,10 +82,10 @@ public static partial class DocumentationService
                 var bounds=Bounds(Rotated(center));
                 if(!Fits(exact,bounds))
                 {GeoSiteLog.Write("BEARING_COMPACT_FRAME_SKIPPED",$"Tag={tag.Id.Value}; native footprint could not be verified");continue;}
-                var a=Project(segment.A);var z=Project(segment.Z);var normal=new Point(-(z-a).Y/(z-a).Length,(z-a).X/(z-a).Length);int sign=(Rotated(center).Average(p=>p.X)>=0?1:-1);
-                double currentGap=Rotated(center).Min(p=>p.X);if(currentGap<=clearance+tolerance)continue;
+                var a=Project(segment.A);var z=Project(segment.Z);var normal=new Point(-(z-a).Y/(z-a).Length,(z-a).X/(z-a).Length);int sign=(Rotated(center).Average(p=>(p.X-a.X)*normal.X+(p.Y-a.Y)*normal.Y)>=0?1:-1);
+                double currentGap=Rotated(center).Min(p=>sign*((p.X-a.X)*normal.X+(p.Y-a.Y)*normal.Y));if(currentGap<=clearance+tolerance)continue;
                 var head=center+normal*((clearance-currentGap)*sign);var polygon=Rotated(head);if(_crop!=null&&!polygon.All(p=>DocumentationLayout.Contains(_crop,p)))continue;
-                if(_occupied.Any(o=>o.Value.Intersects(Bounds(polygon))||LineBoundaryClearance.Hits(Bounds(polygon),o.Value,0)))continue;
+                if(_occupied.Where(o=>o.Key!=tag.Id.Value).Any(o=>o.Value.Intersects(Bounds(polygon))||LineBoundaryClearance.Hits(Bounds(polygon),o.Value,0)))continue;
                 if(_edges.Any(e=>DocumentationLayout.Hits(polygon,e.A,e.B))||_leaders.Any(e=>DocumentationLayout.Hits(polygon,e.A,e.B)))continue;
                 using var transaction=new SubTransaction(_doc);transaction.Start();
                 tag.TagHeadPosition=Unproject(head,0);_doc.Regenerate();
