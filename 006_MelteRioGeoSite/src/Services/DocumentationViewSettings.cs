@@ -82,7 +82,8 @@ internal static class DocumentationViewSettings
             var TextType = generated.OfType<IndependentTag>().FirstOrDefault()?.GetTypeId().Value ?? Cell("3DS_BEARING", "3DS_CUADRANTAL");
             var AreaType = generated.OfType<TextNote>().FirstOrDefault(t => !RoutedCoordinateService.IsPart(t) && t.Text.Contains("m² =", StringComparison.Ordinal))?.GetTypeId().Value ??
                            new FilteredElementCollector(doc).OfClass(typeof(TextNoteType)).Cast<TextNoteType>().Single(t => t.Name == "3DS_ARIAL_6.00 mm").Id.Value;
-            var NorthType = generated.OfType<FamilyInstance>().FirstOrDefault(f => !RoutedCoordinateService.IsPart(f))?.GetTypeId().Value ??
+            var NorthType = new FilteredElementCollector(doc, view.Id).WhereElementIsNotElementType().OfType<FamilyInstance>()
+                                .FirstOrDefault(f => DocumentationService.GeneratedBoundary(f) is not null && !RoutedCoordinateService.IsPart(f))?.GetTypeId().Value ??
                             Cell("3DS_NORTH", "3DS_NORTH_CENTRAL");
             settings = new Settings(
                 TextType, GenericCoordinate,
