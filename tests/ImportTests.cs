@@ -58,6 +58,14 @@ public class ImportTests
         Assert.Contains("Fila 1: posible ° leído como 0. Fuente «S 28044'42'' E» → interpretación «S 28°44'42\" E». Confirma en la imagen.", ocr.Warnings);
     }
 
+    // The window re-reads its edited table this way.
+    [Fact]
+    public void RowWithoutPointNameIsReportedByItsRowInTheFile()
+    {
+        var dataset = Assert.Single(DerroteroTableReader.ReadRows("lote", [["Vertice", "Este", "Norte"], ["1", "0", "0"], ["", "", ""], ["", "100", "0"], ["3", "100", "50"]], "CSV"));
+        Assert.StartsWith("Fila 4: falta el nombre del punto", Assert.Single(dataset.Errors));
+    }
+
     [Fact]
     public void CurveRowAddsItsArcToAreaAndPerimeter()
     {

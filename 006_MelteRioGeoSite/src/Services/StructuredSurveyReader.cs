@@ -20,7 +20,7 @@ public static class StructuredSurveyReader
             if (angle >= 0) { if (first < 0 && angle > 0 && SurveyColumnNames.Role(header.row[angle - 1]) == "DIR") first = angle - 1; if (last < 0 && angle + 1 < header.row.Count && SurveyColumnNames.Role(header.row[angle + 1]) == "DIR") last = angle + 1; }
             var data = rows.Skip(header.index + 1).Take(end - header.index - 1).Where(r => !r.All(string.IsNullOrWhiteSpace)).TakeWhile(r => !Regex.IsMatch(SurveyColumnNames.Key(string.Join(" ", r)), "^(AREA|TOTAL|PERIMETRO|SUPERFICIE|NOTA|OBSERVACION)")).ToList();
             var invalidRows = data.Select((row, index) => (row, index)).Where(p => !ArrivalSurveyTable.IsIdentifier(Cell(p.row, id))).ToList();
-            if (invalidRows.Count > 0) { output.Add(new DerroteroDataset { Label = title, SourceKind = kind, RequiresReview = true, NeedsColumnMapping = true, SourceCells = rows.Select(r => r.ToList()).ToList(), Errors = invalidRows.Select(p => $"Fila {header.index + p.index + 2}: falta el nombre del punto o contiene caracteres no admitidos. Se conserva la fila original.").ToList() }); continue; }
+            if (invalidRows.Count > 0) { output.Add(new DerroteroDataset { Label = title, SourceKind = kind, RequiresReview = true, NeedsColumnMapping = true, SourceCells = rows.Select(r => r.ToList()).ToList(), Errors = invalidRows.Select(p => $"Fila {header.index + rows.Skip(header.index + 1).TakeWhile(r => !ReferenceEquals(r, p.row)).Count() + 2}: falta el nombre del punto o contiene caracteres no admitidos. Se conserva la fila original.").ToList() }); continue; }
             var vertices = new List<Vertex>(); foreach (var row in data) { var pid = Label(Cell(row, id)); if (vertices.All(v => v.Id != pid)) vertices.Add(new Vertex(pid, Cell(row, y), Cell(row, x))); }
             if (vertices.Count < 3) continue;
             var repeatedClosure = data.Count > vertices.Count && Label(Cell(data[0], id)) == Label(Cell(data[^1], id)); var duplicateClosure = repeatedClosure || (data.Count > 0 && Missing(Cell(data[0], bear)) && Missing(Cell(data[0], dist)) && Missing(Cell(data[0], angle)));
@@ -110,7 +110,7 @@ public static class StructuredSurveyReader
             // A source row that returns to V1 is source data, not an extra
             // survey leg; the opening vertex is marked as the closing point.
             if (repeatedClosure) data2.ExplicitClosingPoint = numbers[vertices[0].Id];
-            data2.Warnings.AddRange(warnings); output.Add(data2);
+            data2.Warnings.AddRange(warnings); data2.RequiresReview = data2.Warnings.Count > 0 || data2.Errors.Count > 0; output.Add(data2);
         }
         return output.Count > 0 ? output : null;
     }
