@@ -45,7 +45,7 @@ public sealed class SourceFilePicker : MelteRioWindow
             Body.RowDefinitions.Add(new RowDefinition { Height = length });
         }
         var places = new WrapPanel { Margin = new Thickness(0, 0, 0, 10) };
-        AddPlace("↑ SUBIR", () => Directory.GetParent(_directory)?.FullName ?? _directory);
+        AddPlace("↑ SUBIR", () => string.IsNullOrEmpty(_directory) ? _directory : Directory.GetParent(_directory)?.FullName ?? _directory);
         AddPlace("DESCARGAS", () => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"));
         AddPlace("DOCUMENTOS", () => Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments));
         AddPlace("ESCRITORIO", () => Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
