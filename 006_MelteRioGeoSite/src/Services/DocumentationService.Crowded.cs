@@ -266,8 +266,8 @@ public static partial class DocumentationService
             _doc.Regenerate();
             Mark(tag, line);
             AddOccupied(tag);
-            _leaders.Add(((long)tag.Id.Value, target, best.Elbow));
-            _leaders.Add(((long)tag.Id.Value, best.Elbow, best.Head));
+            _leaders.Add((tag.Id.Value, target, best.Elbow));
+            _leaders.Add((tag.Id.Value, best.Elbow, best.Head));
             report.Created++;
             Crowded($"rumbo {label}");
         }
@@ -304,9 +304,9 @@ public static partial class DocumentationService
                 throw new InvalidOperationException("Revit no conservó el prefijo de coordenadas.");
             Mark(tag, line);
             AddOccupied(tag);
-            _leaders.Add(((long)tag.Id.Value, target, best.Elbow));
-            _leaders.Add(((long)tag.Id.Value, best.Elbow, best.Head));
-            _generatedCoordinates[(long)tag.Id.Value] = new CoordinatePlacement(segment, typeId, line, prefix);
+            _leaders.Add((tag.Id.Value, target, best.Elbow));
+            _leaders.Add((tag.Id.Value, best.Elbow, best.Head));
+            _generatedCoordinates[tag.Id.Value] = new CoordinatePlacement(segment, typeId, line, prefix);
             report.Created++;
             Crowded($"coordenada {prefix.Trim()}");
         }
