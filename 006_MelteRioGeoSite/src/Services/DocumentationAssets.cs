@@ -26,13 +26,13 @@ public static class DocumentationAssets
         var coords = new FilteredElementCollector(target).OfClass(typeof(DimensionType)).Cast<DimensionType>()
             .Where(t => t.StyleType == DimensionStyleType.SpotCoordinate).Select(t => t.Name).ToHashSet();
         var notes = new FilteredElementCollector(target).OfClass(typeof(TextNoteType)).Cast<TextNoteType>().Select(t => t.Name).ToHashSet();
-        if (families.Contains("3DS_BEARING") && families.Contains("3DS_NORTH") && coords.Contains("3DS_COORD") && notes.Contains("3DS_ARIAL_6.00 mm")) return;
+        if (families.Contains("3DS_BEARING") && families.Contains(NorthFamilyName) && coords.Contains("3DS_COORD") && notes.Contains("3DS_ARIAL_6.00 mm")) return;
 
         var sourceDoc = target.Application.OpenDocumentFile(source);
         try
         {
             var ids = new FilteredElementCollector(sourceDoc).WhereElementIsElementType().Where(e =>
-                    e is FamilySymbol s && (s.FamilyName == "3DS_BEARING" || s.FamilyName == "3DS_NORTH") && !families.Contains(s.FamilyName) ||
+                    e is FamilySymbol s && (s.FamilyName == "3DS_BEARING" || s.FamilyName == NorthFamilyName) && !families.Contains(s.FamilyName) ||
                     e is DimensionType d && d.Name == "3DS_COORD" && !coords.Contains(d.Name) ||
                     e is TextNoteType n && n.Name == "3DS_ARIAL_6.00 mm" && !notes.Contains(n.Name))
                 .Select(e => e.Id).ToList();
@@ -96,7 +96,7 @@ public static class DocumentationAssets
 
     private static void NormalizeNorthTypes(Document doc)
     {
-        if (!new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().Any(s => s.FamilyName == "3DS_NORTH" && !s.Name.StartsWith("3DS_", StringComparison.Ordinal))) return;
+        if (!new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().Any(s => s.FamilyName == NorthFamilyName && !s.Name.StartsWith("3DS_", StringComparison.Ordinal))) return;
         using var tx = new Transaction(doc, "3DS GeoSite · Codificar tipos de norte");
         tx.Start();
         NormalizeNorthTypesInTransaction(doc);
@@ -106,7 +106,7 @@ public static class DocumentationAssets
     private static void NormalizeNorthTypesInTransaction(Document doc)
     {
         foreach (var symbol in new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
-            .Where(s => s.FamilyName == "3DS_NORTH" && !s.Name.StartsWith("3DS_", StringComparison.Ordinal)))
+            .Where(s => s.FamilyName == NorthFamilyName && !s.Name.StartsWith("3DS_", StringComparison.Ordinal)))
         {
             symbol.Name = symbol.Name == "Minimal North Arrow 2" ? "3DS_NORTH_CENTRAL" : "3DS_NORTH_" + symbol.Id.Value;
         }

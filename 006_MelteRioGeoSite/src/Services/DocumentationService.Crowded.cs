@@ -36,7 +36,7 @@ public static partial class DocumentationService
         }
         foreach (var instance in new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance))
                      .Cast<FamilyInstance>())
-            if (instance.Symbol.FamilyName == "3DS_NORTH" && DocumentationService.GeneratedBoundary(instance) != null
+            if (instance.Symbol.FamilyName == DocumentationAssets.NorthFamilyName && DocumentationService.GeneratedBoundary(instance) != null
                 && !RoutedCoordinateService.IsPart(instance))
                 OrientNorth(doc, instance);
     }

@@ -84,7 +84,7 @@ internal static class DocumentationViewSettings
                            new FilteredElementCollector(doc).OfClass(typeof(TextNoteType)).Cast<TextNoteType>().Single(t => t.Name == "3DS_ARIAL_6.00 mm").Id.Value;
             var NorthType = new FilteredElementCollector(doc, view.Id).WhereElementIsNotElementType().OfType<FamilyInstance>()
                                 .FirstOrDefault(f => DocumentationService.GeneratedBoundary(f) is not null && !RoutedCoordinateService.IsPart(f))?.GetTypeId().Value ??
-                            Cell("3DS_NORTH", "3DS_NORTH_CENTRAL");
+                            Cell(DocumentationAssets.NorthFamilyName, "3DS_NORTH_CENTRAL");
             settings = new Settings(
                 TextType, GenericCoordinate,
                 AreaType, NorthType, 3);
@@ -97,7 +97,7 @@ internal static class DocumentationViewSettings
             bool Name(TextNote item) => !RoutedCoordinateService.IsPart(item) && !item.Text.Contains("m²") &&
                 doc.GetElement(item.GetTypeId()).Name.StartsWith("3DS_ARIAL_", StringComparison.Ordinal);
             var Text = generated.OfType<TextNote>().FirstOrDefault(Name);
-            var Circle = generated.OfType<CurveElement>().FirstOrDefault(c => c.LineStyle?.Name == "3DS_POINT_CIRCLES" && c.GeometryCurve is Arc);
+            var Circle = generated.OfType<CurveElement>().FirstOrDefault(c => c.LineStyle?.Name == DocumentationService.PointCircleLineStyle && c.GeometryCurve is Arc);
             settings = settings with
             {
                 PointTextType = settings.PointTextAutoScale && Text is not null ? Text.GetTypeId().Value : settings.PointTextType,

@@ -150,7 +150,7 @@ public static class ProjectCatalogService
             catalog.PlanBoundaryIds = new FilteredElementCollector(doc).OfClass(typeof(PropertyLine))
                 .Where(l => planBoundaries.Contains(l.UniqueId)).Select(l => l.Id.Value).ToList();
         var style = doc.Settings.Categories[BuiltInCategory.OST_Lines].SubCategories.Cast<RevitCategory>()
-            .FirstOrDefault(c => c.Name == "3DS_PROPERTY_LINE");
+            .FirstOrDefault(c => c.Name == PropertyLineStyleService.StyleName);
         if (style is not null)
         {
             catalog.LineStyle = new()
