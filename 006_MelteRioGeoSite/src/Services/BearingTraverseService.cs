@@ -19,10 +19,10 @@ public static class BearingTraverseService
         var dms = Regex.Match(body, @"^(\d{1,3})\s*(?:°|\s)\s*(\d{1,2})\s*(?:'|\s)\s*(\d{1,2}(?:[.,]\d+)?)?\s*(?:''|[""'])?$");
         if (dms.Success)
         {
-            double s2 = 0;
-            if (dms.Groups[3].Success && !DerroteroTableReader.TryNumber(dms.Groups[3].Value, out s2)) return false;
-            int d = int.Parse(dms.Groups[1].Value), m = int.Parse(dms.Groups[2].Value); if (m >= 60 || s2 >= 60) return false;
-            degrees = d + m / 60d + s2 / 3600d;
+            double seconds = 0;
+            if (dms.Groups[3].Success && !DerroteroTableReader.TryNumber(dms.Groups[3].Value, out seconds)) return false;
+            int d = int.Parse(dms.Groups[1].Value), m = int.Parse(dms.Groups[2].Value); if (m >= 60 || seconds >= 60) return false;
+            degrees = d + m / 60d + seconds / 3600d;
         }
         else if (!DerroteroTableReader.TryNumber(body.TrimEnd('°'), out degrees)) return false;
         if (quadrant.Success)

@@ -14,7 +14,7 @@ public static partial class DocumentationService
     {
         public int SimplifyBearingLeaders(List<PropertyLine> lines)
         {
-            int fixed_ = 0;
+            int simplified = 0;
             foreach(IndependentTag tag in new FilteredElementCollector(_doc, _view.Id).OfClass(typeof(IndependentTag)).Cast<IndependentTag>().Where(t=>t.IsTagVisibleInView(_view)).ToList())
             {
                 var reference = tag.GetTaggedReferences().FirstOrDefault();
@@ -45,14 +45,14 @@ public static partial class DocumentationService
                     transaction.Commit();
                     _leaders.Add((tag.Id.Value,start,route.Bend));
                     _leaders.Add((tag.Id.Value,route.Bend,route.Attachment));
-                    accepted=true;fixed_++;
+                    accepted=true;simplified++;
                     GeoSiteLog.Write("BEARING_LEADER_SIMPLIFIED",JsonSerializer.Serialize(new{Tag=tag.Id.Value,RevitDiagonal=route.Diagonal,Start=start,Bend=route.Bend,Attachment=route.Attachment,Horizontal=true}));
                     break;
                 }
                 _occupied[tag.Id.Value]=armBox;
                 if(!accepted)_leaders.AddRange(oldEdges);
             }
-            return fixed_;
+            return simplified;
         }
         public void TightenBearings(List<PropertyLine> lines)
         {

@@ -87,30 +87,30 @@ public static class StructuredSurveyReader
                 usedNumbers.Add(nextNumber);
             }
             var coords = new List<List<string>> { new() { "V", "NORTE", "ESTE" } }; coords.AddRange(vertices.Select(v => new List<string> { numbers[v.Id].ToString(), v.Y, v.X }));
-            var data2 = DerroteroTableReader.ReadRowsCore(path, coords, kind, headers.Count > 1 ? $"{title} {headerNumber + 1}" : title).Single();
-            foreach (var point in data2.Points) { point.Label = vertices.First(v => numbers[v.Id] == point.Number).Id; point.Sequence = vertices.FindIndex(v => v.Id == point.Label) + 1; }
-            if (data2.Points.Count == vertices.Count)
+            var dataset = DerroteroTableReader.ReadRowsCore(path, coords, kind, headers.Count > 1 ? $"{title} {headerNumber + 1}" : title).Single();
+            foreach (var point in dataset.Points) { point.Label = vertices.First(v => numbers[v.Id] == point.Number).Id; point.Sequence = vertices.FindIndex(v => v.Id == point.Label) + 1; }
+            if (dataset.Points.Count == vertices.Count)
             {
                 // Per-leg distances connect the same vertices supplied in the
                 // coordinates that seed the individual derrotero viewer. Keep
                 // those separate and calculate the total from the same ordered
                 // coordinate path rather than by summing both representations.
-                try { var ordered = SurveyMath.OrderPoints(data2.Points); SurveyMath.Validate(ordered); data2.Errors.Clear(); data2.CalculatedAreaSquareMeters = SurveyMath.AreaSquareMeters(ordered); data2.CalculatedPerimeterMeters = SurveyMath.PerimeterMeters(ordered); } catch (InvalidOperationException error) { if (!data2.Errors.Contains(error.Message)) data2.Errors.Add(error.Message); }
+                try { var ordered = SurveyMath.OrderPoints(dataset.Points); SurveyMath.Validate(ordered); dataset.Errors.Clear(); dataset.CalculatedAreaSquareMeters = SurveyMath.AreaSquareMeters(ordered); dataset.CalculatedPerimeterMeters = SurveyMath.PerimeterMeters(ordered); } catch (InvalidOperationException error) { if (!dataset.Errors.Contains(error.Message)) dataset.Errors.Add(error.Message); }
             }
-            data2.SourceCells = rows.Skip(header.index).Take(end - header.index).Select(r => r.ToList()).ToList();
+            dataset.SourceCells = rows.Skip(header.index).Take(end - header.index).Select(r => r.ToList()).ToList();
             var rejected = data.Select((row, index) => (row, index)).Where(p => p.index != data.Count - 1 || Label(Cell(p.row, id)) != vertices[0].Id).Where(p => data.Take(p.index).Any(prior => Label(Cell(prior, id)) == Label(Cell(p.row, id)))).Select(p => p.row).ToList();
-            foreach (var rejectedRow in rejected) data2.Errors.Add($"El punto «{Label(Cell(rejectedRow, id))}» aparece más de una vez fuera del cierre. Revisa las filas originales.");
-            data2.EditableArrivalRows = leg.Rows.Cast<System.Data.DataRow>().Select(r => r.ItemArray.Select(v => v?.ToString() ?? "").ToList()).ToList(); SurveySourceMeasurements.Attach(data2.Points, data2.EditableArrivalRows);
+            foreach (var rejectedRow in rejected) dataset.Errors.Add($"El punto «{Label(Cell(rejectedRow, id))}» aparece más de una vez fuera del cierre. Revisa las filas originales.");
+            dataset.EditableArrivalRows = leg.Rows.Cast<System.Data.DataRow>().Select(r => r.ItemArray.Select(v => v?.ToString() ?? "").ToList()).ToList(); SurveySourceMeasurements.Attach(dataset.Points, dataset.EditableArrivalRows);
             // A source distance column may be stale relative to its
             // independent bearing and recognized vertex coordinates. Never
             // ignore that disagreement because the solver does not use it;
             // offer it for review rather than rewriting source data silently.
-            foreach (var generatedLeg in data2.Points.Where(p => p.SourceLeg is not null)) { var leg2 = generatedLeg.SourceLeg!; var endPoint = data2.Points.First(p => p.DisplayId == leg2.EndLabel); if (DerroteroTableReader.TryNumber(leg2.Distance, out var sourceDistance)) { var calculated = SurveyMath.DistanceMeters(generatedLeg, endPoint); if (Math.Abs(sourceDistance - calculated) > 0.005) data2.Warnings.Add($"Tramo {generatedLeg.DisplayId}–{endPoint.DisplayId}: distancia de origen {sourceDistance:0.###} m; según coordenadas {calculated:0.###} m. Se conservan ambos datos; revisa la fuente."); } }
-            data2.RequiresReview = data2.Warnings.Count > 0 || data2.Errors.Count > 0; data2.DetectedVertexCount = vertices.Count;
+            foreach (var generatedLeg in dataset.Points.Where(p => p.SourceLeg is not null)) { var sourceLeg = generatedLeg.SourceLeg!; var endPoint = dataset.Points.First(p => p.DisplayId == sourceLeg.EndLabel); if (DerroteroTableReader.TryNumber(sourceLeg.Distance, out var sourceDistance)) { var calculated = SurveyMath.DistanceMeters(generatedLeg, endPoint); if (Math.Abs(sourceDistance - calculated) > 0.005) dataset.Warnings.Add($"Tramo {generatedLeg.DisplayId}–{endPoint.DisplayId}: distancia de origen {sourceDistance:0.###} m; según coordenadas {calculated:0.###} m. Se conservan ambos datos; revisa la fuente."); } }
+            dataset.RequiresReview = dataset.Warnings.Count > 0 || dataset.Errors.Count > 0; dataset.DetectedVertexCount = vertices.Count;
             // A source row that returns to V1 is source data, not an extra
             // survey leg; the opening vertex is marked as the closing point.
-            if (repeatedClosure) data2.ExplicitClosingPoint = numbers[vertices[0].Id];
-            data2.Warnings.AddRange(warnings); data2.RequiresReview = data2.Warnings.Count > 0 || data2.Errors.Count > 0; output.Add(data2);
+            if (repeatedClosure) dataset.ExplicitClosingPoint = numbers[vertices[0].Id];
+            dataset.Warnings.AddRange(warnings); dataset.RequiresReview = dataset.Warnings.Count > 0 || dataset.Errors.Count > 0; output.Add(dataset);
         }
         return output.Count > 0 ? output : null;
     }
