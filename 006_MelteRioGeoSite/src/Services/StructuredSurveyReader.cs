@@ -106,7 +106,7 @@ public static class StructuredSurveyReader
             // ignore that disagreement because the solver does not use it;
             // offer it for review rather than rewriting source data silently.
             foreach (var generatedLeg in dataset.Points.Where(p => p.SourceLeg is not null)) { var sourceLeg = generatedLeg.SourceLeg!; var endPoint = dataset.Points.First(p => p.DisplayId == sourceLeg.EndLabel); if (DerroteroTableReader.TryNumber(sourceLeg.Distance, out var sourceDistance)) { var calculated = SurveyMath.DistanceMeters(generatedLeg, endPoint); if (Math.Abs(sourceDistance - calculated) > 0.005) dataset.Warnings.Add($"Tramo {generatedLeg.DisplayId}–{endPoint.DisplayId}: distancia de origen {sourceDistance:0.###} m; según coordenadas {calculated:0.###} m. Se conservan ambos datos; revisa la fuente."); } }
-            dataset.RequiresReview = dataset.Warnings.Count > 0 || dataset.Errors.Count > 0; dataset.DetectedVertexCount = vertices.Count;
+            dataset.DetectedVertexCount = vertices.Count;
             // A source row that returns to V1 is source data, not an extra
             // survey leg; the opening vertex is marked as the closing point.
             if (repeatedClosure) dataset.ExplicitClosingPoint = numbers[vertices[0].Id];
