@@ -35,9 +35,9 @@ namespace MelteRio.GeoSite.UI
         private void LoadImportResult(DerroteroImportResult result, bool curvesOnly)
         {
             var datasets = curvesOnly ? result.Datasets.Where(d => d.ContainsCurves).ToList() : result.Datasets;
-            // The stored source path changes only when the new path is non-blank and differs from
-            // the file-name part of the current one.
-            if (!string.IsNullOrWhiteSpace(result.SourcePath) && result.SourcePath != Path.GetFileName(_recentSourcePath)) _recentSourcePath = result.SourcePath;
+            // The stored source path changes only when datasets are loaded and the new path is
+            // non-blank and differs from the file-name part of the current one.
+            if (datasets.Count > 0 && !string.IsNullOrWhiteSpace(result.SourcePath) && result.SourcePath != Path.GetFileName(_recentSourcePath)) _recentSourcePath = result.SourcePath;
             if (datasets.Count == 0)
             {
                 SetStatus(result.Message + " La tabla y fuente anteriores se conservan.");

@@ -72,8 +72,10 @@ public static class DerroteroImportService
             // file is reported as failed instead of partly loaded.
             return Failure(path, ex.Message + " Exporte la hoja como CSV con delimitador y comillas simples, o copie manualmente en la tabla editable.");
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException or InvalidOperationException or TimeoutException)
         {
+            // The local OCR reports a run that fails or overruns on a .pdf as InvalidOperationException
+            // or TimeoutException; like the Excel reader's failures, the file is reported as failed.
             return Failure(path, "No se pudo abrir el archivo: " + ex.Message);
         }
 

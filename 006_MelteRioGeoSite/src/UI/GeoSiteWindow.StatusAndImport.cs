@@ -348,7 +348,7 @@ namespace MelteRio.GeoSite.UI
         public void LoadImportResult(DerroteroImportResult result)
         {
             var datasets = result.Datasets;
-            if (!string.IsNullOrWhiteSpace(result.SourcePath) &&
+            if (datasets.Count > 0 && !string.IsNullOrWhiteSpace(result.SourcePath) &&
                 result.SourcePath != Path.GetFileName(_recentSourcePath))
                 _recentSourcePath = result.SourcePath;
             if (datasets.Count == 0)
